@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
+using SchemeEditor.Svg;
 
 namespace SchemeEditor.Model
 {
@@ -336,7 +337,7 @@ namespace SchemeEditor.Model
             // the matching placed pin, then the component's own position.
             if (p == null || p.Component == null) return new Point();
             // With no library, def is null, and Placement.Pins receives null as the definition.
-            SymbolDefinition def = lib != null ? lib.Get(p.Component.SymbolId) : null;
+            SvgSymbol def = lib != null ? lib.Get(p.Component.SymbolId) : null;
             foreach (PlacedPin pp in Placement.Pins(p.Component, def))
                 if (pp.Pin == p.Pin) return pp.Position;
             return p.Component.Position;

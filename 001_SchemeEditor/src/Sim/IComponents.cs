@@ -1,6 +1,6 @@
 /*
- * Simulation constants and enumerations for solver mode, meter and indicator kinds, issue levels
- * and logic element kinds. IssueLevel numbers Info as zero, while ErcLevel numbers Error as zero,
+ * Simulation constants and enumerations for solver mode, meter and indicator kinds and issue
+ * levels. IssueLevel numbers Info as zero, while ErcLevel numbers Error as zero,
  * so their numeric values are not interchangeable.
  */
 using System;
@@ -31,13 +31,4 @@ namespace SchemeEditor.Sim
 
     /// <summary>Уровень замечания симуляции.</summary>
     public enum IssueLevel { Info, Warning, Error }
-
-    /// <summary>Вид логического элемента.</summary>
-    public enum LogicKind
-    {
-        And, Nand, Or, Nor, Xor, Xnor, Not, Buffer, SchmittInv, Buffer3,
-        DFlipFlop, JKFlipFlop, TFlipFlop, RSFlipFlop,
-        Counter, DecadeCounter, ShiftRegister, Register,
-        Decoder, Demux, Mux, Encoder, Adder, Comparator, Alu, Isolator
-    }
 }

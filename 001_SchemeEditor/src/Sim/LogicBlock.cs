@@ -130,6 +130,34 @@ public sealed class LogicBlock : BehavioralElement
         return Supply(c, v, out gnd);
     }
 
+    /// <summary>
+    /// Drives each output toward its committed level through Rout, powered from the supply; an
+    /// unpowered block drives nothing. Inputs draw nothing here (StampExtra adds their leak). The
+    /// sourced output current and Iq come from Vdd, the sunk current goes to Gnd.
+    /// </summary>
+    protected override void Eval(SimContext c, double[] v, double[] i)
+    {
+        int nIn = Inputs.Length, nOut = Outputs.Length;
+        double gnd, vs = Supply(c, v, out gnd);
+        double run = Smooth.Step(vs, 1.0, 0.15);
+        for (int k = 0; k < nIn; k++) i[k] = 0;
+        double sourced = 0, sunk = 0;
+        for (int k = 0; k < nOut; k++)
+        {
+            // Positive io flows out of the output pin.
+            double target = Out[k] ? vs : 0;
+            double io = run * (target - (v[nIn + k] - gnd)) / Rout;
+            i[nIn + k] = -io;
+            double src = Smooth.Pos(io, 1e-8);
+            sourced += src;
+            sunk += io - src;
+        }
+        i[nIn + nOut] = Iq * run + sourced;
+        i[nIn + nOut + 1] = -Iq * run + sunk;
+        i[nIn + nOut + 2] = 0;
+        i[nIn + nOut + 3] = 0;
+    }
+
     protected override void StampExtra(SimContext c)
     {
         // Inputs draw (essentially) nothing; tiny conductance for floating nodes.
