@@ -22,10 +22,11 @@ namespace SchemeEditor.Svg
         /// </summary>
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
-        const string Ink = "#101010";
-        const string Wire = "#006600";
-        const string Bus = "#0033aa";
-        const string Label = "#880088";
+        // Also the colours of SchematicView, so the screen and the export look alike.
+        internal const string Ink = "#101010";
+        internal const string Wire = "#006600";
+        internal const string Bus = "#0033aa";
+        internal const string Label = "#880088";
 
         public static void Save(SchemeEditor.Model.Sheet sheet, SchemeEditor.Model.SchematicDocument doc, SchemeEditor.Model.ISymbolSource lib, string path)
             => Save(sheet, doc, lib, path, sheet.Width, sheet.Height);
@@ -156,7 +157,7 @@ namespace SchemeEditor.Svg
         /// <summary>
         /// Falls back to the default wire colour when NetColors gives no colour for the net.
         /// </summary>
-        static string WireColor(SchemeEditor.Model.SchematicDocument doc, SchemeEditor.Model.LocalNet net) => SchemeEditor.Model.NetColors.Of(doc, net) ?? Wire;
+        internal static string WireColor(SchemeEditor.Model.SchematicDocument doc, SchemeEditor.Model.LocalNet net) => SchemeEditor.Model.NetColors.Of(doc, net) ?? Wire;
 
         /// <summary>
         /// Produces "x,y x,y ..." for the polyline points attribute, space-separated with no
@@ -176,7 +177,7 @@ namespace SchemeEditor.Svg
         /// Blank specs and currentColor or inherit resolve to the given default, "none" stays none,
         /// and anything else is used trimmed, so " red " becomes "red".
         /// </summary>
-        static string Color(string spec, string def) => string.IsNullOrWhiteSpace(spec) ? def : (spec.Trim() == "none" ? "none" : (spec.Trim() == "currentColor" || spec.Trim() == "inherit" ? def : spec.Trim()));
+        internal static string Color(string spec, string def) => string.IsNullOrWhiteSpace(spec) ? def : (spec.Trim() == "none" ? "none" : (spec.Trim() == "currentColor" || spec.Trim() == "inherit" ? def : spec.Trim()));
         /// <summary>
         /// Rounds to three decimals, so 1.23456 becomes "1.235".
         /// </summary>
