@@ -37,14 +37,16 @@ public sealed class PowerLoad : BehavioralElement
     protected override void Eval(SimContext c, double[] v, double[] i)
     {
         double vv = v[0] - v[1];
+        // A non-polar device works on the magnitude of the voltage.
+        double vm = Polar ? vv : Math.Abs(vv);
         // Turn-on sits at 85 % of Vmin; e.g. Vmin 2.5 V switches around 2.125 V over a width of
         // 0.1 V.
-        double r = Smooth.Step(vv, Vmin * 0.85, Math.Max(0.02, Vmin * 0.04));
+        double r = Smooth.Step(vm, Vmin * 0.85, Math.Max(0.02, Vmin * 0.04));
         if (Control > 0) r *= Smooth.Step(v[2] - v[1], ControlThreshold, 0.1);
         double io = Current * r;
         // Smooth.Max keeps the divisor near at least the turn-on voltage, so constant power stays
         // finite at low voltage; 1 W at 5 V adds 0.2 A.
-        if (Power > 0) io += (Power / Smooth.Max(vv, Vmin * 0.85, 0.1)) * r;
+        if (Power > 0) io += (Power / Smooth.Max(vm, Vmin * 0.85, 0.1)) * r;
         if (!Polar) io *= Math.Sign(vv);
         io += vv * 1e-6;                           // numerical leak (gmin)
         i[0] = io;
@@ -55,7 +57,8 @@ public sealed class PowerLoad : BehavioralElement
     /// <summary>Whether the device runs at the current operating point.</summary>
     public bool Working(SimContext c)
     {
-        bool w = c.V(Pins[0]) - c.V(Pins[1]) > Vmin * 0.85;
+        double vw = c.V(Pins[0]) - c.V(Pins[1]);
+        bool w = (Polar ? vw : Math.Abs(vw)) > Vmin * 0.85;
         if (Control > 0) w &= c.V(Control) - c.V(Pins[1]) > ControlThreshold;
         return w;
     }

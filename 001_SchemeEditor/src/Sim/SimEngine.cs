@@ -170,7 +170,7 @@ namespace SchemeEditor.Sim
         /// Each pass restamps all elements at X, adds NodeGmin to every node diagonal, solves into
         /// _xNew, and then moves X toward that result with damping and a per-node clamp. Success
         /// needs a change within tolerance, no element setting Limited, and at least two solves,
-        /// unless the circuit is linear.
+        /// unless the circuit is linear and the pass was not clamped.
         /// </summary>
         private bool Newton(int maxIter)
         {
@@ -290,8 +290,8 @@ namespace SchemeEditor.Sim
                 {
                     ctx.X[i] += scale * (_xNew[i] - ctx.X[i]);
                 }
-                // With only linear elements, one solve is exact.
-                if (!_anyNonlinear)
+                // With only linear elements, one solve is exact unless the clamp cut it short.
+                if (!_anyNonlinear && !clamped)
                 {
                     return true;
                 }

@@ -38,9 +38,10 @@ namespace SchemeEditor.Sim
             DiodeModel m = new DiodeModel();
             string v = value ?? "";
             // Schottky is tested first, so its short names such as "SR" or "SK" take precedence
-            // over every later family. An explicit "schottky" kind selects this branch whatever
-            // the marking says.
-            if (kind == "schottky" || Has(v, "1N58", "SS1", "SS2", "SS3", "SS5", "SR", "BAT", "SB5", "MBR", "SK", "ШОТТКИ"))
+            // over every later family; 1SS switching diodes, which hold "SS1" or "SS3", are left
+            // to their own family. An explicit "schottky" kind selects this branch whatever the
+            // marking says.
+            if (kind == "schottky" || !Has(v, "1SS") && Has(v, "1N58", "SS1", "SS2", "SS3", "SS5", "SR", "BAT", "SB5", "MBR", "SK", "ШОТТКИ"))
             {
                 m.Name = "Шоттки";
                 m.Is = 3e-6; m.N = 1.1; m.Rs = 0.05; m.MaxCurrent = 1; m.MaxReverse = 40;
@@ -49,7 +50,8 @@ namespace SchemeEditor.Sim
                 if (Has(v, "SS3", "SK3", "1N582", "MBR3")) m.MaxCurrent = 3;
                 if (Has(v, "SS5", "SB5", "MBR10", "SR10")) m.MaxCurrent = 5;
             }
-            else if (Has(v, "Д9", "Д2", "Д18", "Д311", "1N60", "1N34", "GE", "ГЕРМАН", "AA1"))
+            // Silicon КД diodes (КД202, КД226) hold the germanium "Д2" and are left out here.
+            else if (!Has(v, "КД") && Has(v, "Д9", "Д2", "Д18", "Д311", "1N60", "1N34", "GE", "ГЕРМАН", "AA1"))
             {
                 m.Name = "германиевый";
                 m.Is = 2e-7; m.N = 1.3; m.Rs = 20; m.MaxCurrent = 0.03; m.MaxReverse = 30; m.Cj = 1e-12;
@@ -280,9 +282,9 @@ namespace SchemeEditor.Sim
             }
             else if (Has(v, "IRLZ44", "IRL540", "IRLZ34", "IRL3705", "IRLB")) { m.Name = Norm(v); m.Vth = 1.5; m.Kp = 13; m.MaxId = 40; m.MaxVds = 55; m.MaxPower = 2; m.Cgs = 2e-9; }
             else if (Has(v, "IRFZ44", "IRF3205", "IRFZ48", "IRF1405")) { m.Name = Norm(v); m.Vth = 3; m.Kp = 8; m.MaxId = 49; m.MaxVds = 55; m.MaxPower = 2; m.Cgs = 1.8e-9; }
+            else if (Has(v, "IRF9540", "IRF9530", "IRF5305", "IRF9Z34")) { m.Name = Norm(v); m.Vth = 3; m.Kp = 3; m.MaxId = 19; m.MaxVds = 100; m.MaxPower = 2; m.Cgs = 1.4e-9; m.PChannel = true; }
             else if (Has(v, "IRF540", "IRF530", "IRF640")) { m.Name = Norm(v); m.Vth = 3; m.Kp = 3.2; m.MaxId = 28; m.MaxVds = 100; m.MaxPower = 2; m.Cgs = 1.7e-9; }
             else if (Has(v, "IRF740", "IRF840")) { m.Name = Norm(v); m.Vth = 3; m.Kp = 1.2; m.MaxId = 10; m.MaxVds = 400; m.MaxPower = 2; m.Cgs = 1.3e-9; }
-            else if (Has(v, "IRF9540", "IRF9530", "IRF5305", "IRF9Z34")) { m.Name = Norm(v); m.Vth = 3; m.Kp = 3; m.MaxId = 19; m.MaxVds = 100; m.MaxPower = 2; m.Cgs = 1.4e-9; m.PChannel = true; }
             else if (Has(v, "AO3401", "SI2301", "AO3407")) { m.Name = Norm(v); m.Vth = 0.9; m.Kp = 6; m.MaxId = 4; m.MaxVds = 30; m.MaxPower = 1.2; m.Cgs = 6e-10; m.PChannel = true; }
             else if (Has(v, "AO3400", "SI2302")) { m.Name = Norm(v); m.Vth = 1.0; m.Kp = 8; m.MaxId = 5.7; m.MaxVds = 30; m.MaxPower = 1.2; m.Cgs = 6e-10; }
             else
