@@ -105,10 +105,24 @@ namespace SchemeEditor.Model
                 }
             }
 
+            // Pins of one part with the same number are one pin: a pin common to all units (unit
+            // 0) is placed with each unit, and the nets it touches join into one.
+            var byPartPin = new Dictionary<string, int>(StringComparer.CurrentCulture);
+            for (int i = 0; i < d.Instances.Count; i++)
+                for (int j = 0; j < conns[i].Nets.Count; j++)
+                    foreach (var pp in conns[i].Nets[j].Pins)
+                    {
+                        string key = PartPinKey(d.Instances[i], pp, instancesOfSheet);
+                        int other;
+                        if (byPartPin.TryGetValue(key, out other)) Union(parent, other, offset[i] + j);
+                        else byPartPin[key] = offset[i] + j;
+                    }
+
             // netOf maps a union-find root to its single DesignNet, so all slots that share a root
             // collect into one net, visited in instance order.
             var netOf = new Dictionary<int, DesignNet>();
             var used = new Dictionary<string, int>(StringComparer.CurrentCultureIgnoreCase);
+            var listed = new HashSet<string>(StringComparer.CurrentCulture);
             for (int i = 0; i < d.Instances.Count; i++)
             {
                 var inst = d.Instances[i];
@@ -133,15 +147,17 @@ namespace SchemeEditor.Model
                     dn.HasNoConnect |= local.HasNoConnect;
                     if (string.IsNullOrEmpty(dn.BusName)) dn.BusName = local.BusName;
                     if (string.IsNullOrEmpty(dn.NetClass)) dn.NetClass = local.NetClass;
+                    // A pin placed with several units is listed once, with the first unit.
                     foreach (var pp in local.Pins)
-                        dn.Pins.Add(new DesignPin
-                        {
-                            Instance = inst,
-                            Component = pp.Component,
-                            Pin = pp.Pin,
-                            Type = pp.Type,
-                            Designator = Qualify(inst, pp.Component.Designator, instancesOfSheet),
-                        });
+                        if (listed.Add(PartPinKey(inst, pp, instancesOfSheet)))
+                            dn.Pins.Add(new DesignPin
+                            {
+                                Instance = inst,
+                                Component = pp.Component,
+                                Pin = pp.Pin,
+                                Type = pp.Type,
+                                Designator = Qualify(inst, pp.Component.Designator, instancesOfSheet),
+                            });
                     // Every distinct name from the joined local nets becomes an alias, and the
                     // first alias later becomes the net's name.
                     string nm = NameOf(local, inst);
@@ -224,6 +240,17 @@ namespace SchemeEditor.Model
             if (!string.IsNullOrEmpty(local.Name) && !local.Name.StartsWith("N$", StringComparison.Ordinal))
                 return inst.Path == "/" ? local.Name : inst.Path.TrimStart('/') + "/" + local.Name;
             return null;
+        }
+
+        /// <summary>
+        /// One pin of one part in one sheet instance: the units of a part share designator,
+        /// symbol and Id, and a pin is known by its number.
+        /// </summary>
+        private static string PartPinKey(SheetInstance inst, PlacedPin pp, Dictionary<int, int> instancesOfSheet)
+        {
+            ComponentItem c = pp.Component;
+            return Qualify(inst, c.Designator + "|" + c.SymbolId + "|" + c.Id.ToString(CultureInfo.InvariantCulture)
+                + "|" + pp.Number, instancesOfSheet);
         }
 
         /// <summary>
@@ -334,6 +361,8 @@ namespace SchemeEditor.Model
             // next holds the highest number used per prefix; when existing numbers are kept, it is
             // seeded with their maximum across all sheets, so after R7 a new resistor gets R8.
             var next = new Dictionary<string, int>(StringComparer.CurrentCultureIgnoreCase);
+            // The units of one part share its Id and so one designator.
+            var byId = new Dictionary<int, string>();
             int changed = 0;
 
             if (!renumberAll)
@@ -346,6 +375,7 @@ namespace SchemeEditor.Model
                         int n = Number(c.Designator);
                         int cur;
                         if (!next.TryGetValue(pre, out cur) || n > cur) next[pre] = n;
+                        if (n > 0 && !byId.ContainsKey(c.Id)) byId[c.Id] = c.Designator;
                     }
 
             foreach (var sheet in doc.Sheets)
@@ -372,11 +402,16 @@ namespace SchemeEditor.Model
                     // When existing numbers are kept, only items whose designator has no number
                     // above 0 (empty or e.g. "R?") are given a new one.
                     if (!renumberAll && !string.IsNullOrEmpty(c.Designator) && Number(c.Designator) > 0) continue;
-                    int cur;
-                    next.TryGetValue(prefix, out cur);
-                    cur++;
-                    next[prefix] = cur;
-                    string des = prefix + cur.ToString(CultureInfo.InvariantCulture);
+                    string des;
+                    if (!byId.TryGetValue(c.Id, out des))
+                    {
+                        int cur;
+                        next.TryGetValue(prefix, out cur);
+                        cur++;
+                        next[prefix] = cur;
+                        des = prefix + cur.ToString(CultureInfo.InvariantCulture);
+                        byId[c.Id] = des;
+                    }
                     // Only designators that actually change are counted in the result.
                     if (c.Designator != des) { c.Designator = des; changed++; }
                 }
