@@ -300,17 +300,17 @@ namespace SchemeEditor.Model
                 LocalNet net = NetAtPoint(byRoot, parent, hash, wires, pins, pinAt, sheetPins, nWires, nPins, noConnect.Position, result);
                 if (net != null) net.HasNoConnect = true;
             }
-            // Ввод шины: проводная цепь у конца ввода получает BusName шины у его начала.
+            // Ввод шины: проводная цепь у начала ввода получает BusName шины у его конца.
             foreach (BusEntryItem entry in busEntries)
             {
                 LocalNet busNet = null, wireNet = null;
-                // The entry's Position must touch a bus and its End a plain wire. At each point
+                // The entry's End must touch a bus and its Position a plain wire. At each point
                 // the first matching wire in query order is used.
-                foreach (int wi in hash.QueryWires(entry.Position, Eps))
+                foreach (int wi in hash.QueryWires(entry.End, Eps))
                 {
                     if (wires[wi].WireKind == WireKind.Bus) { busNet = result.Nets[Find2(byRoot, parent, wi, result)]; break; }
                 }
-                foreach (int wi in hash.QueryWires(entry.End, Eps))
+                foreach (int wi in hash.QueryWires(entry.Position, Eps))
                 {
                     if (wires[wi].WireKind == WireKind.Wire) { wireNet = result.Nets[Find2(byRoot, parent, wi, result)]; break; }
                 }
