@@ -177,8 +177,9 @@ namespace SchemeEditor.Model
             sb.AppendLine("* Выгружено SchemeEditor 2.0 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
             sb.AppendLine();
 
-            // номер вывода → имя цепи (нормализовано для SPICE)
-            var nodesByPin = NodesByPin(d);
+            // номер вывода → имя цепи (нормализовано для SPICE); для шаблонов — и имя вывода
+            var nodesByPin = NodesByPin(d, true);
+            var nodesByNumber = NodesByPin(d, false);
 
             foreach (DesignComponent c in d.Components)
             {
@@ -187,14 +188,15 @@ namespace SchemeEditor.Model
                 // in BomCsv; without a library entry the component is exported.
                 if (sym != null && string.Equals(sym.Category, "Питание", StringComparison.CurrentCultureIgnoreCase))
                     continue; // питание (GND/PORT/AGND) исключается из нетлиста
+                string tpl = sym?.SpiceTemplate;
                 // узлы всех юнитов компонента
                 var nodes = new Dictionary<string, string>();
                 // A component may have several units; their pin-to-node maps are merged into one,
                 // and when two units give the same pin key, the unit visited later decides the
-                // node.
+                // node. The default line lists each pin once, so it takes the numbers only.
+                var pinNodes = string.IsNullOrEmpty(tpl) ? nodesByNumber : nodesByPin;
                 foreach (ComponentItem u in c.Units)
-                    if (nodesByPin.TryGetValue(u, out var un)) foreach (var kv in un) nodes[kv.Key] = kv.Value;
-                string tpl = sym?.SpiceTemplate;
+                    if (pinNodes.TryGetValue(u, out var un)) foreach (var kv in un) nodes[kv.Key] = kv.Value;
                 // Without a template, DefaultSpiceLine builds the line and returns null for a
                 // component with no connected pins, in which case nothing is written.
                 string line = string.IsNullOrEmpty(tpl) ? DefaultSpiceLine(c, nodes) : FillTemplate(tpl, c, nodes);
@@ -291,12 +293,12 @@ namespace SchemeEditor.Model
             return name + sb + " " + (string.IsNullOrEmpty(c.Value) ? "" : c.Value);
         }
 
-        private static Dictionary<ComponentItem, Dictionary<string, string>> NodesByPin(Design d)
+        private static Dictionary<ComponentItem, Dictionary<string, string>> NodesByPin(Design d, bool names)
         {
-            // Walks every net once and files each pin under the unit it belongs to, mapping both
-            // its number and its name to the net's SPICE node. The inner maps ignore case using
-            // the current culture, and a key written by an earlier net is overwritten by a later
-            // one.
+            // Walks every net once and files each pin under the unit it belongs to, mapping its
+            // number, and with names also its name, to the net's SPICE node. The inner maps ignore
+            // case using the current culture, and a key written by an earlier net is overwritten
+            // by a later one.
             var res = new Dictionary<ComponentItem, Dictionary<string, string>>();
             foreach (DesignNet net in d.Nets)
             {
@@ -309,7 +311,7 @@ namespace SchemeEditor.Model
                         res[p.Component] = dict;
                     }
                     dict[p.Number] = node; // по номеру и по имени вывода
-                    if (!string.IsNullOrEmpty(p.Name)) dict[p.Name] = node;
+                    if (names && !string.IsNullOrEmpty(p.Name)) dict[p.Name] = node;
                 }
             }
             return res;
