@@ -80,7 +80,8 @@ namespace SchemeEditor.Model
                 {
                     XElement e = ItemToXml(it);
                     // Item types that ItemToXml does not recognise produce null and are left out
-                    // of the file, not reported.
+                    // of the file, not reported. Every item's lock is written, only when set.
+                    if (e != null && it.Locked) e.Add(new XAttribute("locked", "1"));
                     if (e != null) se.Add(e);
                 }
                 root.Add(se);
@@ -130,11 +131,10 @@ namespace SchemeEditor.Model
                     new XAttribute("showval", c.ShowValue ? "1" : "0"),
                     new XAttribute("desdx", N(c.DesignatorOffset.X)), new XAttribute("desdy", N(c.DesignatorOffset.Y)),
                     new XAttribute("valdx", N(c.ValueOffset.X)), new XAttribute("valdy", N(c.ValueOffset.Y)));
-                // autolabels is always written, while nobom and locked appear only when set; on
-                // load all three default to "0", so a missing attribute means false.
+                // autolabels is always written, while nobom appears only when set; on load both
+                // default to "0", so a missing attribute means false.
                 xe.Add(new XAttribute("autolabels", c.AutoLabels ? "1" : "0"));
                 if (c.ExcludeFromBom) xe.Add(new XAttribute("nobom", "1"));
-                if (c.Locked) xe.Add(new XAttribute("locked", "1"));
                 foreach (KeyValuePair<string, string> f in c.Fields)
                     xe.Add(new XElement("field", new XAttribute("name", f.Key), f.Value ?? ""));
                 return xe;
@@ -281,6 +281,7 @@ namespace SchemeEditor.Model
                 foreach (XElement xe in xs.Elements())
                 {
                     SchematicItem it = ItemFromXml(xe);
+                    if (it != null) it.Locked = A(xe, "locked", "0") == "1";
                     if (it != null) sh.Items.Add(it);
                 }
                 // Runs once after the whole item list has been filled, rather than after each
@@ -315,7 +316,6 @@ namespace SchemeEditor.Model
                             Unit = Math.Max(1, I(A(xe, "unit", "1"))),
                             ShowDesignator = A(xe, "showdes", "1") != "0", ShowValue = A(xe, "showval", "1") != "0",
                             ExcludeFromBom = A(xe, "nobom", "0") == "1", AutoLabels = A(xe, "autolabels", "0") == "1",
-                            Locked = A(xe, "locked", "0") == "1",
                             DesignatorOffset = new Point(D(A(xe, "desdx", "0"), 0), D(A(xe, "desdy", "-26"), -26)),
                             ValueOffset = new Point(D(A(xe, "valdx", "0"), 0), D(A(xe, "valdy", "26"), 26)),
                         };
