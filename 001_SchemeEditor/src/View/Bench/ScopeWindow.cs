@@ -75,10 +75,10 @@ namespace SchemeEditor.View.Bench
             panel.Children.Add(_volts);
             panel.Children.Add(Label("Синхронизация"));
             _mode.Items.Add("авто"); _mode.Items.Add("ждущая"); _mode.Items.Add("самописец");
-            _mode.SelectedIndex = 0;
             // The item index is cast straight to TriggerMode, so the item order must match that
             // enum's order.
             _mode.SelectionChanged += (sender, args) => _view.Trigger = (TriggerMode)_mode.SelectedIndex;
+            _mode.SelectedIndex = 0;
             panel.Children.Add(_mode);
             panel.Children.Add(Label("по каналу"));
             // Clearing the items leaves the index at −1, which is clamped to 0 here.
