@@ -54,7 +54,7 @@ namespace SchemeEditor.Esp32Emu
         public int Gnd, Rail;
         public readonly List<Esp32Pin> PinList = new List<Esp32Pin>();
         /// <summary>
-        /// Stays -1 when the EN pin is not wired; Accept checks EN only for a positive node index.
+        /// Stays -1 when EN is not wired; Accept checks EN on any wired node, ground (0) included.
         /// </summary>
         public int En = -1;
 
@@ -469,7 +469,7 @@ namespace SchemeEditor.Esp32Emu
                 double v = c.V(Rail) - c.V(Gnd);
                 bool powered = v > 2.6;
                 // EN holds the processor when it is wired and below 0.8 V.
-                bool disabled = En > 0 && c.V(En) - c.V(Gnd) < 0.8;
+                bool disabled = En >= 0 && c.V(En) - c.V(Gnd) < 0.8;
                 if (!powered || disabled)
                 {
                     // Без питания или при EN = 0 процессор стоит: время прошивки не идёт,
