@@ -422,7 +422,8 @@ namespace SchemeEditor.View
             return g;
         }
 
-        private FormattedText Formatted(string text, double size, bool bold, bool italic, Brush brush)
+        /// <summary>Text in the view's face at its current DPI (also used by the overlay for its labels).</summary>
+        internal FormattedText Formatted(string text, double size, bool bold, bool italic, Brush brush)
         {
             Typeface face = new Typeface(Face, italic ? FontStyles.Italic : FontStyles.Normal,
                 bold ? FontWeights.Bold : FontWeights.Normal, FontStretches.Normal);
