@@ -105,7 +105,7 @@ namespace SchemeEditor.CoreS3Emu
             {
                 SchemeEditor.Sim.DrivenOutput txd = b.Add(new SchemeEditor.Sim.DrivenOutput(b.Pin("TXD"), v33, gnd));
                 // The line idles high through 100 ohms, which is the idle level of a UART line.
-                txd.TwoState = true; txd.Mode = SchemeEditor.Sim.DriveMode.High; txd.Rout = 100; txd.Helper = true;
+                txd.TwoState = true; txd.Mode = 2; txd.Rout = 100; txd.Helper = true;
             }
             EcgUartSampler s = b.Add(new EcgUartSampler());
             s.V5 = v5; s.Gnd = gnd; s.Txd = b.Pin("TXD");

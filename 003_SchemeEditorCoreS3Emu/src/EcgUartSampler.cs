@@ -1,7 +1,7 @@
 /*
  * Turns the electrode voltage, or a synthetic heartbeat from the bench's HumanModel, into 11-byte
  * serial packets at a fixed 125 Hz and queues them on the shared EmuBus under the TXD node. Setup
- * fetches the circuit's bus, and InitTransient resets the detector state. Accept, in operating
+ * fetches the circuit's bus, and InitTransient resets the detector state. Accept, in transient
  * mode only, emits every packet whose scheduled time has passed. Each sample goes through Sample,
  * which tracks peaks, derives beats per minute from recent RR intervals and encodes the packet.
  */
@@ -33,7 +33,7 @@ namespace SchemeEditor.CoreS3Emu
 
         public override void Accept(SchemeEditor.Sim.SimContext c)
         {
-            if (c.Mode != SchemeEditor.Sim.SimMode.Operating) return;
+            if (c.Mode != SchemeEditor.Sim.SimMode.Transient) return;
             // Packets are scheduled at exact 8 ms slots, independent of the solver step. If the
             // first Accept comes at 20 ms, packets for 0, 8 and 16 ms are sent and _next becomes
             // 24 ms.

@@ -197,7 +197,7 @@ namespace SchemeEditor.CoreS3Emu
                 // sketch missing several libraries gets them one per pass.
                 for (int pass = 0; pass < 5; pass++)
                 {
-                    outp = EmuTools.Run(EmuTools.ArduinoCli, o, sketch, 300000, ref code, ref err);
+                    outp = EmuTools.Run(EmuTools.ArduinoCli, o, sketch, 300000, out code, out err);
                     if (code == 0 || !EmuTools.InstallMissingLibrary(err + outp, null)) break;
                 }
                 // Exit code 0 isn't enough: the output must also contain "setup", which every

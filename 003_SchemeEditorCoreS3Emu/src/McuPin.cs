@@ -24,7 +24,7 @@ namespace SchemeEditor.CoreS3Emu
             get
             {
                 // A pin with no mode set reads as an input.
-                if (Mode != EmuPinMode.NotSet) return base.ModeText;
+                if (Mode != EmuPinMode.None) return base.ModeText;
                 return "не задан (вход)";
             }
         }
