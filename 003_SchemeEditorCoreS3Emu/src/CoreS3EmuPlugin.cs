@@ -125,6 +125,8 @@ namespace SchemeEditor.CoreS3Emu
             // designator.
             StrapMarker s = b.Add(new StrapMarker());
             b.Switch(s, b.Des + " на груди");
+            // The pulse comes from the bench panel, which shows its control for models with a heart.
+            b.Model.HasEcg = true;
             b.Part.Kind = "нагрудный пульсометр (Bluetooth)";
             b.Part.ModelNote = "выводов нет; прошивка CoreS3 на стенде находит его по Bluetooth, пульс — из панели стенда";
             return true;
@@ -157,6 +159,8 @@ namespace SchemeEditor.CoreS3Emu
             m.Gnd = gnd; m.Bat = b.Pin("BAT"); m.Usb = b.Pin("USB"); m.Rail = pwr;
             m.SchemePath = SchemeEditor.Sim.Emu.EmuFirmware.SchemePath(b);
             m.Helper = true;
+            // The board's person takes the awake pulse from the bench panel (HumanModel.Update).
+            b.Model.HasEcg = true;
             if (b.Symbol != null)
                 foreach (SymbolPin sp in b.Symbol.Pins)
                 {
