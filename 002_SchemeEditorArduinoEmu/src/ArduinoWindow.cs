@@ -404,9 +404,8 @@ namespace SchemeEditor.ArduinoEmu
 
         private void RefreshPins(EmulatedArduino e)
         {
-            // && binds tighter than ||. A pin is listed if it is connected, or if its mode is
-            // neither Unset nor Unknown.
-            List<ArduinoPin> pins = e.PinList.Where(p => p.Connected || p.Mode != EmuPinMode.Unset && p.Mode != EmuPinMode.Unknown).ToList();
+            // A pin is listed if it is connected, or if its mode is not None.
+            List<ArduinoPin> pins = e.PinList.Where(p => p.Connected || p.Mode != EmuPinMode.None).ToList();
             // Text blocks are reused. Rows are added or removed only to match the pin count, then
             // every row's text is rewritten.
             while (_pins.Children.Count < pins.Count)
@@ -427,7 +426,7 @@ namespace SchemeEditor.ArduinoEmu
                 tb.Text = line;
                 // Pins the board drives use the accent colour, pins with an unset mode are dimmed,
                 // and the rest use the normal ink.
-                tb.Foreground = p.Drives ? Accent : p.Mode == EmuPinMode.Unset ? Dim : Ink;
+                tb.Foreground = p.Drives ? Accent : p.Mode == EmuPinMode.None ? Dim : Ink;
             }
         }
     }

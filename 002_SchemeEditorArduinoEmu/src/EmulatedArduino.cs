@@ -484,7 +484,7 @@ namespace SchemeEditor.ArduinoEmu
                     // Driven and pulled-up pins become plain inputs, so a stopped chip neither
                     // drives nor pulls up.
                     foreach (ArduinoPin p in PinList)
-                        if (p.Drives || p.Mode == EmuPinMode.InputPullUp) { p.Mode = EmuPinMode.InputNoPull; p.Duty = 0; _changed = true; }
+                        if (p.Drives || p.Mode == EmuPinMode.PullUp) { p.Mode = EmuPinMode.Input; p.Duty = 0; _changed = true; }
                     // Keeps the firmware clock frozen; held from 1.0 s to 1.5 s with
                     // FirmwareSeconds 1.0, _t0 becomes 0.5, so the target after release is again
                     // 1.0 s and no catch-up run happens.
@@ -592,11 +592,11 @@ namespace SchemeEditor.ArduinoEmu
                     {
                         double h;
                         if (_emu.GetPwm(p.Index, out h, out duty)) { mode = EmuPinMode.Pwm; hz = h; }
-                        else if (function == 2) { mode = EmuPinMode.Open; duty = 1; }
+                        else if (function == 2) { mode = EmuPinMode.UartTx; duty = 1; }
                         else { mode = EmuPinMode.Output; duty = level; }
                     }
                     else
-                        mode = input > 0 ? EmuPinMode.InputPullUp : EmuPinMode.InputNoPull;
+                        mode = input > 0 ? EmuPinMode.PullUp : EmuPinMode.Input;
                     p.Unsolved = false;
                     p.Func = function;
                     p.PwmHz = hz;

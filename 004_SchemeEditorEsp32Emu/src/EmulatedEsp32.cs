@@ -368,7 +368,7 @@ namespace SchemeEditor.Esp32Emu
                 if (_emu != null) { _emu.Dispose(); _emu = null; }
                 // LastSent = -2 forces the next Accept to send every input level again; Level -1
                 // and duty 0 release the outputs.
-                foreach (var p in PinList) { p.Mode = EmuPinMode.Hibernated; p.Duty = 0; p.Level = -1; p.LastSent = -2; }
+                foreach (var p in PinList) { p.Mode = EmuPinMode.Input; p.Duty = 0; p.Level = -1; p.LastSent = -2; }
                 _ext.Release();
                 _changed = true; Running = false; State = state;
             }
@@ -383,7 +383,7 @@ namespace SchemeEditor.Esp32Emu
             lock (_lock)
             {
                 if (_emu != null) { SaveFlash(); _emu.Dispose(); _emu = null; }
-                foreach (var p in PinList) { p.Mode = EmuPinMode.Hibernated; p.Duty = 0; p.Level = -1; p.LastSent = -2; }
+                foreach (var p in PinList) { p.Mode = EmuPinMode.Input; p.Duty = 0; p.Level = -1; p.LastSent = -2; }
                 _changed = true; Running = false;
                 // With the build unfinished, the pending start is set again and Accept retries on
                 // a later step.
@@ -481,7 +481,7 @@ namespace SchemeEditor.Esp32Emu
                     // outage.
                     _powered = false; _held = true;
                     State = !powered ? "нет питания 3V3" : "держится в сбросе (EN = 0)";
-                    foreach (var p in PinList) if (p.Mode != EmuPinMode.Hibernated) { p.Mode = EmuPinMode.Hibernated; p.Duty = 0; _changed = true; }
+                    foreach (var p in PinList) if (p.Mode != EmuPinMode.Input) { p.Mode = EmuPinMode.Input; p.Duty = 0; _changed = true; }
                     // Freezes firmware time: _t0 moves so that c.Time - _t0 stays FirmwareSeconds,
                     // e.g. 1.5 s at c.Time 4 gives _t0 = 2.5.
                     _t0 = c.Time - FirmwareSeconds;
@@ -574,17 +574,17 @@ namespace SchemeEditor.Esp32Emu
                         { mode = EmuPinMode.Pwm; duty = dd; hz = df; }
                         else if (signal == 12 || signal == 15 || signal == 18)
                         // эти сигналы периферии держат вывод в единице
-                        { mode = EmuPinMode.Drive; duty = 1; }
+                        { mode = EmuPinMode.UartTx; duty = 1; }
                         else if (signal >= 0)
                         {
                             // вывод захвачен периферией
-                            mode = EmuPinMode.Signal; duty = level;
+                            mode = EmuPinMode.Peripheral; duty = level;
                         }
                         else
                         { mode = EmuPinMode.Output; duty = level; }
                     }
                     else
-                        mode = genido > 0 ? EmuPinMode.InputPullUp : genido < 0 ? EmuPinMode.InputPullDown : EmuPinMode.Input;
+                        mode = genido > 0 ? EmuPinMode.PullUp : genido < 0 ? EmuPinMode.PullDown : EmuPinMode.Input;
                     // Unsolved is set only when mode or duty really changed by more than 1e-6, so
                     // steady outputs do not force a new solve.
                     p.Unsolved = false; p.Signal = signal; p.PwmHz = hz;

@@ -104,7 +104,7 @@ namespace SchemeEditor.Esp32Emu
         private void SetImage(string image)
         {
             _file.Text = image ?? "";
-            string why;
+            string why = null;
             // An empty path skips planning; otherwise Plan returns null and a reason when the file
             // gives nothing to write.
             _plan = string.IsNullOrEmpty(image) ? null : FirmwareFlasher.Plan(image, out why);

@@ -2,7 +2,6 @@
  * Lists the modes a processor pin can take, from plain input and output to PWM, UART lines,
  * peripheral use and analog.
  */
-using System.Windows.Threading;
 using SchemeEditor.Model;
 
 namespace SchemeEditor.Sim.Emu
