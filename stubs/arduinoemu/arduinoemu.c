@@ -129,12 +129,6 @@ static uint8_t *slurp(const char *path, long *n)
     return d;
 }
 
-static int ends_with(const char *s, const char *tail)
-{
-    size_t a = strlen(s), b = strlen(tail);
-    return a >= b && strcmp(s + a - b, tail) == 0;
-}
-
 static int hexbyte(const char *p)
 {
     int v = 0, i;
@@ -324,7 +318,7 @@ EXPORT int arduinoemu_load_firmware(emu_t *e, const char *path)
     if (!(d = slurp(path, &n))) return fail(e, "файл прошивки не открывается", path);
     memset(e->flash, 0xFF, e->b->flash);
     e->flash_used = 0;
-    if (ends_with(path, ".hex") || ends_with(path, ".HEX")) ok = load_hex(e, (const char *)d, n, path);
+    if (n > 0 && d[0] == ':') ok = load_hex(e, (const char *)d, n, path);
     else if (n >= 4 && memcmp(d, "\177ELF", 4) == 0) ok = load_elf(e, d, n, path);
     else if (n > e->b->flash) ok = fail(e, "образ больше флеш-памяти", path);
     else { memcpy(e->flash, d, n); e->flash_used = (int)n; ok = 1; }
