@@ -68,6 +68,7 @@ namespace SchemeEditor.View
             _sheetMenu.SubmenuOpened += (sender, args) => { if (args.OriginalSource == _sheetMenu) FillSheetMenu(); };
             _menu.Items.Add(_fileMenu);
             _menu.Items.Add(_sheetMenu);
+            BuildDocumentMenus();
 
             // The sheet view fills what the menu, the tool bars and the panel areas leave.
             DockPanel dock = new DockPanel();
