@@ -1,8 +1,9 @@
 /*
  * The list of a check's findings, docked under the sheet. A header line names the check and
  * counts errors, warnings and notes; its buttons save the report (ErcChecker.ToText) to a text
- * file and close the panel. Each finding is one line coloured by its level; selecting it raises
- * IssueChosen, so the main window can take the view to the finding's sheet and place.
+ * file and close the panel. Each finding is one line coloured by its level; selecting or
+ * double-clicking it raises IssueChosen, so the main window can take the view to the finding's
+ * sheet and place.
  */
 using System;
 using System.Collections.Generic;
@@ -43,14 +44,18 @@ namespace SchemeEditor.View
             head.Children.Add(save);
             head.Children.Add(_caption);
 
-            _list.SelectionChanged += (sender, args) =>
-            {
-                ListBoxItem it = _list.SelectedItem as ListBoxItem;
-                if (it != null && IssueChosen != null) IssueChosen((ErcIssue)it.Tag);
-            };
+            // A double-click goes to the selected finding again, e.g. after the view was moved.
+            _list.SelectionChanged += (sender, args) => Choose();
+            _list.MouseDoubleClick += (sender, args) => Choose();
             SetDock(head, Dock.Top);
             Children.Add(head);
             Children.Add(_list);
+        }
+
+        private void Choose()
+        {
+            ListBoxItem it = _list.SelectedItem as ListBoxItem;
+            if (it != null && IssueChosen != null) IssueChosen((ErcIssue)it.Tag);
         }
 
         /// <summary>Shows a check's findings; <paramref name="doc"/> heads the saved report.</summary>
