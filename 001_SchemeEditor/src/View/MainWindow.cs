@@ -69,6 +69,7 @@ namespace SchemeEditor.View
             _menu.Items.Add(_fileMenu);
             _menu.Items.Add(_sheetMenu);
             BuildBenchMenu();
+            BuildDocumentMenus();
 
             // The sheet view fills what the menu, the tool bars and the panel areas leave.
             DockPanel dock = new DockPanel();
