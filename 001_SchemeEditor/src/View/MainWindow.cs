@@ -68,6 +68,7 @@ namespace SchemeEditor.View
             _sheetMenu.SubmenuOpened += (sender, args) => { if (args.OriginalSource == _sheetMenu) FillSheetMenu(); };
             _menu.Items.Add(_fileMenu);
             _menu.Items.Add(_sheetMenu);
+            BuildEdit();
 
             // The sheet view fills what the menu, the tool bars and the panel areas leave.
             DockPanel dock = new DockPanel();
@@ -125,6 +126,8 @@ namespace SchemeEditor.View
             _doc = doc;
             _undo = new UndoStack(new EditContext(doc, _lib));
             _undo.Changed += (sender, args) => { _dirty = true; UpdateTitle(); };
+            _undo.Changed += (sender, args) => KeepShownSheet();
+            _view.Undo = _undo;
             _dirty = false;
             _view.Document = doc;
             ShowSheet(doc.RootSheet);

@@ -4,9 +4,11 @@
  * onto the element: screen = world × Scale + Offset. Under it the view draws the sheet, its frame
  * and grid, wires and buses, junctions, components through their symbols, labels, text, bus
  * entries, no-connect marks, sheet blocks, shapes and short-circuit marks, with the colours and
- * sizes SvgExport writes, and last the overlay. The mouse wheel zooms about the pointer and a drag
- * pans; every mouse event goes to the overlay first, at its world point, and when the overlay
- * takes it the view does nothing more.
+ * sizes SvgExport writes, then the selection and the tool's preview, and last the overlay. The
+ * mouse wheel zooms about the pointer and a drag with the middle or right button pans; the left
+ * button works the editing tool (SchematicView.Edit.cs), or pans too while nothing can be edited.
+ * Every mouse event goes to the overlay first, at its world point, and when the overlay takes it
+ * the view does nothing more.
  */
 using System;
 using System.Collections.Generic;
@@ -20,7 +22,7 @@ using SchemeEditor.Svg;
 namespace SchemeEditor.View
 {
     /// <summary>Лист схемы на экране: отрисовка, масштаб и сдвиг мышью, слой поверх.</summary>
-    public sealed class SchematicView : FrameworkElement
+    public sealed partial class SchematicView : FrameworkElement
     {
         private SchematicDocument _doc;
         private Sheet _sheet;
@@ -55,6 +57,8 @@ namespace SchemeEditor.View
         public SchematicView()
         {
             ClipToBounds = true;
+            // Takes the keyboard on a click, for Esc while a tool works.
+            Focusable = true;
         }
 
         // ------------------------------------------------------------ что показывать
@@ -63,14 +67,14 @@ namespace SchemeEditor.View
         public SchematicDocument Document
         {
             get { return _doc; }
-            set { _doc = value; InvalidateVisual(); }
+            set { ResetEditing(); _doc = value; InvalidateVisual(); }
         }
 
         /// <summary>The sheet drawn; setting it redraws.</summary>
         public Sheet Sheet
         {
             get { return _sheet; }
-            set { _sheet = value; _hot = null; InvalidateVisual(); }
+            set { ResetEditing(); _sheet = value; _hot = null; InvalidateVisual(); }
         }
 
         /// <summary>Symbols for components, pins and connectivity.</summary>
@@ -188,6 +192,7 @@ namespace SchemeEditor.View
 
             foreach (ShortMark m in _marks)
                 if (ReferenceEquals(m.Sheet, sheet)) DrawShortMark(dc, m);
+            DrawEditing(dc);
 
             if (_overlay != null) _overlay.Render(dc, this);
             dc.Pop();
@@ -452,6 +457,11 @@ namespace SchemeEditor.View
                 e.Handled = true;
                 return;
             }
+            if (e.ChangedButton == MouseButton.Left && EditMouseDown(e))
+            {
+                e.Handled = true;
+                return;
+            }
             _panning = true;
             _panFrom = e.GetPosition(this);
             _panOffset = _offset;
@@ -463,6 +473,7 @@ namespace SchemeEditor.View
         {
             base.OnMouseUp(e);
             bool taken = _overlay != null && _overlay.MouseUp(this, ToWorld(e.GetPosition(this)), e);
+            if (e.ChangedButton == MouseButton.Left) EditMouseUp(e);
             if (_panning)
             {
                 _panning = false;
@@ -481,6 +492,7 @@ namespace SchemeEditor.View
                 SetTransform(_scale, _panOffset + (p - _panFrom));
                 return;
             }
+            EditMouseMove(p);
             if (_highlightNets && _sheet != null)
             {
                 // Four screen pixels of slack around the wire, whatever the zoom.
@@ -496,6 +508,8 @@ namespace SchemeEditor.View
         protected override void OnMouseLeave(MouseEventArgs e)
         {
             base.OnMouseLeave(e);
+            // The tool's mark and part preview follow the pointer only inside the view.
+            if (_tool != EditTool.Select) InvalidateVisual();
             if (_hot != null)
             {
                 _hot = null;
