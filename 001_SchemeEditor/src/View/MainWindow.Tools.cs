@@ -115,8 +115,9 @@ namespace SchemeEditor.View
         }
 
         /// <summary>
-        /// Reloads the symbol library from its folder. The sheets' connectivity and spatial indexes
-        /// are built from the symbols' pins and bounds, so both are dropped and rebuilt on demand.
+        /// Reloads the symbol library from its folder and the browser's lists. The sheets'
+        /// connectivity and spatial indexes are built from the symbols' pins and bounds, so both
+        /// are dropped and rebuilt on demand.
         /// </summary>
         private void ReloadLibrary()
         {
@@ -126,6 +127,7 @@ namespace SchemeEditor.View
                 Connectivity.Invalidate(s);
                 s.InvalidateIndex();
             }
+            _browser.Reload();
             _view.InvalidateVisual();
         }
 

@@ -68,6 +68,7 @@ namespace SchemeEditor.View
             _sheetMenu.SubmenuOpened += (sender, args) => { if (args.OriginalSource == _sheetMenu) FillSheetMenu(); };
             _menu.Items.Add(_fileMenu);
             _menu.Items.Add(_sheetMenu);
+            BuildEdit();
             BuildBenchMenu();
             BuildDocumentMenus();
 
@@ -127,6 +128,8 @@ namespace SchemeEditor.View
             _doc = doc;
             _undo = new UndoStack(new EditContext(doc, _lib));
             _undo.Changed += (sender, args) => { _dirty = true; UpdateTitle(); };
+            _undo.Changed += (sender, args) => KeepShownSheet();
+            _view.Undo = _undo;
             BenchFollowsDocument();
             _dirty = false;
             _view.Document = doc;
