@@ -6,29 +6,17 @@
  * clock, pin inputs and voltages, serial receive buffers, the EEPROM with its file, the supply and
  * the I2C device table. It runs no processor: the clock advances by the time asked, every pin stays
  * an input, and nothing is ever transmitted.
+ * The helpers it shares with the other stand-in (files, error text, receive buffers, the I2C
+ * device table) are in ../common/stub.h, included here, so it stays one file to compile.
  *
  * Build: gcc -shared -fPIC -Wall -O2 -o libarduinoemu.so arduinoemu.c (check on Linux);
  * Windows: see README.md ("Native stand-ins").
  */
-#include <math.h>
-#include <stdint.h>
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#ifdef _WIN32
-#include <windows.h>
-#define EXPORT __declspec(dllexport)
-#else
-#define EXPORT __attribute__((visibility("default")))
-#endif
+#include "../common/stub.h"
 
 #define MAX_PINS 72
 #define MAX_PORTS 4
 #define RX_SIZE 64 /* HardwareSerial's receive buffer */
-#define MAX_DEVS 32
-#define MAX_KEYS 48
-
-typedef void (*log_cb)(void *user, const char *line);
 
 /* One board: what the symbol, arduino-cli and avrdude know it by, and its pin and port layout. */
 typedef struct
@@ -61,16 +49,6 @@ static const board_t boards[] = {
 };
 #define BOARDS ((int)(sizeof boards / sizeof boards[0]))
 
-/* An I2C device: its type and address, where it sits (hub id and channel, 0/-1 for the main bus)
-   and its named values. */
-typedef struct
-{
-    char type[16];
-    int addr, hub, ch, keys;
-    char key[MAX_KEYS][16];
-    double val[MAX_KEYS];
-} i2c_dev;
-
 typedef struct
 {
     const board_t *b;
@@ -79,55 +57,15 @@ typedef struct
     void *user;
     uint8_t *flash, *eeprom;
     int flash_used, loaded, state, eeprom_dirty, usb_cable;
-    char file[260], error[512];
+    char file[260], error[ERROR_LEN];
     uint64_t us;
     int level[MAX_PINS], soft[MAX_PINS];
     double volts[MAX_PINS];
     uint8_t rx[MAX_PORTS][RX_SIZE];
     int rx_len[MAX_PORTS];
     unsigned rx_total[MAX_PORTS], rx_lost[MAX_PORTS], soft_in[MAX_PINS];
-    i2c_dev dev[MAX_DEVS];
-    int devs;
+    i2c_table i2c;
 } emu_t;
-
-static void say(emu_t *e, const char *line)
-{
-    if (e->log) e->log(e->user, line);
-}
-
-static int fail(emu_t *e, const char *what, const char *path)
-{
-    snprintf(e->error, sizeof e->error, "%s: %s", what, path);
-    return 0;
-}
-
-/* Opens a file by its UTF-8 path (the data folders hold Cyrillic and dashes). */
-static FILE *open_utf8(const char *path, const char *mode)
-{
-#ifdef _WIN32
-    wchar_t wp[1024], wm[8];
-    if (!MultiByteToWideChar(CP_UTF8, 0, path, -1, wp, 1024)) return NULL;
-    MultiByteToWideChar(CP_UTF8, 0, mode, -1, wm, 8);
-    return _wfopen(wp, wm);
-#else
-    return fopen(path, mode);
-#endif
-}
-
-/* Reads a whole file; *n gets its length. */
-static uint8_t *slurp(const char *path, long *n)
-{
-    FILE *f = open_utf8(path, "rb");
-    uint8_t *d;
-    if (!f) return NULL;
-    fseek(f, 0, SEEK_END);
-    *n = ftell(f);
-    fseek(f, 0, SEEK_SET);
-    d = malloc(*n > 0 ? *n : 1);
-    if (d && fread(d, 1, *n, f) != (size_t)*n) { free(d); d = NULL; }
-    fclose(f);
-    return d;
-}
 
 static int hexbyte(const char *p)
 {
@@ -154,15 +92,15 @@ static int load_hex(emu_t *e, const char *text, long n, const char *path)
         int len, addr, type, sum = 0, k;
         uint8_t rec[260];
         if (text[i] != ':') { i++; continue; }
-        if (i + 11 > n || (len = hexbyte(text + i + 1)) < 0 || i + 11 + 2 * len > n) return fail(e, "обрывается запись HEX", path);
+        if (i + 11 > n || (len = hexbyte(text + i + 1)) < 0 || i + 11 + 2 * len > n) return fail(e->error, "обрывается запись HEX", path);
         for (k = 0; k < len + 5; k++)
         {
             int v = hexbyte(text + i + 1 + 2 * k);
-            if (v < 0) return fail(e, "не HEX-цифра в записи", path);
+            if (v < 0) return fail(e->error, "не HEX-цифра в записи", path);
             rec[k] = (uint8_t)v;
             sum += v;
         }
-        if ((sum & 0xFF) != 0) return fail(e, "неверная контрольная сумма HEX", path);
+        if ((sum & 0xFF) != 0) return fail(e->error, "неверная контрольная сумма HEX", path);
         addr = rec[1] << 8 | rec[2];
         type = rec[3];
         if (type == 1) return 1;
@@ -170,13 +108,13 @@ static int load_hex(emu_t *e, const char *text, long n, const char *path)
         if (type == 4) base = (uint32_t)(rec[4] << 8 | rec[5]) << 16;
         if (type == 0)
         {
-            if (base + addr + len > (uint32_t)e->b->flash) return fail(e, "образ HEX не помещается во флеш", path);
+            if (base + addr + len > (uint32_t)e->b->flash) return fail(e->error, "образ HEX не помещается во флеш", path);
             memcpy(e->flash + base + addr, rec + 4, len);
             if ((int)(base + addr + len) > e->flash_used) e->flash_used = base + addr + len;
         }
         i += 11 + 2 * len;
     }
-    return fail(e, "нет записи конца HEX", path);
+    return fail(e->error, "нет записи конца HEX", path);
 }
 
 /* ELF for AVR: every PT_LOAD segment whose load address lies in flash is copied there. */
@@ -184,9 +122,9 @@ static int load_elf(emu_t *e, const uint8_t *d, long n, const char *path)
 {
     uint32_t phoff, i;
     uint16_t machine, phentsize, phnum;
-    if (n < 52 || memcmp(d, "\177ELF", 4) != 0 || d[4] != 1 || d[5] != 1) return fail(e, "не 32-битный ELF", path);
+    if (n < 52 || memcmp(d, "\177ELF", 4) != 0 || d[4] != 1 || d[5] != 1) return fail(e->error, "не 32-битный ELF", path);
     machine = d[18] | d[19] << 8;
-    if (machine != 83) return fail(e, "ELF собран не для AVR", path);
+    if (machine != 83) return fail(e->error, "ELF собран не для AVR", path);
     phoff = d[28] | d[29] << 8 | d[30] << 16 | (uint32_t)d[31] << 24;
     phentsize = d[42] | d[43] << 8;
     phnum = d[44] | d[45] << 8;
@@ -194,14 +132,14 @@ static int load_elf(emu_t *e, const uint8_t *d, long n, const char *path)
     {
         const uint8_t *p;
         uint32_t type, off, paddr, size;
-        if (phentsize < 32 || phoff + (i + 1) * phentsize > (uint32_t)n) return fail(e, "ELF обрывается", path);
+        if (phentsize < 32 || phoff + (i + 1) * phentsize > (uint32_t)n) return fail(e->error, "ELF обрывается", path);
         p = d + phoff + i * phentsize;
         type = p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24;
         off = p[4] | p[5] << 8 | p[6] << 16 | (uint32_t)p[7] << 24;
         paddr = p[12] | p[13] << 8 | p[14] << 16 | (uint32_t)p[15] << 24;
         size = p[16] | p[17] << 8 | p[18] << 16 | (uint32_t)p[19] << 24;
         if (type != 1 || size == 0 || paddr >= 0x800000) continue;
-        if (off + size > (uint32_t)n || paddr + size > (uint32_t)e->b->flash) return fail(e, "сегмент ELF не помещается во флеш", path);
+        if (off + size > (uint32_t)n || paddr + size > (uint32_t)e->b->flash) return fail(e->error, "сегмент ELF не помещается во флеш", path);
         memcpy(e->flash + paddr, d + off, size);
         if ((int)(paddr + size) > e->flash_used) e->flash_used = paddr + size;
     }
@@ -224,49 +162,6 @@ static int pin_index(const emu_t *e, const char *name)
 
 static int pin_ok(const emu_t *e, int pin) { return e && pin >= 0 && pin < e->b->digital + e->b->analog; }
 static int port_ok(const emu_t *e, int port) { return e && port >= 0 && port < e->b->ports; }
-
-static int put(char *buf, int len, const char *text)
-{
-    int n = (int)strlen(text);
-    if (!buf || len <= 0) return 0;
-    if (n > len - 1) n = len - 1;
-    memcpy(buf, text, n);
-    buf[n] = 0;
-    return n;
-}
-
-static i2c_dev *dev_at(emu_t *e, int id) { return e && id > 0 && id <= e->devs ? &e->dev[id - 1] : NULL; }
-
-static double *dev_slot(i2c_dev *d, const char *key, int make)
-{
-    int i;
-    for (i = 0; i < d->keys; i++)
-        if (strcmp(d->key[i], key) == 0) return &d->val[i];
-    if (!make || d->keys == MAX_KEYS || strlen(key) >= sizeof d->key[0]) return NULL;
-    strcpy(d->key[d->keys], key);
-    return &d->val[d->keys++];
-}
-
-/* Adds a device on the main bus (hub 0) or behind a PaHub channel; an address taken on the same
-   segment is rejected, as two chips there would both answer. */
-static int dev_add(emu_t *e, int hub, int ch, const char *type, int addr)
-{
-    static const char *known[] = { "mpu6050", "scd40", "sgp30", "pahub", "pbhub" };
-    i2c_dev *d;
-    int i, ok = 0;
-    if (!e || !type || e->devs == MAX_DEVS || addr < 0x08 || addr > 0x77) return 0;
-    for (i = 0; i < 5; i++) ok |= strcmp(type, known[i]) == 0;
-    if (!ok) return 0;
-    for (i = 0; i < e->devs; i++)
-        if (e->dev[i].hub == hub && e->dev[i].ch == ch && e->dev[i].addr == addr) return 0;
-    d = &e->dev[e->devs++];
-    memset(d, 0, sizeof *d);
-    strcpy(d->type, type);
-    d->addr = addr;
-    d->hub = hub;
-    d->ch = ch;
-    return e->devs;
-}
 
 EXPORT const char *arduinoemu_board_name(int board) { return board >= 0 && board < BOARDS ? boards[board].name : ""; }
 EXPORT const char *arduinoemu_board_fqbn(int board) { return board >= 0 && board < BOARDS ? boards[board].fqbn : ""; }
@@ -315,12 +210,12 @@ EXPORT int arduinoemu_load_firmware(emu_t *e, const char *path)
     char line[400];
     if (!e || !path) return 0;
     e->error[0] = 0;
-    if (!(d = slurp(path, &n))) return fail(e, "файл прошивки не открывается", path);
+    if (!(d = slurp(path, &n))) return fail(e->error, "файл прошивки не открывается", path);
     memset(e->flash, 0xFF, e->b->flash);
     e->flash_used = 0;
     if (n > 0 && d[0] == ':') ok = load_hex(e, (const char *)d, n, path);
     else if (n >= 4 && memcmp(d, "\177ELF", 4) == 0) ok = load_elf(e, d, n, path);
-    else if (n > e->b->flash) ok = fail(e, "образ больше флеш-памяти", path);
+    else if (n > e->b->flash) ok = fail(e->error, "образ больше флеш-памяти", path);
     else { memcpy(e->flash, d, n); e->flash_used = (int)n; ok = 1; }
     free(d);
     e->loaded = ok;
@@ -330,7 +225,7 @@ EXPORT int arduinoemu_load_firmware(emu_t *e, const char *path)
     snprintf(e->file, sizeof e->file, "%s", path);
     snprintf(line, sizeof line, "заменитель эмулятора: %s, во флеш %d байт из %d; процессор прошивку не исполняет",
              e->b->chip, e->flash_used, e->b->flash);
-    say(e, line);
+    say(e->log, e->user, line);
     return 1;
 }
 
@@ -414,14 +309,8 @@ EXPORT void arduinoemu_serial_pins(emu_t *e, int port, int *tx, int *rx)
 /* Bytes into a port's receive buffer; what does not fit is lost, as on the chip. */
 EXPORT void arduinoemu_serial_write(emu_t *e, int port, const uint8_t *data, int n)
 {
-    int i;
     if (!port_ok(e, port) || !data) return;
-    for (i = 0; i < n; i++)
-    {
-        e->rx_total[port]++;
-        if (e->rx_len[port] < RX_SIZE) e->rx[port][e->rx_len[port]++] = data[i];
-        else e->rx_lost[port]++;
-    }
+    rx_put(e->rx[port], RX_SIZE, &e->rx_len[port], &e->rx_total[port], &e->rx_lost[port], data, n);
 }
 
 /* Nothing runs that could transmit. */
@@ -467,34 +356,11 @@ EXPORT int arduinoemu_eeprom_load(emu_t *e, const char *path)
 
 EXPORT int arduinoemu_eeprom_dirty(emu_t *e) { return e ? e->eeprom_dirty : 0; }
 
-EXPORT int arduinoemu_dev_add_i2c(emu_t *e, const char *type, int addr) { return dev_add(e, 0, -1, type, addr); }
-
-EXPORT int arduinoemu_dev_add_behind(emu_t *e, int hub, int ch, const char *type, int addr)
-{
-    i2c_dev *h = dev_at(e, hub);
-    if (!h || strcmp(h->type, "pahub") != 0 || ch < 0 || ch > 5) return 0;
-    return dev_add(e, hub, ch, type, addr);
-}
-
-EXPORT void arduinoemu_dev_set(emu_t *e, int id, const char *key, double v)
-{
-    i2c_dev *d = dev_at(e, id);
-    double *slot = d && key ? dev_slot(d, key, 1) : NULL;
-    if (slot) *slot = v;
-}
-
-/* An output nobody set is undriven (-1), an unset frequency 0, anything else unknown (NaN). */
-EXPORT double arduinoemu_dev_get(emu_t *e, int id, const char *key)
-{
-    i2c_dev *d = dev_at(e, id);
-    double *slot = d && key ? dev_slot(d, key, 0) : NULL;
-    if (slot) return *slot;
-    if (key && strncmp(key, "out", 3) == 0) return -1;
-    if (key && strncmp(key, "pwm", 3) == 0) return 0;
-    return NAN;
-}
-
-EXPORT void arduinoemu_dev_clear(emu_t *e) { if (e) e->devs = 0; }
+EXPORT int arduinoemu_dev_add_i2c(emu_t *e, const char *type, int addr) { return dev_add(e ? &e->i2c : NULL, 0, 0, 0, -1, type, addr); }
+EXPORT int arduinoemu_dev_add_behind(emu_t *e, int hub, int ch, const char *type, int addr) { return dev_add_behind(e ? &e->i2c : NULL, hub, ch, type, addr); }
+EXPORT void arduinoemu_dev_set(emu_t *e, int id, const char *key, double v) { dev_set(e ? &e->i2c : NULL, id, key, v); }
+EXPORT double arduinoemu_dev_get(emu_t *e, int id, const char *key) { return dev_get(e ? &e->i2c : NULL, id, key); }
+EXPORT void arduinoemu_dev_clear(emu_t *e) { if (e) e->i2c.devs = 0; }
 
 EXPORT int arduinoemu_usb_state(emu_t *e) { return e && e->b->port_tx[0] == NULL && e->usb_cable ? 1 : 0; }
 
@@ -520,8 +386,8 @@ EXPORT int arduinoemu_status(emu_t *e, char *buf, int len)
                  "последовательные порты: принято %u байт; программный UART на %d выводах: %u байт",
                  e->b->chip, e->hz / 1e6, e->flash_used, e->b->flash, e->b->eeprom,
                  e->vcc, e->aref, e->temp, e->us / 1e6, e->rx_total[0] + e->rx_total[1] + e->rx_total[2] + e->rx_total[3], watched, soft);
-    for (i = 0; i < e->devs && n < (int)sizeof s - 64; i++)
-        n += snprintf(s + n, sizeof s - n, "\nI2C 0x%02X %s%s", e->dev[i].addr, e->dev[i].type, e->dev[i].hub ? " (за PaHub)" : "");
+    for (i = 0; i < e->i2c.devs && n < (int)sizeof s - 64; i++)
+        n += snprintf(s + n, sizeof s - n, "\nI2C 0x%02X %s%s", e->i2c.dev[i].addr, e->i2c.dev[i].type, e->i2c.dev[i].hub ? " (за PaHub)" : "");
     return put(buf, len, s);
 }
 

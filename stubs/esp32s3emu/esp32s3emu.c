@@ -7,21 +7,13 @@
  * and receive buffers, the CoreS3 screen with its frame counter and touch, the heart-strap,
  * CAN and network settings, and the I2C device table. It runs no processor: the clock advances
  * by the time asked, no pin is driven, nothing is transmitted and the screen stays dark.
+ * The helpers it shares with the other stand-in (files, error text, receive buffers, the I2C
+ * device table) are in ../common/stub.h, included here, so it stays one file to compile.
  *
  * Build: gcc -shared -fPIC -Wall -O2 -o libesp32s3emu.so esp32s3emu.c (check on Linux);
  * Windows: see README.md ("Native stand-ins").
  */
-#include <math.h>
-#include <stdint.h>
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#ifdef _WIN32
-#include <windows.h>
-#define EXPORT __declspec(dllexport)
-#else
-#define EXPORT __attribute__((visibility("default")))
-#endif
+#include "../common/stub.h"
 
 #define GPIOS 49
 #define PORTS 6 /* UART0-2, USB-Serial/JTAG, two OTG CDC */
@@ -29,20 +21,7 @@
 #define SCREEN_W 320
 #define SCREEN_H 240
 #define APP_OFFSET 0x10000
-#define MAX_DEVS 32
-#define MAX_KEYS 48
 #define CHIP_ID_S3 9
-
-typedef void (*log_cb)(void *user, const char *line);
-
-/* An I2C device: type, address, bus pins or hub channel, and its named values. */
-typedef struct
-{
-    char type[16];
-    int addr, sda, scl, hub, ch, keys;
-    char key[MAX_KEYS][16];
-    double val[MAX_KEYS];
-} i2c_dev;
 
 typedef struct
 {
@@ -52,7 +31,7 @@ typedef struct
     uint8_t *flash, mac[6];
     double bpm, adc[GPIOS];
     int level[GPIOS];
-    char error[512], sd[1024];
+    char error[ERROR_LEN], sd[1024];
     uint64_t us;
     log_cb log;
     void *user;
@@ -60,47 +39,8 @@ typedef struct
     int rx_len[PORTS];
     unsigned rx_total[PORTS], rx_lost[PORTS];
     uint32_t screen[SCREEN_W * SCREEN_H];
-    i2c_dev dev[MAX_DEVS];
-    int devs;
+    i2c_table i2c;
 } emu_t;
-
-static void say(emu_t *e, const char *line)
-{
-    if (e->log) e->log(e->user, line);
-}
-
-static int fail(emu_t *e, const char *what, const char *path)
-{
-    snprintf(e->error, sizeof e->error, "%s: %s", what, path);
-    return 0;
-}
-
-/* Opens a file by its UTF-8 path (the data folders hold Cyrillic and dashes). */
-static FILE *open_utf8(const char *path, const char *mode)
-{
-#ifdef _WIN32
-    wchar_t wp[1024], wm[8];
-    if (!MultiByteToWideChar(CP_UTF8, 0, path, -1, wp, 1024)) return NULL;
-    MultiByteToWideChar(CP_UTF8, 0, mode, -1, wm, 8);
-    return _wfopen(wp, wm);
-#else
-    return fopen(path, mode);
-#endif
-}
-
-static uint8_t *slurp(const char *path, long *n)
-{
-    FILE *f = open_utf8(path, "rb");
-    uint8_t *d;
-    if (!f) return NULL;
-    fseek(f, 0, SEEK_END);
-    *n = ftell(f);
-    fseek(f, 0, SEEK_SET);
-    d = malloc(*n > 0 ? *n : 1);
-    if (d && fread(d, 1, *n, f) != (size_t)*n) { free(d); d = NULL; }
-    fclose(f);
-    return d;
-}
 
 static uint32_t le32(const uint8_t *p) { return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24; }
 
@@ -108,13 +48,13 @@ static uint32_t le32(const uint8_t *p) { return p[0] | p[1] << 8 | p[2] << 16 | 
 static int check_image(emu_t *e, const uint8_t *p, long room, const char *path)
 {
     int chip;
-    if (room < 24 || p[0] != 0xE9) return fail(e, "это не образ ESP (нет заголовка 0xE9)", path);
+    if (room < 24 || p[0] != 0xE9) return fail(e->error, "это не образ ESP (нет заголовка 0xE9)", path);
     chip = p[12] | p[13] << 8;
     if (chip != CHIP_ID_S3)
     {
         char what[80];
         snprintf(what, sizeof what, "образ собран не для ESP32-S3 (chip id %d)", chip);
-        return fail(e, what, path);
+        return fail(e->error, what, path);
     }
     return 1;
 }
@@ -125,20 +65,20 @@ static int load_image(emu_t *e, const uint8_t *d, long n, const char *path)
 {
     if (n >= 4 && memcmp(d, "\177ELF", 4) == 0)
     {
-        if (n < 52 || d[4] != 1 || (d[18] | d[19] << 8) != 94) return fail(e, "ELF собран не для Xtensa", path);
+        if (n < 52 || d[4] != 1 || (d[18] | d[19] << 8) != 94) return fail(e->error, "ELF собран не для Xtensa", path);
         e->entry = le32(d + 24);
         return 1;
     }
     if (n > 0x8002 && d[0x8000] == 0xAA && d[0x8001] == 0x50)
     {
         if (!check_image(e, d, n, path)) return 0;
-        if ((size_t)n > e->flash_size) return fail(e, "образ больше флеш-памяти", path);
+        if ((size_t)n > e->flash_size) return fail(e->error, "образ больше флеш-памяти", path);
         memcpy(e->flash, d, n);
         e->entry = n > APP_OFFSET + 8 && d[APP_OFFSET] == 0xE9 ? le32(d + APP_OFFSET + 4) : le32(d + 4);
         return 1;
     }
     if (!check_image(e, d, n, path)) return 0;
-    if ((size_t)n > e->flash_size - APP_OFFSET) return fail(e, "образ больше флеш-памяти", path);
+    if ((size_t)n > e->flash_size - APP_OFFSET) return fail(e->error, "образ больше флеш-памяти", path);
     memcpy(e->flash + APP_OFFSET, d, n);
     e->entry = le32(d + 4);
     return 1;
@@ -155,51 +95,6 @@ static void clear_screen(emu_t *e)
 
 static int gpio_ok(const emu_t *e, int g) { return e && g >= 0 && g < GPIOS; }
 static int port_ok(const emu_t *e, int p) { return e && p >= 0 && p < PORTS; }
-
-static int put(char *buf, int len, const char *text)
-{
-    int n = (int)strlen(text);
-    if (!buf || len <= 0) return 0;
-    if (n > len - 1) n = len - 1;
-    memcpy(buf, text, n);
-    buf[n] = 0;
-    return n;
-}
-
-static i2c_dev *dev_at(emu_t *e, int id) { return e && id > 0 && id <= e->devs ? &e->dev[id - 1] : NULL; }
-
-static double *dev_slot(i2c_dev *d, const char *key, int make)
-{
-    int i;
-    for (i = 0; i < d->keys; i++)
-        if (strcmp(d->key[i], key) == 0) return &d->val[i];
-    if (!make || d->keys == MAX_KEYS || strlen(key) >= sizeof d->key[0]) return NULL;
-    strcpy(d->key[d->keys], key);
-    return &d->val[d->keys++];
-}
-
-/* A device on a pin pair (hub 0) or behind a PaHub channel; an address taken on the same segment
-   is rejected, as two chips there would both answer. */
-static int dev_add(emu_t *e, int sda, int scl, int hub, int ch, const char *type, int addr)
-{
-    static const char *known[] = { "scd40", "sgp30", "pahub", "pbhub", "mpu6050" };
-    i2c_dev *d;
-    int i, ok = 0;
-    if (!e || !type || e->devs == MAX_DEVS || addr < 0x08 || addr > 0x77) return 0;
-    for (i = 0; i < 5; i++) ok |= strcmp(type, known[i]) == 0;
-    if (!ok) return 0;
-    for (i = 0; i < e->devs; i++)
-        if (e->dev[i].sda == sda && e->dev[i].scl == scl && e->dev[i].hub == hub && e->dev[i].ch == ch && e->dev[i].addr == addr) return 0;
-    d = &e->dev[e->devs++];
-    memset(d, 0, sizeof *d);
-    strcpy(d->type, type);
-    d->addr = addr;
-    d->sda = sda;
-    d->scl = scl;
-    d->hub = hub;
-    d->ch = ch;
-    return e->devs;
-}
 
 EXPORT emu_t *esp32emu_create(int flashMb, int psramMb)
 {
@@ -242,7 +137,7 @@ EXPORT int esp32emu_load_firmware(emu_t *e, const char *path)
     char line[400];
     if (!e || !path) return 0;
     e->error[0] = 0;
-    if (!(d = slurp(path, &n))) return fail(e, "файл прошивки не открывается", path);
+    if (!(d = slurp(path, &n))) return fail(e->error, "файл прошивки не открывается", path);
     memset(e->flash, 0xFF, e->flash_size);
     ok = load_image(e, d, n, path);
     free(d);
@@ -253,7 +148,7 @@ EXPORT int esp32emu_load_firmware(emu_t *e, const char *path)
     clear_screen(e);
     snprintf(line, sizeof line, "заменитель эмулятора: ESP32-S3, флеш %d МБ, PSRAM %d МБ, точка входа 0x%08X; процессор прошивку не исполняет",
              e->flash_mb, e->psram_mb, (unsigned)e->entry);
-    say(e, line);
+    say(e->log, e->user, line);
     return 1;
 }
 
@@ -312,14 +207,8 @@ EXPORT void esp32emu_set_mac(emu_t *e, const uint8_t *mac) { if (e && mac) memcp
 
 EXPORT void esp32emu_serial_write(emu_t *e, int port, const uint8_t *data, int n)
 {
-    int i;
     if (!port_ok(e, port) || !data) return;
-    for (i = 0; i < n; i++)
-    {
-        e->rx_total[port]++;
-        if (e->rx_len[port] < RX_SIZE) e->rx[port][e->rx_len[port]++] = data[i];
-        else e->rx_lost[port]++;
-    }
+    rx_put(e->rx[port], RX_SIZE, &e->rx_len[port], &e->rx_total[port], &e->rx_lost[port], data, n);
 }
 
 /* Nothing runs that could transmit. */
@@ -437,32 +326,10 @@ EXPORT int esp32emu_dump_cpu(emu_t *e, int core, char *buf, int len)
 EXPORT int esp32emu_dev_add_i2c(emu_t *e, const char *type, int sda, int scl, int addr)
 {
     if (!gpio_ok(e, sda) || !gpio_ok(e, scl) || sda == scl) return 0;
-    return dev_add(e, sda, scl, 0, -1, type, addr);
+    return dev_add(&e->i2c, sda, scl, 0, -1, type, addr);
 }
 
-EXPORT int esp32emu_dev_add_behind(emu_t *e, int hub, int ch, const char *type, int addr)
-{
-    i2c_dev *h = dev_at(e, hub);
-    if (!h || strcmp(h->type, "pahub") != 0 || ch < 0 || ch > 5) return 0;
-    return dev_add(e, h->sda, h->scl, hub, ch, type, addr);
-}
-
-EXPORT void esp32emu_dev_set(emu_t *e, int id, const char *key, double v)
-{
-    i2c_dev *d = dev_at(e, id);
-    double *slot = d && key ? dev_slot(d, key, 1) : NULL;
-    if (slot) *slot = v;
-}
-
-/* An output nobody set is undriven (-1), an unset frequency 0, anything else unknown (NaN). */
-EXPORT double esp32emu_dev_get(emu_t *e, int id, const char *key)
-{
-    i2c_dev *d = dev_at(e, id);
-    double *slot = d && key ? dev_slot(d, key, 0) : NULL;
-    if (slot) return *slot;
-    if (key && strncmp(key, "out", 3) == 0) return -1;
-    if (key && strncmp(key, "pwm", 3) == 0) return 0;
-    return NAN;
-}
-
-EXPORT void esp32emu_dev_clear(emu_t *e) { if (e) e->devs = 0; }
+EXPORT int esp32emu_dev_add_behind(emu_t *e, int hub, int ch, const char *type, int addr) { return dev_add_behind(e ? &e->i2c : NULL, hub, ch, type, addr); }
+EXPORT void esp32emu_dev_set(emu_t *e, int id, const char *key, double v) { dev_set(e ? &e->i2c : NULL, id, key, v); }
+EXPORT double esp32emu_dev_get(emu_t *e, int id, const char *key) { return dev_get(e ? &e->i2c : NULL, id, key); }
+EXPORT void esp32emu_dev_clear(emu_t *e) { if (e) e->i2c.devs = 0; }
