@@ -71,6 +71,7 @@ namespace SchemeEditor.View
             BuildEdit();
             BuildBenchMenu();
             BuildDocumentMenus();
+            BuildProps();
 
             // The sheet view fills what the menu, the tool bars and the panel areas leave.
             DockPanel dock = new DockPanel();

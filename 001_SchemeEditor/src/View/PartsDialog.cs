@@ -3,8 +3,9 @@
  * query box takes words and column filters (PartsCatalog.Search's syntax); each search runs off the
  * UI thread and a new one cancels the one still running, as closing the window does. Found parts
  * are listed by their display line, and the selected part's card (description, stock, source file
- * and its fixed and supplier fields) is shown beside the list. The status line counts the files,
- * rows and found parts, and the catalogue's errors.
+ * and its fixed and supplier fields) is shown beside the list. A part that names its symbol can be
+ * chosen for placing, by its button or a double-click: the window then closes with it in Chosen.
+ * The status line counts the files, rows and found parts, and the catalogue's errors.
  */
 using System;
 using System.Collections.Generic;
@@ -29,9 +30,13 @@ namespace SchemeEditor.View
         private readonly ListBox _list = new ListBox();
         private readonly TextBlock _card = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(8, 0, 0, 0) };
         private readonly TextBlock _status = new TextBlock { Margin = new Thickness(8, 4, 8, 6), Foreground = Brushes.DimGray };
+        private readonly Button _place = new Button { Content = "Поставить на лист", IsEnabled = false, Margin = new Thickness(8, 6, 0, 0), HorizontalAlignment = HorizontalAlignment.Right };
         private CancellationTokenSource _cancel;
         /// <summary>The search last started; a new one waits for it, so one search reads the catalogue at a time.</summary>
         private Task<List<Part>> _running;
+
+        /// <summary>The part chosen for placing, once the window closed with it (ShowDialog true).</summary>
+        public Part Chosen { get; private set; }
 
         public PartsDialog(PartsCatalog catalog)
         {
@@ -53,10 +58,16 @@ namespace SchemeEditor.View
             };
 
             _list.SelectionChanged += (sender, args) => ShowCard(_list.SelectedItem is ListBoxItem ? (Part)((ListBoxItem)_list.SelectedItem).Tag : null);
-            ScrollViewer card = new ScrollViewer { Content = _card, Width = 320, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            _list.MouseDoubleClick += (sender, args) => Place();
+            _place.Click += (sender, args) => Place();
+            ScrollViewer card = new ScrollViewer { Content = _card, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            DockPanel side = new DockPanel { Width = 320 };
+            DockPanel.SetDock(_place, Dock.Bottom);
+            side.Children.Add(_place);
+            side.Children.Add(card);
             DockPanel body = new DockPanel { Margin = new Thickness(8, 0, 8, 0) };
-            DockPanel.SetDock(card, Dock.Right);
-            body.Children.Add(card);
+            DockPanel.SetDock(side, Dock.Right);
+            body.Children.Add(side);
             body.Children.Add(_list);
 
             DockPanel dock = new DockPanel();
@@ -100,6 +111,7 @@ namespace SchemeEditor.View
 
         private void ShowCard(Part p)
         {
+            _place.IsEnabled = p != null && !string.IsNullOrEmpty(p.Symbol);
             if (p == null) { _card.Text = ""; return; }
             StringBuilder sb = new StringBuilder();
             sb.AppendLine(p.Display);
@@ -110,6 +122,16 @@ namespace SchemeEditor.View
             if (!string.IsNullOrEmpty(p.Stock)) sb.AppendLine("Остаток: " + p.Stock);
             sb.AppendLine("Файл: " + p.Source);
             _card.Text = sb.ToString();
+        }
+
+        /// <summary>Closes the window with the selected part as Chosen, when it names its symbol.</summary>
+        private void Place()
+        {
+            ListBoxItem item = _list.SelectedItem as ListBoxItem;
+            Part p = item != null ? (Part)item.Tag : null;
+            if (p == null || string.IsNullOrEmpty(p.Symbol)) return;
+            Chosen = p;
+            DialogResult = true;
         }
 
         /// <summary>Files and rows of the catalogue, the number found (null before a search) and the errors.</summary>

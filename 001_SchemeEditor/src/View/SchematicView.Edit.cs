@@ -25,6 +25,7 @@ namespace SchemeEditor.View
 
         private EditTool _tool;
         private SvgSymbol _placeSymbol;
+        private Part _placePart;
         private UndoStack _undo;
         private readonly List<SchematicItem> _selection = new List<SchematicItem>();
 
@@ -68,11 +69,21 @@ namespace SchemeEditor.View
             }
         }
 
-        /// <summary>Symbol the Place tool puts down, every unit of it.</summary>
+        /// <summary>Symbol the Place tool puts down, every unit of it; setting it clears PlaceCatalogPart.</summary>
         public SvgSymbol PlaceSymbol
         {
             get { return _placeSymbol; }
-            set { _placeSymbol = value; InvalidateVisual(); }
+            set { _placeSymbol = value; _placePart = null; InvalidateVisual(); }
+        }
+
+        /// <summary>
+        /// Catalogue part the Place tool makes its parts from: they take its value (when it has
+        /// one) and its fields. Null for the symbol's default value and no fields.
+        /// </summary>
+        public Part PlaceCatalogPart
+        {
+            get { return _placePart; }
+            set { _placePart = value; }
         }
 
         /// <summary>
@@ -256,7 +267,7 @@ namespace SchemeEditor.View
         /// <summary>
         /// Select tool: a double-click reports the item; Ctrl+click adds or drops an item; a press
         /// on an item selects it (keeping a selection it belongs to) and starts moving it; a press
-        /// on empty paper starts a rubber band.
+        /// on an edge of the paper starts resizing the sheet, elsewhere on empty paper a rubber band.
         /// </summary>
         private void SelectDown(int clicks)
         {
@@ -269,6 +280,7 @@ namespace SchemeEditor.View
             bool add = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
             if (hit == null)
             {
+                if (!add && StartResize(_pointer)) return;
                 if (!add && _selection.Count > 0) Select(null);
                 _banding = true;
                 _bandFrom = _pointer;
@@ -294,13 +306,15 @@ namespace SchemeEditor.View
             CaptureMouse();
         }
 
-        /// <summary>Pointer moves: the move steps by whole grid cells; the band and previews follow.</summary>
+        /// <summary>Pointer moves: the move steps by whole grid cells; the band, a dragged paper edge and previews follow.</summary>
         private void EditMouseMove(Point screen)
         {
             _pointer = ToWorld(screen);
             Point snapped = Snap(_pointer);
             bool moved = snapped != _mouse;
             _mouse = snapped;
+            if (_resizing) ResizeTo(_mouse);
+            EdgeCursor(_pointer);
             if (_dragging)
             {
                 Vector d = _mouse - _dragFrom;
@@ -310,12 +324,13 @@ namespace SchemeEditor.View
             if (_banding || (moved && _tool != EditTool.Select)) InvalidateVisual();
         }
 
-        /// <summary>The left button's release ends a move (one undo step) or a rubber band (selects what lies wholly inside).</summary>
+        /// <summary>The left button's release ends a move (one undo step), a rubber band (selects what lies wholly inside) or a resize.</summary>
         private void EditMouseUp(MouseButtonEventArgs e)
         {
             _pointer = ToWorld(e.GetPosition(this));
-            bool gesture = _dragging || _banding;
+            bool gesture = _dragging || _banding || _resizing;
             if (_dragging) EndMove();
+            if (_resizing) EndResize();
             if (_banding)
             {
                 _banding = false;
@@ -329,11 +344,12 @@ namespace SchemeEditor.View
             if (gesture) ReleaseMouseCapture();
         }
 
-        /// <summary>A move or band cut short (the capture went elsewhere) ends where it stands.</summary>
+        /// <summary>A move, band or resize cut short (the capture went elsewhere) ends where it stands.</summary>
         protected override void OnLostMouseCapture(MouseEventArgs e)
         {
             base.OnLostMouseCapture(e);
             if (_dragging) EndMove();
+            if (_resizing) EndResize();
             if (_banding)
             {
                 _banding = false;
@@ -379,6 +395,7 @@ namespace SchemeEditor.View
                 else dc.DrawRectangle(SelectFill, line, ItemBounds.Of(it, _lib));
             }
             if (_banding) dc.DrawRectangle(SelectFill, line, new Rect(_bandFrom, _pointer));
+            DrawResize(dc, line);
             if (_points.Count > 0)
             {
                 List<Point> pts = new List<Point>(_points) { _mouse };
@@ -429,7 +446,7 @@ namespace SchemeEditor.View
         private void ResetEditing()
         {
             if (_dragging) EndMove();
-            _banding = false;
+            _banding = _resizing = false;
             _points.Clear();
             if (_selection.Count > 0) Select(null);
         }
@@ -613,7 +630,10 @@ namespace SchemeEditor.View
             _undo.Run(new AddItemsCommand(_sheet, Units(sym, p, id, designator), "деталь " + designator));
         }
 
-        /// <summary>The units 1…UnitCount of a part, unit n placed n − 1 unit widths (plus two grid steps each) right of the point.</summary>
+        /// <summary>
+        /// The units 1…UnitCount of a part, unit n placed n − 1 unit widths (plus two grid steps
+        /// each) right of the point; with the value and fields of PlaceCatalogPart when one is set.
+        /// </summary>
         private List<SchematicItem> Units(SvgSymbol sym, Point p, int id, string designator)
         {
             double g = _doc.Grid > 0 ? _doc.Grid : 10;
@@ -625,6 +645,12 @@ namespace SchemeEditor.View
                     Id = id, SymbolId = sym.Id, Unit = u, Position = p + new Vector((u - 1) * step, 0),
                     Designator = designator, Value = sym.DefaultValue
                 });
+            if (_placePart != null)
+                foreach (ComponentItem c in units)
+                {
+                    if (!string.IsNullOrEmpty(_placePart.Value)) c.Value = _placePart.Value;
+                    foreach (KeyValuePair<string, string> f in _placePart.Fields()) c.Fields[f.Key] = f.Value;
+                }
             return units;
         }
 
