@@ -97,12 +97,7 @@ namespace SchemeEditor.View
             tabs.Items.Add(new TabItem { Header = "Документ", Content = docTab });
             tabs.Items.Add(new TabItem { Header = "Классы цепей", Content = BuildClassesTab() });
 
-            Button ok = new Button { Content = "ОК", IsDefault = true, MinWidth = 80 };
-            Button cancel = new Button { Content = "Отмена", IsCancel = true, MinWidth = 80, Margin = new Thickness(6, 0, 0, 0) };
-            ok.Click += (sender, args) => Accept();
-            StackPanel row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(8, 0, 8, 8) };
-            row.Children.Add(ok);
-            row.Children.Add(cancel);
+            StackPanel row = Dialogs.OkCancelRow("ОК", Accept, new Thickness(8, 0, 8, 8));
 
             DockPanel dock = new DockPanel();
             DockPanel.SetDock(row, Dock.Bottom);

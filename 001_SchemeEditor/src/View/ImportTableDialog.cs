@@ -94,12 +94,7 @@ namespace SchemeEditor.View
             bottom.Children.Add(new TextBlock { Text = "Файл в папке каталога «" + folder + "»", Margin = new Thickness(0, 6, 0, 0) });
             bottom.Children.Add(_target);
 
-            Button ok = new Button { Content = "Импорт", IsDefault = true, MinWidth = 80 };
-            Button cancel = new Button { Content = "Отмена", IsCancel = true, MinWidth = 80, Margin = new Thickness(6, 0, 0, 0) };
-            ok.Click += (sender, args) => Accept();
-            StackPanel row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
-            row.Children.Add(ok);
-            row.Children.Add(cancel);
+            StackPanel row = Dialogs.OkCancelRow("Импорт", Accept, new Thickness(0, 10, 0, 0));
             bottom.Children.Add(row);
 
             DockPanel dock = new DockPanel { Margin = new Thickness(12) };

@@ -53,12 +53,7 @@ namespace SchemeEditor.View
             panel.Children.Add(new TextBlock { Text = "Высота", Margin = new Thickness(0, 8, 0, 0) });
             panel.Children.Add(_height);
 
-            Button ok = new Button { Content = "ОК", IsDefault = true, MinWidth = 80 };
-            Button cancel = new Button { Content = "Отмена", IsCancel = true, MinWidth = 80, Margin = new Thickness(6, 0, 0, 0) };
-            ok.Click += (sender, args) => Accept();
-            StackPanel row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0) };
-            row.Children.Add(ok);
-            row.Children.Add(cancel);
+            StackPanel row = Dialogs.OkCancelRow("ОК", Accept, new Thickness(0, 12, 0, 0));
             panel.Children.Add(row);
             Content = panel;
         }
