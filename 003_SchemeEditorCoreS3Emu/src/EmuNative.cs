@@ -91,10 +91,10 @@ namespace SchemeEditor.CoreS3Emu
             try
             {
                 var self = (EmuNative)GCHandle.FromIntPtr(user).Target;
-                byte[] wb = new byte[Math.Max(0, wn)], rb = new byte[Math.Max(0, rn)];
-                Marshal.Copy((IntPtr)w, wb, 0, wb.Length);
+                // a write-only or read-only transfer may pass NULL for the empty side
+                byte[] wb = new ReadOnlySpan<byte>(w, Math.Max(0, wn)).ToArray(), rb = new byte[Math.Max(0, rn)];
                 int status = self._i2c(sda, scl, addr, wb, rb);
-                Marshal.Copy(rb, 0, (IntPtr)r, rb.Length);
+                rb.CopyTo(new Span<byte>(r, rb.Length));
                 return status;
             }
             catch { return 4; }
