@@ -7,6 +7,7 @@
  * OnI2c. Not thread-safe: the owner serialises all calls.
  */
 using System;
+using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -127,13 +128,14 @@ namespace SchemeEditor.CoreS3Emu
         /// <summary>Всё, что прошивка вывела в порт USB с прошлого раза.</summary>
         public string UsbTake()
         {
-            var all = new StringBuilder();
+            var all = new MemoryStream();
             byte[] buf = new byte[4096];
             int n;
             fixed (byte* b = buf)
-                do { n = Math.Max(0, Math.Min(buf.Length, _usbRead(_h, b, buf.Length))); all.Append(Encoding.UTF8.GetString(buf, 0, n)); }
+                do { n = Math.Max(0, Math.Min(buf.Length, _usbRead(_h, b, buf.Length))); all.Write(buf, 0, n); }
                 while (n == buf.Length);
-            return all.ToString();
+            // decoded once, so a character cut between two reads stays whole
+            return Encoding.UTF8.GetString(all.ToArray());
         }
 
         /// <summary>Следующая строка журнала прошивки; null — строк нет.</summary>
