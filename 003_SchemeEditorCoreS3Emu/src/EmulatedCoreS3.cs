@@ -363,6 +363,8 @@ namespace SchemeEditor.CoreS3Emu
         {
             lock (_lock)
             {
+                // a step still running when the bench is disposed must not load a firmware nobody frees
+                if (_disposed) return;
                 Stop("запуск…");
                 if (_build.IsFaulted)
                 {
