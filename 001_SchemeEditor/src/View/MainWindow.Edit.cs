@@ -2,7 +2,7 @@
  * Editing in the main window: the «Правка» menu (undo and redo titled by the undo stack, delete,
  * rotate, mirror, select all), a tool bar choosing the view's editing tool, the library browser
  * whose chosen symbol the Place tool puts down, and the keys for all of them. The keys are taken
- * from the window unless a text box or the library browser has them.
+ * from the window unless a text box, the library browser or the properties panel has them.
  */
 using System;
 using System.Windows;
@@ -94,7 +94,7 @@ namespace SchemeEditor.View
 
         /// <summary>
         /// Ctrl+Z, Ctrl+Y and Ctrl+A anywhere a text box does not take them first; Del, R, M and
-        /// the tool letters only outside text boxes and the library browser.
+        /// the tool letters only outside text boxes, the library browser and the properties panel.
         /// </summary>
         private void EditKeyDown(object sender, KeyEventArgs e)
         {
@@ -107,7 +107,8 @@ namespace SchemeEditor.View
                 e.Handled = true;
                 return;
             }
-            if (Keyboard.Modifiers != ModifierKeys.None || e.OriginalSource is TextBoxBase || _browser.IsKeyboardFocusWithin) return;
+            if (Keyboard.Modifiers != ModifierKeys.None || e.OriginalSource is TextBoxBase || _browser.IsKeyboardFocusWithin
+                || _props.IsKeyboardFocusWithin) return;
             if (e.Key == Key.Delete) _view.DeleteSelection();
             else if (e.Key == Key.R) _view.RotateSelection();
             else if (e.Key == Key.M) _view.MirrorSelection();
