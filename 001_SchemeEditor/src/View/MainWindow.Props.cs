@@ -40,11 +40,8 @@ namespace SchemeEditor.View
             if (item is LabelItem lb) RenameLabel(sheet, lb);
             else if (item is TextItem tx)
             {
-                string text = Dialogs.Prompt("Текст", "Текст на листе:", tx.Text, true);
-                if (string.IsNullOrEmpty(text)) return;
-                // The box may hand back Windows line ends; the item keeps "\n".
-                text = text.Replace("\r\n", "\n");
-                if (text != tx.Text) _undo.Run(new PropertyCommand<string>(sheet, tx, "текст", tx.Text, text, v => tx.Text = v));
+                string text = SchematicView.AskText(tx.Text);
+                if (text != null && text != tx.Text) _undo.Run(new PropertyCommand<string>(sheet, tx, "текст", tx.Text, text, v => tx.Text = v));
             }
             else if (item is ComponentItem c) EditPartLabel(c, world);
         }

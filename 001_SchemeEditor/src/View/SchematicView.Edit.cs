@@ -251,10 +251,8 @@ namespace SchemeEditor.View
                 case EditTool.Port: PlaceLabel(p, LabelScope.Port); break;
                 case EditTool.Text:
                     TextItem tx = new TextItem { Position = p };
-                    string text = Dialogs.Prompt("Текст", "Текст на листе:", tx.Text, true);
-                    if (string.IsNullOrEmpty(text)) break;
-                    // The box may hand back Windows line ends; the item keeps "\n".
-                    tx.Text = text.Replace("\r\n", "\n");
+                    tx.Text = AskText(tx.Text);
+                    if (tx.Text == null) break;
                     tx.Id = _doc.NextId();
                     _undo.Run(new AddItemsCommand(_sheet, tx, "текст"));
                     break;
@@ -618,6 +616,16 @@ namespace SchemeEditor.View
             _undo.Run(new AddItemsCommand(_sheet, lb, title));
             if (scope == LabelScope.Port) SyncBlockPins(_sheet);
             _undo.EndGroup();
+        }
+
+        /// <summary>
+        /// A sheet text asked for in a multiline prompt, with "\n" line ends (the box may hand back
+        /// Windows ones); null when the prompt is cancelled or left empty.
+        /// </summary>
+        internal static string AskText(string text)
+        {
+            string typed = Dialogs.Prompt("Текст", "Текст на листе:", text, true);
+            return string.IsNullOrEmpty(typed) ? null : typed.Replace("\r\n", "\n");
         }
 
         /// <summary>Every unit of PlaceSymbol at the point, side by side, one Id and one new designator.</summary>
