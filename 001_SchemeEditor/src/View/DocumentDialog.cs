@@ -213,8 +213,8 @@ namespace SchemeEditor.View
             set(_classes[i]);
         }
 
-        /// <summary>Reads a number with either a point or a comma as the decimal mark.</summary>
-        private static bool TryNumber(string s, out double v)
+        /// <summary>Reads a number with either a point or a comma as the decimal mark (also for SheetSizeDialog).</summary>
+        internal static bool TryNumber(string s, out double v)
         {
             return double.TryParse(s.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out v);
         }

@@ -61,9 +61,7 @@ namespace SchemeEditor.View
         private void Accept()
         {
             double w, h;
-            if (!double.TryParse(_width.Text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out w)
-                || !double.TryParse(_height.Text.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out h)
-                || w <= 0 || h <= 0)
+            if (!DocumentDialog.TryNumber(_width.Text, out w) || !DocumentDialog.TryNumber(_height.Text, out h) || w <= 0 || h <= 0)
             {
                 MessageBox.Show(this, "Ширина и высота — положительные числа.", Title, MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
