@@ -36,7 +36,6 @@ namespace SchemeEditor.View
         private void RunErc()
         {
             List<ErcIssue> issues = ErcChecker.Check(_doc, _lib, null);
-            _view.SetShortMarks(ShortCircuit.Marks(issues));
             ShowIssues("Проверка схемы", issues);
         }
 
@@ -44,12 +43,13 @@ namespace SchemeEditor.View
         private void FindShorts()
         {
             List<ErcIssue> shorts = ShortCircuit.Find(DesignBuilder.Flatten(_doc, _lib), _lib);
-            _view.SetShortMarks(ShortCircuit.Marks(shorts));
             ShowIssues("Короткие замыкания", shorts);
         }
 
+        /// <summary>Lists the findings in the panel under the sheet and marks the shorts among them on the sheets.</summary>
         private void ShowIssues(string caption, List<ErcIssue> issues)
         {
+            _view.SetShortMarks(ShortCircuit.Marks(issues));
             if (_erc == null)
             {
                 _erc = new ErcPanel();
