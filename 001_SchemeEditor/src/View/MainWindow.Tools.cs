@@ -54,15 +54,18 @@ namespace SchemeEditor.View
             {
                 _erc = new ErcPanel();
                 _erc.IssueChosen += GoToIssue;
-                _erc.CloseRequested += () =>
-                {
-                    _bottom.Children.Remove(_erc);
-                    _view.SetShortMarks(null);
-                };
+                _erc.CloseRequested += CloseIssues;
                 DockPanel.SetDock(_erc, Dock.Bottom);
             }
             if (!_bottom.Children.Contains(_erc)) _bottom.Children.Add(_erc);
             _erc.SetIssues(caption, issues, _doc);
+        }
+
+        /// <summary>Takes the findings panel away and the short marks off the sheets.</summary>
+        private void CloseIssues()
+        {
+            if (_erc != null) _bottom.Children.Remove(_erc);
+            _view.SetShortMarks(null);
         }
 
         /// <summary>

@@ -132,6 +132,7 @@ namespace SchemeEditor.View
             _undo.Changed += (sender, args) => KeepShownSheet();
             _view.Undo = _undo;
             BenchFollowsDocument();
+            CloseIssues();
             _dirty = false;
             _view.Document = doc;
             ShowSheet(doc.RootSheet);
