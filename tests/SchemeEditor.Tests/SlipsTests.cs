@@ -1,7 +1,7 @@
 /*
  * Tests for the slips mended under issue [slips]: a linear circuit whose first Newton pass is
- * clamped, a non-polar PowerLoad fed with either sign, and part markings that contain a shorter
- * marking of another family.
+ * clamped, a non-polar PowerLoad fed with either sign, a gated PowerLoad with its control on
+ * ground, and part markings that contain a shorter marking of another family.
  */
 using SchemeEditor.Sim;
 using Xunit;
@@ -42,6 +42,27 @@ namespace SchemeEditor.Tests
             }
             Assert.Equal(0.1 + 1.0 / 12, drawn[0], 3);
             Assert.Equal(drawn[0], -drawn[1], 6);
+        }
+
+        [Fact]
+        public void GatedLoadStaysOffWithItsControlOnGround()
+        {
+            // Control is a node number, -1 when unwired; node 0 is ground, which holds the load off.
+            double[] drawn = new double[2];
+            for (int k = 0; k < 2; k++)
+            {
+                var c = new SimCircuit();
+                int a = c.AddNode("a"), en = c.AddNode("en");
+                c.Add(new VoltageSourceElement(a, 0, new DcWave(12), 0));
+                c.Add(new VoltageSourceElement(en, 0, new DcWave(5), 0));
+                var load = new PowerLoad(a, 0) { Current = 0.1, Vmin = 6, Control = k == 0 ? en : 0 };
+                c.Add(load);
+                var e = new SimEngine(c);
+                Assert.True(e.SolveDc(false), e.LastError);
+                drawn[k] = load.ReadCurrent(e.Ctx);
+            }
+            Assert.Equal(0.1, drawn[0], 3);
+            Assert.Equal(0, drawn[1], 3);
         }
 
         [Fact]

@@ -31,7 +31,7 @@ public sealed class PowerLoad : BehavioralElement
 
     public override void Setup(SimCircuit c)
     {
-        if (Control > 0) Pins[2] = Control;
+        if (Control >= 0) Pins[2] = Control;
     }
 
     protected override void Eval(SimContext c, double[] v, double[] i)
@@ -42,7 +42,7 @@ public sealed class PowerLoad : BehavioralElement
         // Turn-on sits at 85 % of Vmin; e.g. Vmin 2.5 V switches around 2.125 V over a width of
         // 0.1 V.
         double r = Smooth.Step(vm, Vmin * 0.85, Math.Max(0.02, Vmin * 0.04));
-        if (Control > 0) r *= Smooth.Step(v[2] - v[1], ControlThreshold, 0.1);
+        if (Control >= 0) r *= Smooth.Step(v[2] - v[1], ControlThreshold, 0.1);
         double io = Current * r;
         // Smooth.Max keeps the divisor near at least the turn-on voltage, so constant power stays
         // finite at low voltage; 1 W at 5 V adds 0.2 A.
@@ -59,7 +59,7 @@ public sealed class PowerLoad : BehavioralElement
     {
         double vw = c.V(Pins[0]) - c.V(Pins[1]);
         bool w = (Polar ? vw : Math.Abs(vw)) > Vmin * 0.85;
-        if (Control > 0) w &= c.V(Control) - c.V(Pins[1]) > ControlThreshold;
+        if (Control >= 0) w &= c.V(Control) - c.V(Pins[1]) > ControlThreshold;
         return w;
     }
 
