@@ -1,6 +1,7 @@
 /*
  * Engine tests through the simulator's own API: a DC operating point with a diode, an RC charge in
- * a transient run, and LogicBlock outputs driven from the committed logic levels.
+ * a transient run, LogicBlock outputs driven from the committed logic levels, and a switching
+ * converter powering up from zero.
  */
 using System;
 using SchemeEditor.Sim;
@@ -98,6 +99,24 @@ namespace SchemeEditor.Tests
             Set(e, src[0], 5);
             Assert.True(e.V(q[0]) < 0.1);
             Assert.True(e.V(q[1]) > 4.9);
+        }
+
+        /// <summary>
+        /// Nothing stores energy, so the first step from zero is a DC solve that plain Newton
+        /// cannot make, and the 1 MΩ load holds the output at its current knee afterwards.
+        /// </summary>
+        [Fact]
+        public void SwitchingConverterOnALightLoadPowersUpFromZero()
+        {
+            var c = new SimCircuit();
+            int bat = c.AddNode("bat"), o = c.AddNode("out");
+            c.Add(new VoltageSourceElement(bat, 0, new DcWave(3.9), 0.15));
+            c.Add(new SwitchingConverter(bat, 0, o, 0) { Vset = 5, ClampToInput = false });
+            c.Add(new Resistor(o, 0, 1e6));
+            var e = new SimEngine(c);
+            Assert.True(e.BeginTransient(false));
+            while (e.Time < 1e-2) Assert.True(e.Step(), e.LastError);
+            Assert.InRange(e.V(o), 4.99, 5.01);
         }
     }
 }

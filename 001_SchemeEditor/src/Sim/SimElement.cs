@@ -198,9 +198,9 @@ namespace SchemeEditor.Sim
                     continue;
                 }
                 Array.Copy(_v, _vp, n);
-                // The perturbation scales with the voltage: at 0 V, d = 1e-6, and at 10 V, d =
-                // 1.1e-5.
-                double d = 1e-6 * (1.0 + Math.Abs(_v[m]));
+                // The perturbation scales with the voltage: at 0 V, d = 1e-8, and at 10 V, d =
+                // 1.1e-7, fine enough to see the 1 µA knee of an output stage on a light load.
+                double d = 1e-8 * (1.0 + Math.Abs(_v[m]));
                 _vp[m] += d;
                 Eval(c, _vp, _i2);
                 for (int row = 0; row < n; row++)

@@ -509,8 +509,10 @@ namespace SchemeEditor.Sim
         }
 
         /// <summary>
-        /// Advances one accepted step using at most 60 attempts. Each attempt starts from XPrev. A
-        /// failed Newton solve divides dt by 8 and forces Euler, and the step gives up below DtMin.
+        /// Advances one accepted step using at most 60 attempts. Each attempt starts from XPrev. On
+        /// the first step Newton falls back to the DC continuation (gmin, then source stepping),
+        /// since a circuit that stores nothing gains nothing from a smaller dt. A failed solve
+        /// divides dt by 8 and forces Euler, and the step gives up below DtMin.
         /// A node change above dvLimit shrinks dt proportionally. A pending event halves dt toward
         /// DtEvent. After acceptance, Accept and then CommitEvent run, X is saved as XPrev, and the
         /// next dt is chosen.
@@ -547,7 +549,7 @@ namespace SchemeEditor.Sim
                 ctx.Time = Time + dt;
                 ctx.Dt = dt;
                 ctx.Trap = !_forceEuler;
-                if (!Newton(60))
+                if (!Newton(60) && !(Time == 0.0 && SolveDcOnce(true)))
                 {
                     Rejected++;
                     dt *= 0.125;
