@@ -1,10 +1,11 @@
 /*
  * The bench's side panel, built in code by Bind for one BenchController and its overlay: the state
- * of the run, the probes' meters, the speed presets, the parts' switches and knobs, the surroundings
- * the circuit reads (only those its model needs), sound with volume and WAV recording when the
- * circuit has a sound source, fuse replacement and the list of remarks. Every change of the running
- * bench goes through BenchController.Control, except speed and sound, which the controller's own
- * members queue. Update fills the readings from one snapshot synchronously; the switch and knob
+ * of the run, the probes' meters, the speed presets, the parts' switches and knobs, the voltages of
+ * supplies taken from net labels, the surroundings the circuit reads (the temperature always, the
+ * rest only when its model needs them), sound with volume and WAV recording when the circuit has a
+ * sound source, fuse replacement and the list of remarks. Every change of the running bench goes
+ * through BenchController.Control, except speed and sound, which the controller's own members
+ * queue. Update fills the readings from one snapshot synchronously; the switch and knob
  * controls follow the snapshot too, so clicks on the schematic show here as well.
  */
 using System;
@@ -85,6 +86,7 @@ namespace SchemeEditor.View.Bench
             bench.SpeedRequested += ShowSpeed;
 
             BuildParts();
+            BuildSupplies();
             BuildEnvironment();
             if (bench.HasSound) BuildSound();
 
@@ -165,7 +167,50 @@ namespace SchemeEditor.View.Bench
             _stack.Children.Add(parts);
         }
 
-        /// <summary>The surroundings each kind of part reads, shown only when the model has such a part.</summary>
+        /// <summary>
+        /// «Внешнее питание»: a voltage field for each supply taken from net labels. A typed value goes
+        /// into the window's environment under the supply's key, which the next builds read, and
+        /// into the running source's wave; text that does not parse leaves the value as it was.
+        /// </summary>
+        private void BuildSupplies()
+        {
+            StackPanel box = new StackPanel();
+            foreach (BenchPart p in _bench.Model.Parts)
+            {
+                VoltageSourceElement vs = p.Main as VoltageSourceElement;
+                if (!p.LabelSupply || vs == null) continue;
+                string key = p.Designator;
+                bool ac = vs.Wave is SineWave;
+                // An AC supply is shown and typed as its RMS value, as the labels give it.
+                double now = ac ? ((SineWave)vs.Wave).Amplitude / Math.Sqrt(2.0) : ((DcWave)vs.Wave).Value;
+                DockPanel row = new DockPanel { Margin = new Thickness(0, 1, 0, 1) };
+                TextBox field = new TextBox { Text = SimValue.Volts(now), Width = 80 };
+                DockPanel.SetDock(field, Dock.Right);
+                row.Children.Add(field);
+                row.Children.Add(new TextBlock { Text = key + (ac ? ", ~50 Гц" : ""), VerticalAlignment = VerticalAlignment.Center });
+                Action commit = () =>
+                {
+                    double v = SimValue.Parse(field.Text, now);
+                    field.Text = SimValue.Volts(v);
+                    if (v == now) return;
+                    now = v;
+                    _bench.Session.Env.SupplyOverrides[key] = v;
+                    Waveform w = ac ? new SineWave(0.0, v * Math.Sqrt(2.0), 50.0) : (Waveform)new DcWave(v);
+                    _bench.Control(s => vs.Wave = w);
+                };
+                field.LostFocus += (sender, args) => commit();
+                field.KeyDown += (sender, args) => { if (args.Key == System.Windows.Input.Key.Enter) commit(); };
+                box.Children.Add(row);
+            }
+            if (box.Children.Count == 0) return;
+            _stack.Children.Add(Label("Внешнее питание"));
+            _stack.Children.Add(box);
+        }
+
+        /// <summary>
+        /// The surroundings each kind of part reads, shown only when the model has such a part; the
+        /// temperature, which many parts and the boards read, on every bench.
+        /// </summary>
         private void BuildEnvironment()
         {
             BenchModel m = _bench.Model;
@@ -194,15 +239,13 @@ namespace SchemeEditor.View.Bench
             }
             if (m.HasLight)
                 Env(box, "Освещённость", 0, 1, env.Light, SimValue.Percent, (e, v) => e.Light = v);
-            if (m.HasTemperature)
-                Env(box, "Температура", -40, 125, env.TemperatureC, v => v.ToString("0.#") + " °C", (e, v) => e.TemperatureC = v);
+            Env(box, "Температура", -40, 125, env.TemperatureC, v => v.ToString("0.#") + " °C", (e, v) => e.TemperatureC = v);
             if (m.HasAir)
             {
                 Env(box, "CO₂", 400, 5000, env.Co2Ppm, v => v.ToString("0") + " ppm", (e, v) => e.Co2Ppm = v);
                 Env(box, "Летучие органические (TVOC)", 0, 3000, env.TvocPpb, v => v.ToString("0") + " ppb", (e, v) => e.TvocPpb = v);
                 Env(box, "Влажность", 0, 100, env.HumidityPercent, v => v.ToString("0") + " %", (e, v) => e.HumidityPercent = v);
             }
-            if (box.Children.Count == 0) return;
             _stack.Children.Add(Label("Обстановка стенда"));
             _stack.Children.Add(box);
         }
