@@ -139,6 +139,11 @@ namespace SchemeEditor.ArduinoEmu
         private ArduinoPin _btOut;
         private int _btPort = -1;
         private volatile bool _eraseEeprom;
+        /// <summary>
+        /// Set once the saved file has been emptied, so the running instance's EEPROM is no longer
+        /// saved over it; the next Start clears it.
+        /// </summary>
+        private bool _eepromErased;
 
         /// <summary>The firmware being simulated — a .hex file or a project folder.</summary>
         public string Source { get { return _source; } }
@@ -299,7 +304,7 @@ namespace SchemeEditor.ArduinoEmu
         /// </summary>
         private void SaveEeprom()
         {
-            if (_emu == null) return;
+            if (_emu == null || _eepromErased) return;
             try
             {
                 Directory.CreateDirectory(DataDir);
@@ -343,13 +348,15 @@ namespace SchemeEditor.ArduinoEmu
         {
             lock (_lock)
             {
-                // The old instance's EEPROM is saved first, so the new one loads it back below.
+                // The old instance's EEPROM is saved first, so the new one loads it back below,
+                // unless it was erased.
                 if (_emu != null)
                 {
                     SaveEeprom();
                     _emu.Dispose();
                     _emu = null;
                 }
+                _eepromErased = false;
                 ResetPins();
                 _changed = true;
                 Running = false;
@@ -462,9 +469,10 @@ namespace SchemeEditor.ArduinoEmu
                 {
                     _eraseEeprom = false;
                     // Only the saved file is truncated to zero bytes; the running emulator's
-                    // EEPROM is left as it is.
+                    // EEPROM is left as it is, but no longer saved.
                     try { if (File.Exists(EepromFile)) File.WriteAllBytes(EepromFile, new byte[0]); }
                     catch { }
+                    _eepromErased = true;
                     Notes.Enqueue("EEPROM будет чистой после перезапуска прошивки");
                 }
 

@@ -397,6 +397,9 @@ namespace SchemeEditor.Esp32Emu
                     var emu = new Esp32Native(16, IsCoreS3 ? 8 : 0);
                     emu.Log += delegate (string s) { Notes.Enqueue(s); };
                     emu.SetBoard(Board);
+                    // The CoreS3's card is the SD folder beside the emulator, as the window shows
+                    // it; a folder that cannot be created does not stop the start.
+                    if (IsCoreS3) { try { Directory.CreateDirectory(Esp32Native.SdFolder); } catch { } emu.SetSdFolder(Esp32Native.SdFolder); }
                     emu.CanBus(0);
                     string err;
                     // A load failure disposes the new instance and leaves _emu null, so Accept
