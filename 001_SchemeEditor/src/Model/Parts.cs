@@ -238,7 +238,7 @@ namespace SchemeEditor.Model
             return f;
         }
 
-        static StreamReader Open(string path)
+        internal static StreamReader Open(string path)
         {
             // FileShare.ReadWrite lets the file be opened while another program has it open for
             // writing. Both the stream and the reader use 64 KiB buffers, and a byte-order mark,

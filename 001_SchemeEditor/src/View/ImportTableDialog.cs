@@ -52,7 +52,7 @@ namespace SchemeEditor.View
             ShowInTaskbar = false;
 
             string header = null, sample = null;
-            using (StreamReader r = new StreamReader(source, true))
+            using (StreamReader r = PartsCatalog.Open(source))
             {
                 header = r.ReadLine();
                 sample = r.ReadLine();

@@ -208,10 +208,12 @@ namespace SchemeEditor.View
 
         /// <summary>
         /// Gives components designators (only the missing ones, or all anew). Annotate edits the
-        /// components in place, so the designators before and after go into one undo entry.
+        /// components in place, so the designators before and after go into one undo entry. In a
+        /// document locked whole (LockAll) it does nothing, like the other edits of sheet items.
         /// </summary>
         private void Annotate(bool renumberAll)
         {
+            if (_doc.LockAll) return;
             SchematicDocument doc = _doc;
             Dictionary<ComponentItem, string> before = DesignatorsOf(doc);
             int changed = DesignBuilder.Annotate(doc, _lib, renumberAll);

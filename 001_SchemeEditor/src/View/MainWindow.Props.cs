@@ -47,17 +47,18 @@ namespace SchemeEditor.View
         }
 
         /// <summary>
-        /// A label's new name; for a port the blocks of its sheet take the new pin in the same
-        /// undo step (SyncBlockPins).
+        /// A label's new name; for a port the blocks of its sheet rename its pin in place (same
+        /// side and offset, so a wire on it stays connected) in the same undo step (SyncBlockPins).
         /// </summary>
         private void RenameLabel(Sheet sheet, LabelItem lb)
         {
             string what = lb.Scope == LabelScope.Local ? "метки" : lb.Scope == LabelScope.Global ? "глобальной метки" : "порта";
             string text = Dialogs.Prompt("Имя " + what, "Имя цепи:", lb.Text);
             if (string.IsNullOrEmpty(text) || text == lb.Text) return;
+            string oldName = lb.Text;
             _undo.BeginGroup("имя " + what);
             _undo.Run(new PropertyCommand<string>(sheet, lb, "имя " + what, lb.Text, text, v => lb.Text = v));
-            if (lb.Scope == LabelScope.Port) _view.SyncBlockPins(sheet);
+            if (lb.Scope == LabelScope.Port) _view.SyncBlockPins(sheet, lb, oldName);
             _undo.EndGroup();
         }
 

@@ -5,9 +5,9 @@
  * clears the marks. A KiCad or Eagle symbol library is converted into its own folder inside the
  * symbol library's folder, then the library is reloaded and every sheet's cached connectivity and
  * spatial index are dropped, since both hold pins of the old symbols. The parts catalogue is loaded
- * on first use, and a part chosen in it goes to the Place tool; a supplier table imported into it
- * reloads it and the kit values. The load errors window collects what the bench plugins, the
- * symbol library and the catalogue failed to load.
+ * on first use and again each time its window opens, and a part chosen in it goes to the Place
+ * tool; a supplier table imported into it reloads it and the kit values. The load errors window
+ * collects what the bench plugins, the symbol library and the catalogue failed to load.
  */
 using System;
 using System.Collections.Generic;
@@ -151,9 +151,13 @@ namespace SchemeEditor.View
             }
         }
 
-        /// <summary>The catalogue window; a part chosen there for placing goes to the Place tool.</summary>
+        /// <summary>
+        /// The catalogue window, on the Parts folder loaded anew (tables added since are found); a
+        /// part chosen there for placing goes to the Place tool.
+        /// </summary>
         private void OpenPartsCatalog()
         {
+            if (_parts != null) _parts.Load(_parts.Folder);
             PartsDialog dlg = new PartsDialog(Catalog) { Owner = this };
             if (dlg.ShowDialog() == true) PlaceCatalogPart(dlg.Chosen);
         }

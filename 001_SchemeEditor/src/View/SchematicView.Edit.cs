@@ -173,8 +173,10 @@ namespace SchemeEditor.View
         /// a new one goes below the others of its side (outputs right, the rest left), and the
         /// block grows to hold them. A block that already matches is left alone; each change is a
         /// command, so call it inside the undo group of the edit that touched the ports.
+        /// <paramref name="renamed"/>, a port just renamed from <paramref name="oldName"/>, takes
+        /// the pin of the old name in its place, when no other port still has that name.
         /// </summary>
-        public void SyncBlockPins(Sheet child)
+        public void SyncBlockPins(Sheet child, LabelItem renamed = null, string oldName = null)
         {
             if (!CanEdit) return;
             List<LabelItem> ports = new List<LabelItem>();
@@ -192,6 +194,11 @@ namespace SchemeEditor.View
                     foreach (LabelItem port in ports)
                     {
                         SheetPin old = block.Pins.Find(p => string.Equals(p.Name, port.Text, StringComparison.CurrentCultureIgnoreCase));
+                        if (old == null && port == renamed && !ports.Exists(q => string.Equals(q.Text, oldName, StringComparison.CurrentCultureIgnoreCase)))
+                        {
+                            old = block.Pins.Find(p => string.Equals(p.Name, oldName, StringComparison.CurrentCultureIgnoreCase));
+                            if (old != null) { old = old.Clone(); old.Name = port.Text; }
+                        }
                         SheetPin pin = old != null ? old.Clone() : new SheetPin { Name = port.Text };
                         pin.Type = port.PortType;
                         if (old == null)
