@@ -469,7 +469,12 @@ namespace SchemeEditor.Model
                     // A point touched by no other wire never gets a dot.
                     if (others == 0) continue;
                     // конец провода на другом проводе, проход чужого провода через вершину или ≥3 концов
-                    bool cross = isEnd;
+                    bool cross = false;
+                    if (isEnd)
+                    {
+                        // A wire end is marked when it meets another wire anywhere but at one of that wire's ends.
+                        foreach (int w in near) if (w != i && CountEnds(wires, new List<int> { w }, point) == 0) { cross = true; break; }
+                    }
                     if (!cross)
                     {
                         // A mid-wire vertex is marked when some other wire passes through it
@@ -478,9 +483,10 @@ namespace SchemeEditor.Model
                     }
                     if (!cross)
                     {
-                        // Otherwise a mid-wire vertex is marked when at least three wire ends in
-                        // the query result meet at it.
-                        int endsHere = CountEnds(wires, near, point);
+                        // Otherwise the point is marked when at least three wire ends in the
+                        // query result and component pins meet at it.
+                        List<int> pinsHere;
+                        int endsHere = CountEnds(wires, near, point) + (pinAt.TryGetValue(key, out pinsHere) ? pinsHere.Count : 0);
                         if (endsHere >= 3) cross = true;
                     }
                     if (!cross) continue;
