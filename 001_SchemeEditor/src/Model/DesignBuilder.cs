@@ -397,7 +397,7 @@ namespace SchemeEditor.Model
                     var sym = lib != null ? lib.Get(c.SymbolId) : null;
                     // The library prefix is preferred, then the current designator's prefix, and
                     // "U" is the last fallback.
-                    string prefix = sym != null ? sym.Prefix : Prefix(c.Designator);
+                    string prefix = sym != null ? sym.Prefix : Prefix(c.Designator).TrimEnd('?');
                     if (string.IsNullOrEmpty(prefix)) prefix = "U";
                     // When existing numbers are kept, only items whose designator has no number
                     // above 0 (empty or e.g. "R?") are given a new one.
