@@ -485,8 +485,9 @@ namespace SchemeEditor.Model
             StringBuilder sb = new StringBuilder();
             bool expMult = false;
             // Digits, points and a leading minus are copied. The first letter that Multiplier
-            // knows becomes the decimal point and sets the scale, and a second letter or an
-            // unknown one ends the number. "4k7" becomes "4.7" times 1e3 = 4700, and "10pF" stops
+            // knows becomes the decimal point and sets the scale ("мк" right after a number is
+            // micro), and any other second letter or an unknown one ends the number. "4k7"
+            // becomes "4.7" times 1e3 = 4700, and "10pF" stops
             // at F, giving 10e-12.
             foreach (char c in s)
             {
@@ -496,7 +497,11 @@ namespace SchemeEditor.Model
                     continue;
                 }
                 if (expMult)
+                {
+                    if (c == 'к' && mult == 1e-3 && sb.Length > 0 && sb[sb.Length - 1] == '.')
+                    { mult = 1e-6; continue; }
                     break;
+                }
                 double m = Multiplier(c);
                 if (m <= 0)
                     break;
@@ -626,18 +631,18 @@ namespace SchemeEditor.Model
                 for (int i = 0; i < cols.Length; i++)
                 {
                     string target;
-                    // A header missing from columnMap leaves target null and is treated like one
-                    // mapped to "параметр".
+                    // A header missing from columnMap leaves target null; unlike one mapped to
+                    // "параметр", it becomes an extra column only when its header has no role.
                     columnMap.TryGetValue(cols[i], out target);
                     if (string.IsNullOrEmpty(target) || target == "параметр")
                     {
-                        // Only columns whose header has no role become extra columns; a header
-                        // with a role and no mapping is written into its fixed slot by the
-                        // fallback below.
-                        if (Role(cols[i]) == null)
+                        // Columns whose header has no role, or that are mapped to "параметр",
+                        // become extra columns; a header with a role and no mapping is written
+                        // into its fixed slot by the fallback below.
+                        if (Role(cols[i]) == null || target == "параметр")
                         {
                             extra.Add(i);
-                            head.Add(cols[i]);
+                            head.Add(Quote(cols[i], ';'));
                         }
                     }
                 }
