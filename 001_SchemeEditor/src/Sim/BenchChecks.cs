@@ -209,7 +209,7 @@ namespace SchemeEditor.Sim
             // This pass covers only unsimulated parts with no Main element, which the first loop
             // skipped, and it runs even when the circuit is oscillating.
             foreach (BenchPart p in m.Parts)
-                if (p.NotSimulated && p.Main == null && p.ModelNote.StartsWith("вне расчёта", StringComparison.Ordinal))
+                if (p.NotSimulated && p.Main == null && !string.IsNullOrEmpty(p.ModelNote) && p.ModelNote.StartsWith("вне расчёта", StringComparison.Ordinal))
                     Add(list, IssueLevel.Info, p, p.Designator + " (" + p.Kind + "): " + p.ModelNote + ".");
 
             // Моделирующие указания схемы
