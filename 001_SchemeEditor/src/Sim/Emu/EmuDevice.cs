@@ -233,6 +233,7 @@ namespace SchemeEditor.Sim.Emu
             }
             // Halt runs after the dump, so the pins file records the last driven modes.
             if (_running) Halt("стенд остановлен");
+            EmuDump.Untrack(this);
         }
     }
 
@@ -242,7 +243,7 @@ namespace SchemeEditor.Sim.Emu
     public static class EmuDump
     {
         /// <summary>
-        /// Every tracked device stays here for the life of the process; entries are never removed.
+        /// Every tracked device stays here once until it is disposed.
         /// </summary>
         static readonly List<IDisposable> Live = new List<IDisposable>();
         static bool _hooked;
@@ -262,7 +263,7 @@ namespace SchemeEditor.Sim.Emu
             if (Folder(envVar) == null) return;
             lock (Live)
             {
-                Live.Add(emulator);
+                if (!Live.Contains(emulator)) Live.Add(emulator);
                 if (_hooked) return;
                 _hooked = true;
                 AppDomain.CurrentDomain.ProcessExit += delegate
@@ -275,6 +276,11 @@ namespace SchemeEditor.Sim.Emu
                         try { d.Dispose(); } catch { }
                 };
             }
+        }
+
+        internal static void Untrack(IDisposable emulator)
+        {
+            lock (Live) { Live.Remove(emulator); }
         }
 
         public static void Write(string path, string text)
