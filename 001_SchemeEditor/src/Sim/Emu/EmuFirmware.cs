@@ -206,7 +206,7 @@ namespace SchemeEditor.Sim.Emu
             return null;                                                                    // готовый образ, не скетч
         }
 
-        // Отпечаток скетча для кэша сборки: все .ino/.h/.cpp/.c папки и префикс — то, от чего скетч
+        // Отпечаток скетча для кэша сборки: все .ino/.h/.hpp/.cpp/.c папки и префикс — то, от чего скетч
         // зависит снаружи (для сборки — fqbn платы). Первые 8 байт SHA-1 — имя папки.
         public static string SketchKey(string sketch, string prefix, string suffix)
         {
@@ -216,7 +216,7 @@ namespace SchemeEditor.Sim.Emu
             using (SHA1 sha = SHA1.Create())
             {
                 StringBuilder all = new StringBuilder(prefix ?? "");
-                foreach (string f in Directory.GetFiles(sketch).Where(f => f.EndsWith(".ino") || f.EndsWith(".h") || f.EndsWith(".cpp") || f.EndsWith(".c")).OrderBy(f => f, StringComparer.Ordinal))
+                foreach (string f in Directory.GetFiles(sketch).Where(f => f.EndsWith(".ino", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".h", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".hpp", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".cpp", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".c", StringComparison.OrdinalIgnoreCase)).OrderBy(f => f, StringComparer.Ordinal))
                     all.Append(Path.GetFileName(f)).Append('\n').Append(File.ReadAllText(f)).Append('\n');
                 all.Append(suffix ?? "");
                 // Only the first 8 of the 20 hash bytes are kept, giving a 16-character lowercase
