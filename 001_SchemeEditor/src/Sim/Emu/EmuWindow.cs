@@ -200,7 +200,7 @@ namespace SchemeEditor.Sim.Emu
                     .Select(p => new Item
                     {
                         Path = p,
-                        Title = (p.StartsWith(folder, StringComparison.OrdinalIgnoreCase) ? p.Substring(folder.Length).TrimStart(Path.DirectorySeparatorChar) : p) + (Directory.Exists(p) ? "  (скетч — соберётся)" : "")
+                        Title = (p.StartsWith(folder, StringComparison.OrdinalIgnoreCase) && (p.Length == folder.Length || p[folder.Length] == Path.DirectorySeparatorChar || folder.EndsWith(Path.DirectorySeparatorChar.ToString())) ? p.Substring(folder.Length).TrimStart(Path.DirectorySeparatorChar) : p) + (Directory.Exists(p) ? "  (скетч — соберётся)" : "")
                     })
                     .OrderBy(i => i.Title, StringComparer.OrdinalIgnoreCase))
                     Box.Items.Add(it);
