@@ -15,7 +15,7 @@ namespace SchemeEditor.Sim
         public FrequencyMeter(int a, int b) : base(a, b, 1e6) { }
 
         public override void InitTransient(SimContext c, bool fromOp)
-        { _lastRise = -1; Count = 0; Frequency = 0; _periodAvg = 0; _min = double.MaxValue; _max = double.MinValue; }
+        { _lastRise = -1; Count = 0; Frequency = 0; _periodAvg = 0; _high = false; _min = double.MaxValue; _max = double.MinValue; }
         public override void Accept(SimContext c)
         {
             if (c.IsDc) return;
