@@ -228,9 +228,9 @@ namespace SchemeEditor.Sim
             {
                 BenchModel m3 = Build(d, lib, env, ln);
                 m3.GroundNote = "Земля на схеме не обозначена — общим проводом взята цепь «" + ln.Name + "».";
-                // A second call after the note is set. It returns at once if the inner build
-                // already added a supply. Otherwise it now sees the « mark in the note and skips
-                // negative labels.
+                // A second call after the note is set. The inner build already read the « mark
+                // from its provisional note and skipped negative labels, so this call returns at
+                // once if a supply was added and adds nothing otherwise.
                 SupplyByLabels(m3, env);
                 return m3;
             }
@@ -260,14 +260,17 @@ namespace SchemeEditor.Sim
                     m.NodeOfNet[n] = node;
                 }
             }
-            // The note is written only when ground came from names. BuildScoped relies on an empty
-            // note to try other grounds.
+            // The name note is written only when ground came from names; a forced ground gets a
+            // provisional note that BuildScoped replaces. BuildScoped relies on an empty note to
+            // try other grounds.
             if (gnd.Count > 0 && forcedGround == null)
             {
                 List<string> names = new List<string>();
                 foreach (DesignNet n in gnd) names.Add(n.Name);
                 m.GroundNote = "Общий провод: " + string.Join(", ", names.ToArray()) + ".";
             }
+            else if (forcedGround != null)
+                m.GroundNote = "Земля на схеме не обозначена — общим проводом взята цепь «" + forcedGround.Name + "».";
 
             foreach (DesignComponent c in d.Components)
             {
@@ -576,7 +579,8 @@ namespace SchemeEditor.Sim
                 if (p.IsSource) return;
             List<string> done = new List<string>();
             List<int> gen = new List<int>();   // цепи «~» без номинала
-            // The « mark appears only in the note written for a ground chosen by labels. While it
+            // The « mark appears only in a forced ground's note; a source's minus as ground means a
+            // source, which returned above, so here it marks a ground chosen by labels. While it
             // is present, negative labels do not become sources.
             bool zsPresent = m.GroundNote.Contains("«");
             foreach (KeyValuePair<DesignNet, int> kv in m.NodeOfNet)
