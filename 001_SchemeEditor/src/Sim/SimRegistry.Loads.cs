@@ -273,9 +273,9 @@ namespace SchemeEditor.Sim
 
         private static void SevenSeg(PartBuild b)
         {
-            // Common anode when the value contains one of the anode keywords; otherwise common
-            // cathode.
-            bool ca = b.Says("оа", "ca", "анод", "anode");
+            // Common anode when the value contains one of the anode keywords and does not name a
+            // cathode; otherwise common cathode.
+            bool ca = b.Says("оа", "ca", "анод", "anode") && !b.Says("cathode");
             var m = SimParts.Led(b.Value, false);
             int com = b.Pin("COM");
             foreach (var seg in new[] { "a", "b", "c", "d", "e", "f", "g", "dp" })
