@@ -75,14 +75,15 @@ namespace SchemeEditor.Sim
             Reg(b => { RelayOf(b, "A1", "A2", new[] { new[] { "12", "11", "2" }, new[] { "12", "14", "1" }, new[] { "22", "21", "2" }, new[] { "22", "24", "1" } }); }, "k-relay-2co");
             Reg(b =>
             {
-                // Three NO contact pairs. Coil resistance is V²/6, so 230 V → about 8.8 kΩ, with a
-                // 1 H coil.
+                // Three NO contact pairs. Coil resistance is V²/6 unless an Ω figure replaces it, so
+                // 230 V → about 8.8 kΩ, with a 1 H coil.
                 var K = RelayOf(b, "A1", "A2", new[] { new[] { "1", "2", "2" }, new[] { "3", "4", "2" }, new[] { "5", "6", "2" } });
                 double V = b.Unit("V", 230);
                 K.NominalV = V;
-                K.CoilR = V * V / 6.0;
+                if (b.Unit("Ohm", 0) <= 0) K.CoilR = V * V / 6.0;
                 K.CoilL = 1.0;
                 b.Part.Kind = "контактор, катушка " + SimValue.Volts(V);
+                b.Part.Limits.MaxVoltage = V * 1.5;
             }, "k-contactor");
         }
 
