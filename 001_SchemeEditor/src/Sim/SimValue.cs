@@ -87,9 +87,9 @@ namespace SchemeEditor.Sim
             new[] {"mah", "Ah", "-3"}, new[] {"ма·ч", "Ah", "-3"}, new[] {"мач", "Ah", "-3"},
             new[] {"ah", "Ah", ""}, new[] {"а·ч", "Ah", ""}, new[] {"ач", "Ah", ""},
             new[] {"ohm", "Ohm", ""}, new[] {"ом", "Ohm", ""}, new[] {"ω", "Ohm", ""},
-            new[] {"hz", "Hz", ""}, new[] {"гц", "Hz", ""},
-            new[] {"вт", "W", ""}, new[] {"w", "W", ""},
-            new[] {"гн", "H", ""}, new[] {"h", "H", ""},
+            new[] {"hz", "Hz", ""}, new[] {"гц", "Hz", ""}, new[] {"герц", "Hz", ""},
+            new[] {"вт", "W", ""}, new[] {"ватт", "W", ""}, new[] {"w", "W", ""},
+            new[] {"гн", "H", ""}, new[] {"генри", "H", ""}, new[] {"h", "H", ""},
             new[] {"в", "V", ""}, new[] {"v", "V", ""},
             new[] {"а", "A", ""}, new[] {"a", "A", ""},
             new[] {"ф", "F", ""}, new[] {"f", "F", ""},
@@ -146,6 +146,7 @@ namespace SchemeEditor.Sim
         {
             q = new Quantity { Unit = "" };
             double sign = 1;
+            int start = i;
             // Both ASCII '-' and the U+2212 minus negate; the sign is applied only at the end, to
             // the scaled value.
             if (s[i] == '-' || s[i] == '−') { sign = -1; i++; }
@@ -164,7 +165,7 @@ namespace SchemeEditor.Sim
                 { num.Append('.'); dot = true; i++; continue; }
                 break;
             }
-            if (num.Length == 0) return intStart;
+            if (num.Length == 0) return start;
             // степень: 1e-5, 2.2e3 — только если после «e» идёт цифра или знак с цифрой,
             // иначе «e» остаётся началом единицы
             if (i + 1 < s.Length && (s[i] == 'e' || s[i] == 'E') &&
