@@ -127,6 +127,7 @@ namespace SchemeEditor.Svg
                 // Flattening replaces curves with line segments within 0.02 units before the
                 // geometry is written as path data; shapes whose data comes out blank are skipped.
                 var d = sh.Geometry.GetFlattenedPathGeometry(0.02, System.Windows.Media.ToleranceType.Absolute).ToString(Inv);
+                if (d.StartsWith("F1", System.StringComparison.Ordinal)) d = d.Substring(2);
                 if (string.IsNullOrWhiteSpace(d)) continue;
                 sb.AppendFormat(Inv, "  <path d=\"{0}\" fill=\"{1}\" stroke=\"{2}\" stroke-width=\"{3}\" stroke-linecap=\"round\" stroke-linejoin=\"round\"{4}/>",
                     d, Color(sh.FillSpec, "none"), Color(sh.StrokeSpec, Ink), N(sh.StrokeThickness),
