@@ -112,7 +112,7 @@ namespace SchemeEditor.Svg
 
         /// <summary>
         /// Each pin is an invisible circle of radius 1 at its position. The data- attributes carry
-        /// number, name, direction and type, and data-unit appears only when Unit is greater than
+        /// number, name, direction and type, and data-unit appears only when Unit is not
         /// 1.
         /// </summary>
         public string ToSvg() =>
@@ -120,6 +120,6 @@ namespace SchemeEditor.Svg
                 "  <circle cx=\"{0}\" cy=\"{1}\" r=\"1\" data-pin=\"{2}\" data-pin-name=\"{3}\"" +
                 " data-dir=\"{4}\" data-pin-type=\"{5}\"{6} fill=\"none\" stroke=\"none\"/>\n",
                 SymbolDraft.N(X), SymbolDraft.N(Y), SymbolDraft.Esc(Number), SymbolDraft.Esc(Name),
-                Direction, Type, Unit > 1 ? " data-unit=\"" + Unit.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\"" : "");
+                Direction, Type, Unit != 1 ? " data-unit=\"" + Unit.ToString(System.Globalization.CultureInfo.InvariantCulture) + "\"" : "");
     }
 }
