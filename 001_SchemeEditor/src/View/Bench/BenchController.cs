@@ -25,7 +25,8 @@ namespace SchemeEditor.View.Bench
     public sealed class BenchController : IDisposable
     {
         /// <summary>
-        /// Owned by the controller and disposed in Dispose after the thread has been asked to stop.
+        /// Owned by the controller and disposed by the loop thread when it exits, or in Dispose if
+        /// the thread was never started.
         /// </summary>
         public readonly BenchSession Session;
         private Thread _thread;
@@ -274,11 +275,11 @@ namespace SchemeEditor.View.Bench
 
         public void Dispose()
         {
-            // Waits at most 1.5 s for the loop to finish, then disposes audio and session in
-            // either case.
+            // Waits at most 1.5 s for the loop to finish; the loop disposes audio and session as
+            // it exits. Without a thread they are disposed here.
             if (ReferenceEquals(Active, this)) Active = null;
             _stop = true;
-            if (_thread != null) _thread.Join(1500);
+            if (_thread != null) { _thread.Join(1500); return; }
             if (_audio != null) { _audio.Dispose(); _audio = null; }
             Session.Dispose();
         }
@@ -299,9 +300,10 @@ namespace SchemeEditor.View.Bench
             {
                 // Every queued command runs before any calculation. An exception becomes the error
                 // text instead of ending the thread.
+                string failed = "";
                 for (Action<BenchSession> cmd; _commands.TryDequeue(out cmd); )
                     try { cmd(Session); }
-                    catch (Exception ex) { error = ex.Message; }
+                    catch (Exception ex) { error = failed = ex.Message; _dirty = true; }
 
                 double now = clock.Elapsed.TotalSeconds;
                 // Steady-state mode does no stepping; it only solves again when something has
@@ -311,7 +313,7 @@ namespace SchemeEditor.View.Bench
                     if (_dirty)
                     {
                         _dirty = false;
-                        error = "";
+                        error = failed;
                         Session.SolveDc(true);
                         if (!Session.DcOk) error = "рабочая точка не найдена: " + Session.Engine.LastError;
                         issues = Session.Check();
@@ -425,6 +427,8 @@ namespace SchemeEditor.View.Bench
                 // already reached.
                 if (!progressed) Thread.Sleep(2);
             }
+            if (_audio != null) { _audio.Dispose(); _audio = null; }
+            Session.Dispose();
         }
 
         /// <summary>
