@@ -78,7 +78,7 @@ namespace SchemeEditor.View.Bench
                 // V does not add false edges.
                 double mid = (s.Min + s.Max) / 2, hyst = (s.Max - s.Min) * 0.1;
                 bool high = false;
-                double rise0 = double.NaN, rise1 = double.NaN, highTime = 0, lastRise = double.NaN;
+                double rise0 = double.NaN, rise1 = double.NaN, highTime = 0, lastRise = double.NaN, pendHigh = 0;
                 int periods = 0;
                 for (int k = 0; k < buf.Count; k++)
                 {
@@ -88,8 +88,8 @@ namespace SchemeEditor.View.Bench
                     double tt = buf.Time[i];
                     // The first rise only sets rise0, and each later rise adds one period. With
                     // rises at 0, 1, 2 and 3 ms there are 3 periods over 3 ms, giving 1000 Hz.
-                    if (!high && v > mid + hyst) { high = true; if (double.IsNaN(rise0)) rise0 = tt; else { periods++; rise1 = tt; } lastRise = tt; }
-                    else if (high && v < mid - hyst) { high = false; if (!double.IsNaN(lastRise) && lastRise >= rise0) highTime += tt - lastRise; }
+                    if (!high && v > mid + hyst) { high = true; if (double.IsNaN(rise0)) rise0 = tt; else { periods++; rise1 = tt; highTime += pendHigh; pendHigh = 0; } lastRise = tt; }
+                    else if (high && v < mid - hyst) { high = false; if (!double.IsNaN(lastRise) && lastRise >= rise0) pendHigh = tt - lastRise; }
                 }
                 s.LastRise = lastRise; s.Periods = periods;
                 // High time is divided by the first-to-last rise span and clamped to the range
