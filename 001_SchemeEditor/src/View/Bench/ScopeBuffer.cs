@@ -28,6 +28,7 @@ namespace SchemeEditor.View.Bench
         /// the column arrays only on Flush.
         /// </summary>
         internal double AccMin, AccMax, AccSum;
+        internal int AccN;
     }
 
     /// <summary>
@@ -103,7 +104,7 @@ namespace SchemeEditor.View.Bench
 
         private static void ResetAcc(ScopeChannel c)
         {
-            c.AccMin = double.MaxValue; c.AccMax = double.MinValue; c.AccSum = 0;
+            c.AccMin = double.MaxValue; c.AccMax = double.MinValue; c.AccSum = 0; c.AccN = 0;
         }
 
         // Корзина времени: всё, что попало в неё, сворачивается в один столбец огибающей.
@@ -132,6 +133,7 @@ namespace SchemeEditor.View.Bench
                     if (x < ch.AccMin) ch.AccMin = x;
                     if (x > ch.AccMax) ch.AccMax = x;
                     ch.AccSum += x;
+                    ch.AccN++;
                 }
                 _accT = t;                                  // время столбца — последняя запись корзины
                 _accN++;
@@ -143,9 +145,9 @@ namespace SchemeEditor.View.Bench
             Time[Head] = _accT;
             foreach (ScopeChannel ch in Channels)
             {
-                // The average is the sum divided by the number of Record calls in the bucket, so
-                // every channel shares the same divisor.
-                ch.Min[Head] = ch.AccMin; ch.Max[Head] = ch.AccMax; ch.Avg[Head] = ch.AccSum / _accN;
+                // The average is the sum divided by the number of samples this channel received
+                // in the bucket, so a channel added mid-bucket uses its own divisor.
+                ch.Min[Head] = ch.AccMin; ch.Max[Head] = ch.AccMax; ch.Avg[Head] = ch.AccSum / ch.AccN;
                 ResetAcc(ch);
             }
             Head = (Head + 1) % Capacity;
