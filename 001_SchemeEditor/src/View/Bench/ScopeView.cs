@@ -233,27 +233,28 @@ namespace SchemeEditor.View.Bench
             double mid = (s.Min + s.Max) / 2, amp = (s.Max - s.Min) * 0.1;
             if (s.Max - s.Min < 1e-6) return s;   // ровная дорожка — не сигнал
             // частота и заполнение по восходящим переходам через средину
-            bool up = false;
+            bool up = false, seen = false;
             double first = double.NaN, last = double.NaN;
             int edges = 0;
-            double high = 0, lastEdge = double.NaN;
+            double high = 0, lastEdge = double.NaN, pend = 0;
             for (int i = 0; i < tr.N; i++)
             {
                 if (tr.T[i] < lo || tr.T[i] > hi || double.IsNaN(tr.Avg[i])) continue;
                 double v = tr.Avg[i];
+                if (!seen) { seen = true; up = v > mid + amp; continue; }
                 if (!up && v > mid + amp)
                 {
                     up = true;
                     // The first rising edge only marks the start; each later one adds a period,
                     // e.g. rising edges at 0, 1 and 2 ms give edges = 2, a 1 ms period and 1 kHz.
-                    if (double.IsNaN(first)) first = tr.T[i]; else { edges++; last = tr.T[i]; }
-                    lastEdge = tr.T[i];
+                    if (double.IsNaN(first)) first = tr.T[i]; else { edges++; last = tr.T[i]; high += pend; }
+                    lastEdge = tr.T[i]; pend = 0;
                 }
                 else if (up && v < mid - amp)
                 {
                     up = false;
                     if (!double.IsNaN(lastEdge) && !double.IsNaN(first) && lastEdge >= first)
-                        high += tr.T[i] - lastEdge;
+                        pend = tr.T[i] - lastEdge;
                 }
             }
             if (edges > 0)
