@@ -57,7 +57,7 @@ namespace SchemeEditor.View
             // The match is checked both ways, ignoring case. A name "LM358 opamp" with winner
             // "LM358" gives "", and so does a winner that contains the whole name.
             if (name.IndexOf(best, StringComparison.CurrentCultureIgnoreCase) >= 0 ||
-                best.IndexOf(name, StringComparison.CurrentCultureIgnoreCase) >= 0)
+                (name.Length > 0 && best.IndexOf(name, StringComparison.CurrentCultureIgnoreCase) >= 0))
                 return "";
             return best;
         }
