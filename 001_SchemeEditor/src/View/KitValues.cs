@@ -76,7 +76,11 @@ namespace SchemeEditor.View
                 if (!Directory.Exists(folder)) return map;
                 foreach (var file in Directory.GetFiles(folder, "Набор*.csv"))
                 {
-                    var lines = File.ReadAllLines(file, Encoding.UTF8);
+                    string[] lines;
+                    // A file that cannot be read is skipped; the remaining files still load.
+                    try { lines = File.ReadAllLines(file, Encoding.UTF8); }
+                    catch (IOException) { continue; }
+                    catch (UnauthorizedAccessException) { continue; }
                     // Files with no rows after the header are skipped.
                     if (lines.Length < 2) continue;
                     var head = lines[0].TrimStart('\uFEFF').Split(';');
@@ -107,7 +111,7 @@ namespace SchemeEditor.View
                 }
             }
             catch { }
-            // Any exception ends loading early; rows read up to that point stay in the map, and
+            // Any other exception ends loading early; rows read up to that point stay in the map, and
             // the map is cached as usual.
             return map;
         }
