@@ -178,8 +178,7 @@ namespace SchemeEditor.ArduinoEmu
                 pl.Current = sym.LowVolt ? 0.008 : 0.016;
                 pl.Vmin = sym.LowVolt ? 1.8 : 2.7;
                 // The allowed supply range is 2.7–3.6 V for the 3.3 V board and 4.5–5.5 V for the
-                // 5 V one. This branch returns before the 12 V maximum set at the end of the
-                // method.
+                // 5 V one.
                 b.Part.Limits.MinSupply = sym.LowVolt ? 2.7 : 4.5;
                 b.Part.Limits.MaxSupply = sym.LowVolt ? 3.6 : 5.5;
                 b.Part.SupplyPins.Add(vcc);
@@ -254,8 +253,6 @@ namespace SchemeEditor.ArduinoEmu
                 reg.MaxCurrent = sym.Board == 1 ? 0.050 : 0.150;
                 reg.Helper = true;
             }
-            // This replaces the 5.5 V set above, so the 5V boards end with a 12 V maximum supply.
-            b.Part.Limits.MaxSupply = 12;
             return rail;
         }
 
@@ -376,9 +373,9 @@ namespace SchemeEditor.ArduinoEmu
                 string src = Path.Combine(from, stem + ext);
                 if (File.Exists(src)) File.Copy(src, Path.Combine(dir, stem + ext), true);
             }
-            // This copies the chosen file itself when it is not one of the variants, for example a
-            // .bin.
-            if (!File.Exists(Path.Combine(dir, own))) File.Copy(file, Path.Combine(dir, own), true);
+            // The chosen file itself is always copied over an older copy, also when it is not one of
+            // the variants, for example a .bin.
+            File.Copy(file, Path.Combine(dir, own), true);
             return Path.Combine(dir, own);
         }
     }
