@@ -145,8 +145,8 @@ namespace SchemeEditor.CoreS3Emu
             {
                 var sb = new StringBuilder();
                 foreach (string f in Directory.GetFiles(sketch)
-                                              .Where(f => f.EndsWith(".ino") || f.EndsWith(".h")
-                                                        || f.EndsWith(".cpp") || f.EndsWith(".c"))
+                                              .Where(f => f.EndsWith(".ino", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".h", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".hpp", StringComparison.OrdinalIgnoreCase)
+                                                        || f.EndsWith(".cpp", StringComparison.OrdinalIgnoreCase) || f.EndsWith(".c", StringComparison.OrdinalIgnoreCase))
                                               .OrderBy(f => f))
                     sb.Append(Path.GetFileName(f)).Append('\n').Append(File.ReadAllText(f)).Append('\n');
                 // whatever we inject into the build is part of the result: the runtime library and the shim
