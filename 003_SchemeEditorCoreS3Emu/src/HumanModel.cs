@@ -155,7 +155,7 @@ namespace SchemeEditor.CoreS3Emu
         {
             // a new night counts cues afresh
             _remKey = -1; _cuesHeard = 0;
-            _lucidAt = _wakeUntil = -1;
+            _lucidAt = _wakeUntil = _deepUntil = -1;
             _lastHeard = -1e9; LastAnswer = "";
         }
         private const double SignalRateK = 0.6;
