@@ -304,6 +304,7 @@ namespace SchemeEditor.CoreS3Emu
         // пока кнопку прибора на стенде держат мышью, время прибора идёт как
         // обычное; NaN — прежняя скорость не запомнена
         private double _speedBeforePress = double.NaN;
+        private DispatcherTimer _restoreTimer;
 
         // ===== вкладка «Человек у прибора» =====
 
@@ -807,6 +808,7 @@ namespace SchemeEditor.CoreS3Emu
                 btn.PreviewMouseLeftButtonDown += (s, a) =>
                 {
                     btn.CaptureMouse();
+                    if (_restoreTimer != null) _restoreTimer.Stop();
                     // Time is first brought back to normal speed, so a press made during fast time
                     // lasts as long on the device as under the mouse.
                     SlowDownForPress();
@@ -853,6 +855,7 @@ namespace SchemeEditor.CoreS3Emu
             // only then, so a press within those 800 ms still finds it set and keeps the original
             // value.
             var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(800) };
+            _restoreTimer = timer;
             timer.Tick += (a, b) =>
             {
                 timer.Stop();
@@ -893,6 +896,8 @@ namespace SchemeEditor.CoreS3Emu
                 e.Human.Snore = old.Snore;
                 e.Human.SdCard = old.SdCard;
                 e.Human.Scenario = old.Scenario;
+                e.Human.OnBody = old.OnBody;
+                e.Human.AnswersCues = old.AnswersCues;
             }
             if (e != null)
             {
