@@ -468,6 +468,7 @@ namespace SchemeEditor.Esp32Emu
             if (_emu == null) return;
             lock (_lock)
             {
+                if (_emu == null) return;
                 // The processor counts as powered only above 2.6 V between Rail and Gnd.
                 double v = c.V(Rail) - c.V(Gnd);
                 bool powered = v > 2.6;
