@@ -524,13 +524,14 @@ namespace SchemeEditor.Esp32Emu
 
         #endregion
         /// <summary>
-        /// Decodes the native byte count directly; a negative count gives an empty string.
+        /// Decodes the native byte count clamped to the buffer less its closing NUL, as NetStatus does;
+        /// a negative count gives an empty string.
         /// </summary>
         public string DumpCpu(int core)
         {
             var buf = new byte[2048];
             int n = esp32emu_dump_cpu(_h, core, buf, buf.Length);
-            return Encoding.UTF8.GetString(buf, 0, Math.Max(0, n));
+            return Encoding.UTF8.GetString(buf, 0, Math.Max(0, Math.Min(n, buf.Length - 1)));
         }
 
         /// <summary>
