@@ -480,11 +480,12 @@ namespace SchemeEditor.Esp32Emu
 
         private void RefreshPins(EmulatedEsp32 e)
         {
-            // Sorted by GPIO for a stable order; rows are reused by index and only added when the
-            // list is longer than before.
+            // Sorted by GPIO for a stable order; rows are reused by index, added when the list is
+            // longer than before and removed when it is shorter.
             var list = e.PinList.OrderBy(p => p.Gpio).ToList();
             while (_pins.Children.Count < list.Count) _pins.Children.Add(new TextBlock
             { FontFamily = new System.Windows.Media.FontFamily("Consolas"), FontSize = 12.5, Margin = new Thickness(0, 1, 0, 1) });
+            while (_pins.Children.Count > list.Count) _pins.Children.RemoveAt(_pins.Children.Count - 1);
             for (int i = 0; i < list.Count; i++)
             {
                 var pn = list[i];
