@@ -465,6 +465,7 @@ namespace SchemeEditor.ArduinoEmu
 
             lock (_lock)
             {
+                if (_emu == null) return;
                 if (_eraseEeprom)
                 {
                     _eraseEeprom = false;
