@@ -77,7 +77,7 @@ namespace SchemeEditor.View.Bench
                 // square wave the signal goes high above 3 V and low below 2 V, so noise near 2.5
                 // V does not add false edges.
                 double mid = (s.Min + s.Max) / 2, hyst = (s.Max - s.Min) * 0.1;
-                bool high = false;
+                bool high = false, seen = false;
                 double rise0 = double.NaN, rise1 = double.NaN, highTime = 0, lastRise = double.NaN, pendHigh = 0;
                 int periods = 0;
                 for (int k = 0; k < buf.Count; k++)
@@ -86,6 +86,9 @@ namespace SchemeEditor.View.Bench
                     double v = ch.Avg[i];
                     if (double.IsNaN(v)) continue;
                     double tt = buf.Time[i];
+                    // The first column only sets the level: a tape that starts high has no rise
+                    // at its start.
+                    if (!seen) { seen = true; high = v > mid + hyst; continue; }
                     // The first rise only sets rise0, and each later rise adds one period. With
                     // rises at 0, 1, 2 and 3 ms there are 3 periods over 3 ms, giving 1000 Hz.
                     if (!high && v > mid + hyst) { high = true; if (double.IsNaN(rise0)) rise0 = tt; else { periods++; rise1 = tt; highTime += pendHigh; pendHigh = 0; } lastRise = tt; }
