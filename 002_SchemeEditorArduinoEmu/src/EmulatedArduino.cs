@@ -692,6 +692,7 @@ namespace SchemeEditor.ArduinoEmu
             Headless.Save(this);
             Stop("стенд остановлен");
             ArduinoWindow.Detach(this);
+            EmuDump.Untrack(this);
         }
     }
 

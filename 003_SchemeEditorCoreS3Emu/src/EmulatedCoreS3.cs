@@ -411,6 +411,7 @@ namespace SchemeEditor.CoreS3Emu
             lock (_lock) { if (_native != null) HeadlessDump.Save(this, _native); }
             Stop("стенд остановлен");
             ScreenWindow.Detach(this);
+            EmuDump.Untrack(this);
         }
     }
 }

@@ -699,6 +699,7 @@ namespace SchemeEditor.Esp32Emu
             // Stop saves the flash before the emulator is released.
             Stop("стенд остановлен");
             Esp32Window.Detach(this);
+            EmuDump.Untrack(this);
         }
     }
 

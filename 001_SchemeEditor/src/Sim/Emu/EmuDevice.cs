@@ -278,7 +278,7 @@ namespace SchemeEditor.Sim.Emu
             }
         }
 
-        internal static void Untrack(IDisposable emulator)
+        public static void Untrack(IDisposable emulator)
         {
             lock (Live) { Live.Remove(emulator); }
         }
