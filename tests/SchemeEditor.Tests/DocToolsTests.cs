@@ -1,7 +1,8 @@
 /*
  * Tests of the document tools' paths that need no WPF: the parts catalogue's search with words and
  * column filters over a temporary Parts folder, a supplier table imported into the catalogue layout
- * and found again by the reloaded catalogue, and SExpr.Parse on a KiCad symbol file read as the
+ * and found again by the reloaded catalogue (with columns set to «параметр», a header holding the
+ * separator and a micro value), and SExpr.Parse on a KiCad symbol file read as the
  * library import reads it.
  */
 using System;
@@ -100,6 +101,28 @@ namespace SchemeEditor.Tests
             Assert.Equal("0.12", p.Price);
             Assert.Equal("MLCC 50V", p.Description);
             Assert.Equal("1n", p.Parameters["Cap"]);
+        }
+
+        [Fact]
+        public void ImportKeepsColumnsSetToParameterAndHeadersWithTheSeparator()
+        {
+            string src = Write("in/shop.txt", "Part No\tDescription\tЕмкость; мкФ\tNote\n"
+                + "K50\tэлектролит\t4,7мк\tx1\n");
+            Dictionary<string, string> map = new Dictionary<string, string>();
+            map["Part No"] = "part";
+            // A header the catalogue knows, set by hand to stay a column of its own.
+            map["Description"] = "параметр";
+            map["Емкость; мкФ"] = "параметр";
+            map["Note"] = "параметр";
+            Assert.Equal(1, PartsCatalog.ImportTable(src, Path.Combine(_dir, "Parts", "shop.csv"), map, "cap-polar", "ACME"));
+
+            PartsCatalog cat = new PartsCatalog();
+            cat.Load(Path.Combine(_dir, "Parts"));
+            // "4,7мк" is micro, so it is below a milli.
+            Part p = cat.Search("Емкость<1m", 10, CancellationToken.None).Single();
+            Assert.Equal("электролит", p.Description);
+            Assert.Equal("4,7мк", p.Parameters["Емкость; мкФ"]);
+            Assert.Equal("x1", p.Parameters["Note"]);
         }
 
         [Fact]

@@ -1,7 +1,7 @@
 /*
  * Engine tests through the simulator's own API: a DC operating point with a diode, an RC charge in
- * a transient run, LogicBlock outputs driven from the committed logic levels, and a switching
- * converter powering up from zero.
+ * a transient run, LogicBlock outputs driven from the committed logic levels, a switching
+ * converter powering up from zero, and a frequency meter counting again after a restart.
  */
 using System;
 using SchemeEditor.Sim;
@@ -117,6 +117,30 @@ namespace SchemeEditor.Tests
             Assert.True(e.BeginTransient(false));
             while (e.Time < 1e-2) Assert.True(e.Step(), e.LastError);
             Assert.InRange(e.V(o), 4.99, 5.01);
+        }
+
+        /// <summary>
+        /// The run stops on a crest, so the meter's edge state is high when the bench restarts;
+        /// the second run must still count the rise it starts with.
+        /// </summary>
+        [Fact]
+        public void FrequencyMeterCountsTheSameRisesAfterARestart()
+        {
+            var c = new SimCircuit();
+            int a = c.AddNode("a");
+            c.Add(new VoltageSourceElement(a, 0, new SineWave(0, 1, 1000), 0));
+            var fm = new FrequencyMeter(a, 0);
+            c.Add(fm);
+            var e = new SimEngine(c);
+            long[] counts = new long[2];
+            for (int run = 0; run < 2; run++)
+            {
+                Assert.True(e.BeginTransient(false));
+                while (e.Time < 2.25e-3) Assert.True(e.Step(), e.LastError);
+                counts[run] = fm.Count;
+            }
+            Assert.Equal(3, counts[0]);
+            Assert.Equal(counts[0], counts[1]);
         }
     }
 }

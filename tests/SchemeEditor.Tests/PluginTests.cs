@@ -1,7 +1,9 @@
 /*
  * Plugin logic that needs neither WPF nor the native emulators: the avrdude plan for every Arduino
- * board (ArduinoFlasher.MakePlan), the esptool plan for merged and split ESP32-S3 images
- * (FirmwareFlasher.Plan), and the SDK thermistor's resistance at two temperatures on the engine.
+ * board (ArduinoFlasher.MakePlan), the copy of a firmware file into the Arduino firmware folder
+ * (ArduinoFirmware.CopyToEditor), the esptool plan for merged and split ESP32-S3 images
+ * (FirmwareFlasher.Plan), the sketch cache key following every edit of a sketch
+ * (EmuFirmware.SketchKey), and the SDK thermistor's resistance at two temperatures on the engine.
  */
 using System;
 using System.Collections.Generic;
@@ -9,6 +11,7 @@ using System.IO;
 using SchemeEditor.ArduinoEmu;
 using SchemeEditor.Esp32Emu;
 using SchemeEditor.Sim;
+using SchemeEditor.Sim.Emu;
 using SdkExamples;
 using Xunit;
 
@@ -80,6 +83,25 @@ namespace SchemeEditor.Tests
         }
 
         [Fact]
+        public void ArduinoCopyToEditorReplacesAnOlderCopyOfABin()
+        {
+            InTemp(dir =>
+            {
+                string name = "copy-" + Guid.NewGuid().ToString("N") + ".bin";
+                string kept = Path.Combine(ArduinoFirmware.FirmwareFolder, name);
+                try
+                {
+                    string src = Put(dir, name, 1);
+                    Assert.Equal(kept, ArduinoFirmware.CopyToEditor(src));
+                    Put(dir, name, 2);                                                  // rebuilt
+                    Assert.Equal(kept, ArduinoFirmware.CopyToEditor(src));
+                    Assert.Equal(2, File.ReadAllBytes(kept)[0]);
+                }
+                finally { File.Delete(kept); }
+            });
+        }
+
+        [Fact]
         public void Esp32FlashPlanWritesAMergedImageAloneFromZero()
         {
             InTemp(dir =>
@@ -129,6 +151,25 @@ namespace SchemeEditor.Tests
                 Assert.Contains(".elf", error);
                 Assert.Null(FirmwareFlasher.Plan(Path.Combine(dir, "none.bin"), out error));
                 Assert.Equal("образ прошивки не найден", error);
+            });
+        }
+
+        [Fact]
+        public void SketchKeyChangesWhenAnyOfTheSketchSourcesIsEdited()
+        {
+            // SketchFolder takes "Blink.INO" as a sketch, so an edit of it must give a new build.
+            InTemp(dir =>
+            {
+                string ino = Path.Combine(dir, "Blink.INO");
+                File.WriteAllText(ino, "void setup() {}\nvoid loop() {}\n");
+                Assert.Equal(dir, EmuFirmware.SketchFolder(ino));
+                string key = EmuFirmware.SketchKey(dir, "arduino:avr:uno\n", null);
+                File.AppendAllText(ino, "int x;\n");
+                string edited = EmuFirmware.SketchKey(dir, "arduino:avr:uno\n", null);
+                Assert.NotEqual(key, edited);
+                // A header the sketch includes counts as much as the sketch itself.
+                File.WriteAllText(Path.Combine(dir, "pins.hpp"), "#define LED 13\n");
+                Assert.NotEqual(edited, EmuFirmware.SketchKey(dir, "arduino:avr:uno\n", null));
             });
         }
 

@@ -1,7 +1,8 @@
 /*
  * Tests for the slips mended under issue [slips]: a linear circuit whose first Newton pass is
  * clamped, a non-polar PowerLoad fed with either sign, a gated PowerLoad with its control on
- * ground, and part markings that contain a shorter marking of another family.
+ * ground, part markings that contain a shorter marking of another family and spelled-out units
+ * in values.
  */
 using SchemeEditor.Sim;
 using Xunit;
@@ -74,6 +75,15 @@ namespace SchemeEditor.Tests
             Assert.Equal("1N4148", SimParts.Diode("1SS133", "").Name);
             Assert.Equal("1N4148", SimParts.Diode("1SS355", "").Name);
             Assert.Equal(19, SimParts.Fet("IRF5305", true, false, false).MaxId);
+        }
+
+        [Fact]
+        public void SpelledOutUnitsKeepTheirUnitAndScale()
+        {
+            Assert.Equal(5, SimValue.ParseUnit("5 ватт", "W", 0));
+            Assert.Equal(50, SimValue.ParseUnit("50 Герц", "Hz", 0));
+            Assert.Equal(0.01, SimValue.ParseUnit("10 мГенри", "H", 0), 9);
+            Assert.Equal(2, SimValue.Parse("2 Генри", 0));
         }
     }
 }
