@@ -465,6 +465,7 @@ namespace SchemeEditor.ArduinoEmu
 
             lock (_lock)
             {
+                if (_emu == null) return;
                 if (_eraseEeprom)
                 {
                     _eraseEeprom = false;
@@ -691,6 +692,7 @@ namespace SchemeEditor.ArduinoEmu
             Headless.Save(this);
             Stop("стенд остановлен");
             ArduinoWindow.Detach(this);
+            EmuDump.Untrack(this);
         }
     }
 

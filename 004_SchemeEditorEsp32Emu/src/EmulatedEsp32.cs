@@ -468,6 +468,7 @@ namespace SchemeEditor.Esp32Emu
             if (_emu == null) return;
             lock (_lock)
             {
+                if (_emu == null) return;
                 // The processor counts as powered only above 2.6 V between Rail and Gnd.
                 double v = c.V(Rail) - c.V(Gnd);
                 bool powered = v > 2.6;
@@ -698,6 +699,7 @@ namespace SchemeEditor.Esp32Emu
             // Stop saves the flash before the emulator is released.
             Stop("стенд остановлен");
             Esp32Window.Detach(this);
+            EmuDump.Untrack(this);
         }
     }
 
