@@ -13,14 +13,14 @@ using System.Collections.Generic;
 namespace SchemeEditor.Sim
 {
     // ------------------------------------------------------------------
-    // Источники сигналов (п.52): форма напряжения v(t) задаётся функцией
+    // Источники сигналов: форма напряжения v(t) задаётся функцией
     // времени. На каждом шаге источник стампует линейное уравнение
     // Vp - I·Rint = v(t) через ветвь.
     // Форма также сообщает точки разрыва (NextBreak) для
     // импульсных сигналов.
     // ------------------------------------------------------------------
 
-    /// <summary>Форма напряжения источника (п.52).</summary>
+    /// <summary>Форма напряжения источника.</summary>
     public abstract class Waveform
     {
         /// <summary>Мгновенное напряжение, В; t в секундах.</summary>
@@ -43,7 +43,7 @@ namespace SchemeEditor.Sim
         public override double At(double t, SimContext c) => Value;
     }
 
-    /// <summary>v(t) = Offset + Amplitude·sin(2·pi·Freq·t + PhaseDeg·pi/180) (п.52).</summary>
+    /// <summary>v(t) = Offset + Amplitude·sin(2·pi·Freq·t + PhaseDeg·pi/180).</summary>
     public sealed class SineWave : Waveform
     {
         public double Offset, Amplitude, Freq, PhaseDeg;
@@ -62,7 +62,7 @@ namespace SchemeEditor.Sim
     }
 
     /// <summary>Периодический импульсный сигнал Low/High с линейными фронтами
-    /// длительностью Edge (п.52).</summary>
+    /// длительностью Edge.</summary>
     public sealed class PulseWave : Waveform
     {
         public double Low, High, Period;
@@ -114,7 +114,7 @@ namespace SchemeEditor.Sim
         public override double Frequency => Period > 0 ? 1.0 / Period : 0;
     }
 
-    /// <summary>АМ-наводка (п.55): A(t)·sin(2·pi·Fc·t), где A(t) — амплитуда
+    /// <summary>АМ-наводка: A(t)·sin(2·pi·Fc·t), где A(t) — амплитуда
     /// наводки, промодулированная тоном звукового диапазона.</summary>
     public sealed class AmWave : Waveform
     {
@@ -140,8 +140,8 @@ namespace SchemeEditor.Sim
     }
 
     /// <summary>
-    /// Источник напряжения с внутренним сопротивлением Rint и формой v(t)
-    /// (п.52); с IsBattery — батарейка (п.56).
+    /// Источник напряжения с внутренним сопротивлением Rint и формой v(t);
+    /// с IsBattery — батарейка.
     /// </summary>
     public class VoltageSourceElement : TwoTerminal
     {
@@ -156,7 +156,7 @@ namespace SchemeEditor.Sim
         public bool IsBattery;
         /// <summary>Ёмкость батареи, А·ч.</summary>
         public double CapacityAh;
-        /// <summary>Макс. ток, А (для п.56).</summary>
+        /// <summary>Макс. ток, А.</summary>
         public double MaxCurrent;
 
         public VoltageSourceElement(int plus, int minus, Waveform w, double rint)
@@ -185,7 +185,7 @@ namespace SchemeEditor.Sim
         public override double NextBreak(double t) => Wave.NextBreak(t);
     }
 
-    /// <summary>Источник тока (п.52): ток I(t) задаётся формой.</summary>
+    /// <summary>Источник тока: ток I(t) задаётся формой.</summary>
     public sealed class CurrentSourceElement : TwoTerminal
     {
         public Waveform Wave;
@@ -209,12 +209,12 @@ namespace SchemeEditor.Sim
     }
 
     // ------------------------------------------------------------------
-    // Микрофон (п.57): ток
+    // Микрофон: ток
     // I = Bias·(1+m·sin(2·pi·F·t))·tanh(max(0,Vd)/0.3) + Vd·1e-7,
     // где уровень m и тон F берутся из окружения.
     // ------------------------------------------------------------------
 
-    /// <summary>Микрофон (п.57): ток, модулированный тоном.</summary>
+    /// <summary>Микрофон: ток, модулированный тоном.</summary>
     public sealed class MicrophoneElement : BehavioralElement
     {
         /// <summary>Ток смещения, А.</summary>
@@ -244,9 +244,9 @@ namespace SchemeEditor.Sim
 
 
     // ------------------------------------------------------------------
-    // Ручной выключатель / кнопка (п.59–61). Сопротивление контактов:
+    // Ручной выключатель / кнопка. Сопротивление контактов:
     // замкнутый 20 мОм, разомкнутый 10^9 Ом.
-    // Кнопка пружинная (п.60): без удерживания возвращается в выкл —
+    // Кнопка пружинная: без удерживания возвращается в выкл —
     // Momentary.
     // ------------------------------------------------------------------
 
@@ -263,7 +263,7 @@ namespace SchemeEditor.Sim
         public Contact(int a, int b, int mask) { A = a; B = b; ClosedMask = mask; }
     }
 
-    /// <summary>Ручной переключатель/кнопка (п.59–60): состояние задаётся пользователем.</summary>
+    /// <summary>Ручной переключатель/кнопка: состояние задаётся пользователем.</summary>
     public sealed class ManualSwitch : SimElement, ISwitchable
     {
         /// <summary>Список пар контактов.</summary>
@@ -276,7 +276,7 @@ namespace SchemeEditor.Sim
         public int Count = 2;
         /// <summary>Имена состояний.</summary>
         public string[] Names = { "выкл", "вкл" };
-        /// <summary>Пружинная кнопка (п.60): возвращается в выкл без удержания.</summary>
+        /// <summary>Пружинная кнопка: возвращается в выкл без удержания.</summary>
         public bool IsButton;
 
         private int _state;
@@ -340,12 +340,12 @@ namespace SchemeEditor.Sim
 
 
     // ------------------------------------------------------------------
-    // Реле (п.62): обмотка — катушка индуктивности с сопротивлением CoilR;
+    // Реле: обмотка — катушка индуктивности с сопротивлением CoilR;
     // срабатывание/отпускание — события EventPending/CommitEvent, контакты —
     // переключаемые сопротивления.
     // ------------------------------------------------------------------
 
-    /// <summary>Реле (п.62): катушка + контакты с гистерезисным срабатыванием.</summary>
+    /// <summary>Реле: катушка + контакты с гистерезисным срабатыванием.</summary>
     public sealed class Relay : SimElement
     {
         /// <summary>Контакты.</summary>
@@ -432,20 +432,20 @@ namespace SchemeEditor.Sim
     }
 
     // ------------------------------------------------------------------
-    // Предохранитель (п.63): плавкая вставка. Тепловой интегратор Heat
+    // Предохранитель: плавкая вставка. Тепловой интегратор Heat
     // растёт как (I/Iном)² − 1; перегорание — событие.
     // Самовосстанавливающийся (Resettable) остывает и снова включается.
     // ------------------------------------------------------------------
 
-    /// <summary>Предохранитель (п.63): плавкая вставка; обрыв цепи при перегреве.</summary>
+    /// <summary>Предохранитель: плавкая вставка; обрыв цепи при перегреве.</summary>
     public sealed class Fuse : TwoTerminal, ISwitchable
     {
         public double Rating = 1.0;
         public double R = 0.05;
         public double MeltTime = 0.5;       // порог нагрева для перегорания
         public bool Blown;
-        public bool Resettable;             // самовосстанавливающийся (п.63)
-        public bool Manual;                 // предохранитель-выключатель (п.63)
+        public bool Resettable;             // самовосстанавливающийся
+        public bool Manual;                 // предохранитель-выключатель
         public bool ManualOff;
         /// <summary>
         /// The integral of (I/Rating)² − 1 over time, floored at 0, so it grows only above the
@@ -514,7 +514,7 @@ namespace SchemeEditor.Sim
             return false;
         }
 
-        /// <summary>Замена вставки (п.63).</summary>
+        /// <summary>Замена вставки.</summary>
         public void Replace() { Blown = false; Heat = 0; PeakRatio = 0; }
 
         /// <summary>
@@ -531,11 +531,11 @@ namespace SchemeEditor.Sim
     }
 
     // ------------------------------------------------------------------
-    // УЗО (п.64): сумма токов через полюса — дифференциальный ток утечки;
+    // УЗО: сумма токов через полюса — дифференциальный ток утечки;
     // при превышении Trip (30 мА) автомат отключается.
     // ------------------------------------------------------------------
 
-    /// <summary>Автомат защиты от утечки (п.64): отключается при токе утечки выше порога.</summary>
+    /// <summary>Автомат защиты от утечки: отключается при токе утечки выше порога.</summary>
     public sealed class ResidualBreaker : SimElement, ISwitchable
     {
         /// <summary>
@@ -586,12 +586,12 @@ namespace SchemeEditor.Sim
     }
 
     // ------------------------------------------------------------------
-    // Группа контактов (п.61): несколько переключателей на одном валу;
+    // Группа контактов: несколько переключателей на одном валу;
     // переключение группы задаёт состояние всем участникам. Сама в схему
     // не входит.
     // ------------------------------------------------------------------
 
-    /// <summary>Группа контактов (п.61): задаёт состояние всем участникам.</summary>
+    /// <summary>Группа контактов: задаёт состояние всем участникам.</summary>
     public sealed class Gang : ISwitchable
     {
         /// <summary>
