@@ -224,7 +224,7 @@ namespace SchemeEditor.CoreS3Emu
         public const string EnvVar = "SCHEMEEDITOR_EMU_DUMP";
         public static string Folder { get { return EmuDump.Folder(EnvVar); } }
 
-        /// <summary>#107: a scenario "seconds:+button|-button|!reset" — presses without a window.</summary>
+        /// <summary>A scenario "seconds:+button|-button|!reset" — presses without a window.</summary>
         public static List<KeyValuePair<double, string>> Script()
         {
             // Reads SCHEMEEDITOR_EMU_SCRIPT as ';'-separated "seconds:action" entries;

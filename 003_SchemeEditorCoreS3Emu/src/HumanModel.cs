@@ -11,7 +11,7 @@ using SchemeEditor.Sim;
 
 namespace SchemeEditor.CoreS3Emu
 {
-    /// <summary>A sleeping person (#12): breathing, sleep stages, heartbeat and eye movement.</summary>
+    /// <summary>A sleeping person: breathing, sleep stages, heartbeat and eye movement.</summary>
     public sealed class HumanModel
     {
         // ---- inputs --------------------------------------------------
@@ -21,7 +21,7 @@ namespace SchemeEditor.CoreS3Emu
         public double RoomDb = 32;
         public double TemperatureC = 24;
         public bool SdCard = true;
-        public bool AnswersCues = true;      // #110: "sleeps through" = false
+        public bool AnswersCues = true;      // "sleeps through" = false
         public bool OnBody = true;           // sensor worn
         public bool Snore;
         public string LastAnswer = "";
@@ -119,7 +119,7 @@ namespace SchemeEditor.CoreS3Emu
         }
         private double _deepUntil = -1;
 
-        /// <summary>#112: a cue heard during REM sleep. In the third cycle the third cue wakes the man;
+        /// <summary>A cue heard during REM sleep. In the third cycle the third cue wakes the man;
         /// from the fourth cycle on the second cue brings a lucid signal a few seconds later.</summary>
         public void HearCue(double loud)
         {

@@ -13,7 +13,7 @@ using SchemeEditor.Sim;
 namespace SchemeEditor.CoreS3Emu
 {
     // =======================================================================
-    // I2C units plugged into the Grove ports (#14)
+    // I2C units plugged into the Grove ports
     // =======================================================================
     public abstract class I2cModule
     {
@@ -54,7 +54,7 @@ namespace SchemeEditor.CoreS3Emu
         }
     }
 
-    /// <summary>MAX30102 pulse oximeter, #111/#112 driven off the night model.</summary>
+    /// <summary>MAX30102 pulse oximeter, driven off the night model.</summary>
     public sealed class Max30102Module : I2cModule
     {
         // registers of the real chip
