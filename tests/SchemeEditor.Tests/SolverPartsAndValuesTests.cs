@@ -1,5 +1,5 @@
 /*
- * Tests for the slips mended under issue [slips]: a linear circuit whose first Newton pass is
+ * Solver, power load, part marking and value tests: a linear circuit whose first Newton pass is
  * clamped, a non-polar PowerLoad fed with either sign, a gated PowerLoad with its control on
  * ground, part markings that contain a shorter marking of another family and spelled-out units
  * in values.
@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SchemeEditor.Tests
 {
-    public class SlipsTests
+    public class SolverPartsAndValuesTests
     {
         [Fact]
         public void ResistiveDividerSolvesExactlyEvenWhenTheFirstPassIsClamped()
