@@ -13,7 +13,7 @@ namespace SchemeEditor.Sim;
 public enum LogicKind
 {
     And, Or, Not, Nand, Nor, Xor, Xnor, Buffer, Buffer3, Isolator, SchmittInv,
-    /// <summary>Rising-edge D flip-flop (inputs: D, CLK, SET, RESET; outputs: Q, Q̅).</summary>
+    /// <summary>Rising-edge D flip-flop (inputs: D, CLK, RESET, SET; outputs: Q, Q̅).</summary>
     DFlipFlop,
     /// <summary>JK flip-flop (inputs: J, CLK, K, RESET).</summary>
     JKFlipFlop,
@@ -262,13 +262,13 @@ public sealed class LogicBlock : BehavioralElement
                 break;
             case LogicKind.DFlipFlop:
             {
-                // In: D CLK SET RESET; Out Q Q̅. Edge-triggered with async set/reset.
+                // In: D CLK RESET SET; Out Q Q̅. Edge-triggered with async set/reset.
                 bool q = (state & 1) != 0;
-                // SET is tested before RESET, and both override the clock; with neither active, Q
+                // RESET is tested before SET, and both override the clock; with neither active, Q
                 // takes D only on a rising CLK.
-                bool set = nIn > 2 && now[2], rst = nIn > 3 && now[3];
-                if (set) q = false;
-                else if (rst) q = true;
+                bool rst = nIn > 2 && now[2], set = nIn > 3 && now[3];
+                if (rst) q = false;
+                else if (set) q = true;
                 else if (Rise(now, prev, 1)) q = now[0];
                 newState = q ? 1 : 0;
                 SetQ(o, q); break;
