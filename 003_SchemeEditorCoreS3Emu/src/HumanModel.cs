@@ -105,7 +105,7 @@ namespace SchemeEditor.CoreS3Emu
             if (!OnBody) Depth = 0.02;         // sensor depends on whether it is there at all
         }
         /// <summary>
-        /// Depth is divided by SignalRateK so the default slider of 0.6 passes a stage's depth
+        /// Depth is divided by 0.6 so the default slider of 0.6 passes a stage's depth
         /// unchanged: 0.70 × 0.6 / 0.6 = 0.70.
         /// </summary>
         private void Set(string stage, int cycle, double rateK, double depth, double moves,
@@ -113,7 +113,7 @@ namespace SchemeEditor.CoreS3Emu
         {
             Stage = stage; Cycle = cycle;
             Rate = BreathRate * rateK;
-            Depth = depth * BreathDepth / SignalRateK;  // scaled to the slider
+            Depth = depth * BreathDepth / 0.6;  // scaled to the slider
             Moves = moves; Irregularity = irr; HeartRate = _hr0 * hrK;
             RsaDepth = irr > 0.3 ? 0.03 : 0.05;   // REM: the heart follows the breath less
         }
@@ -178,7 +178,7 @@ namespace SchemeEditor.CoreS3Emu
             {
                 _bPhase -= Math.Floor(_bPhase);
                 double irr = Math.Max(0, Math.Min(1, Irregularity));
-                _bPeriodK = Math.Max(0.45, Math.Min(1.9, 1 + irr * SignalRateK * Gauss()));
+                _bPeriodK = Math.Max(0.45, Math.Min(1.9, 1 + irr * 0.6 * Gauss()));
                 _bAmp = Math.Max(0.3, 1 + irr * 0.5 * Gauss());
             }
             return _bPhase;
@@ -196,7 +196,7 @@ namespace SchemeEditor.CoreS3Emu
         {
             // Follows ChestDepth, so it keeps working off the body; at depth 0.6 it swings ±0.12
             // times the breath's amplitude.
-            return 0.12 * Math.Max(0, ChestDepth) / SignalRateK * _bAmp * Math.Sin(2 * Math.PI * breathPhase);
+            return 0.12 * Math.Max(0, ChestDepth) / 0.6 * _bAmp * Math.Sin(2 * Math.PI * breathPhase);
         }
         public double InstantHeartRate(double breathPhase)
         {
@@ -224,7 +224,7 @@ namespace SchemeEditor.CoreS3Emu
             {
                 double glance = _eyeRnd.NextDouble() * 2 - 1;
                 if (rem) { _eyeTarget = glance; _nextSaccade = t + 0.25 + _eyeRnd.NextDouble() * (_eyeRnd.NextDouble() < 0.25 ? 5 : 0.8); }
-                else if (light) { _eyeTarget = glance * 0.7; _nextSaccade = t + SignalRateK + _eyeRnd.NextDouble() * 2.5; }
+                else if (light) { _eyeTarget = glance * 0.7; _nextSaccade = t + 0.6 + _eyeRnd.NextDouble() * 2.5; }
                 else if (deep) { _eyeTarget = 0; _nextSaccade = t + 5; }
                 else { _eyeTarget = glance * 0.3; _nextSaccade = t + 6 + _eyeRnd.NextDouble() * 10; }
             }
