@@ -135,9 +135,9 @@ namespace SchemeEditor.ArduinoEmu
         }
 
         /// <summary>
-        /// Параметры прошивки по номеру платы. board: 0 Uno · 1 Uno клон (115200) · 2 Uno клон (57600) ·
-        /// 3 Nano со старым загрузчиком · 4 Mega 2560 · 5 Leonardo · 6 Micro.
-        /// oldBootloader выбирает 57600 вместо 115200 для платы 1.
+        /// Параметры прошивки по номеру платы. board: 0 Uno · 1 Nano · 2 Pro Mini 5 В ·
+        /// 3 Pro Mini 3.3 В · 4 Mega 2560 · 5 Leonardo · 6 Micro.
+        /// oldBootloader выбирает 57600 вместо 115200 для платы 1 (Nano со старым загрузчиком).
         /// </summary>
         public static Plan MakePlan(int board, string file, bool oldBootloader, out string error)
         {
