@@ -230,7 +230,7 @@ namespace SchemeEditor.View.Bench
             s.Rms = Math.Sqrt(sq / n);
             // Edges need to pass ±10% of the swing around the midpoint, so noise near the midpoint
             // adds no extra edges.
-            double mid = (s.Min + s.Max) / 2, amp = (s.Max - s.Min) * 0.1;
+            double mid = (s.Min + s.Max) / 2, hyst = (s.Max - s.Min) * 0.1;
             if (s.Max - s.Min < 1e-6) return s;   // ровная дорожка — не сигнал
             // частота и заполнение по восходящим переходам через средину
             bool up = false, seen = false;
@@ -241,8 +241,8 @@ namespace SchemeEditor.View.Bench
             {
                 if (tr.T[i] < lo || tr.T[i] > hi || double.IsNaN(tr.Avg[i])) continue;
                 double v = tr.Avg[i];
-                if (!seen) { seen = true; up = v > mid + amp; continue; }
-                if (!up && v > mid + amp)
+                if (!seen) { seen = true; up = v > mid + hyst; continue; }
+                if (!up && v > mid + hyst)
                 {
                     up = true;
                     // The first rising edge only marks the start; each later one adds a period,
@@ -250,7 +250,7 @@ namespace SchemeEditor.View.Bench
                     if (double.IsNaN(first)) first = tr.T[i]; else { edges++; last = tr.T[i]; high += pend; }
                     lastEdge = tr.T[i]; pend = 0;
                 }
-                else if (up && v < mid - amp)
+                else if (up && v < mid - hyst)
                 {
                     up = false;
                     if (!double.IsNaN(lastEdge) && !double.IsNaN(first) && lastEdge >= first)
