@@ -86,19 +86,19 @@ namespace SchemeEditor.View
                     var head = lines[0].TrimStart('\uFEFF').Split(';');
                     // Header names are compared trimmed and ignoring case. "символ" and
                     // "наименование" are required; description and stock are optional.
-                    int cValue = Col(head, "символ"), cName = Col(head, "наименование"),
+                    int cSymbol = Col(head, "символ"), cName = Col(head, "наименование"),
                         cDesc = Col(head, "описание"), cStock = Col(head, "остаток");
-                    if (cValue < 0 || cName < 0) continue;
+                    if (cSymbol < 0 || cName < 0) continue;
                     for (int i = 1; i < lines.Length; i++)
                     {
                         var f = lines[i].Split(';');
                         // A row must reach both required columns and have non-empty symbol and
                         // name fields.
-                        if (f.Length <= Math.Max(cValue, cName) || f[cValue].Length == 0 || f[cName].Length == 0) continue;
+                        if (f.Length <= Math.Max(cSymbol, cName) || f[cSymbol].Length == 0 || f[cName].Length == 0) continue;
                         string canonical;
                         // For example, a row whose symbol is "resistor" is filed under
                         // "res-fixed".
-                        if (!Alias.TryGetValue(f[cValue], out canonical)) canonical = f[cValue];
+                        if (!Alias.TryGetValue(f[cSymbol], out canonical)) canonical = f[cSymbol];
                         List<KitItem> list;
                         if (!map.TryGetValue(canonical, out list)) map[canonical] = list = new List<KitItem>();
                         list.Add(new KitItem
