@@ -57,7 +57,7 @@ namespace SchemeEditor.Model
                 if (net.Pins.Count == 0) continue;
                 // Each issue is tied to the sheet of the net's first sheet entry. If the net has
                 // no sheet entries, the issue carries a null sheet.
-                Sheet conn = net.Sheets.Count > 0 ? net.Sheets[0].Sheet : null;
+                Sheet sheet = net.Sheets.Count > 0 ? net.Sheets[0].Sheet : null;
                 // The default position for net-level issues is the first pin's point on the sheet.
                 Point where = net.Pins.Count > 0 ? PinPoint(net.Pins[0], lib) : new Point();
 
@@ -72,7 +72,7 @@ namespace SchemeEditor.Model
                         {
                             Level = ErcLevel.Warning, Rule = "висящий вывод",
                             Message = "Вывод " + only.Designator + "." + only.Number + " никуда не подключён (цепь " + net.Name + ").",
-                            Sheet = conn, Position = where, Item = only.Component
+                            Sheet = sheet, Position = where, Item = only.Component
                         });
                 }
 
@@ -82,7 +82,7 @@ namespace SchemeEditor.Model
                     {
                         Level = ErcLevel.Error, Rule = "не подключать",
                         Message = "Цепь " + net.Name + " помечена как неподключаемая, но к ней подключено выводов: " + net.Pins.Count + ".",
-                        Sheet = conn, Position = where
+                        Sheet = sheet, Position = where
                     });
 
                 // Вывод с типом «не подключать» на цепи, где кроме него есть другие выводы.
@@ -92,7 +92,7 @@ namespace SchemeEditor.Model
                         {
                             Level = ErcLevel.Error, Rule = "запрещённое подключение",
                             Message = "Вывод " + p.Designator + "." + p.Number + " не должен подключаться, но сидит на цепи " + net.Name + ".",
-                            Sheet = conn, Position = PinPoint(p, lib), Item = p.Component
+                            Sheet = sheet, Position = PinPoint(p, lib), Item = p.Component
                         });
 
                 // Выходы: на одной цепи их больше одного.
@@ -131,7 +131,7 @@ namespace SchemeEditor.Model
                     {
                         Level = ErcLevel.Error, Rule = "два выхода",
                         Message = "На цепи " + net.Name + " встретились выходы: " + Join(drivers) + ".",
-                        Sheet = conn, Position = PinPoint(drivers[0], lib), Item = drivers[0].Component
+                        Sheet = sheet, Position = PinPoint(drivers[0], lib), Item = drivers[0].Component
                     });
 
                 // Выходы питания разных номиналов на одной цепи — конфликт источников.
@@ -150,7 +150,7 @@ namespace SchemeEditor.Model
                         {
                             Level = ErcLevel.Error, Rule = "конфликт питания",
                             Message = "Цепь " + net.Name + " соединяет разные источники питания: " + Join(powerOuts) + ".",
-                            Sheet = conn, Position = PinPoint(powerOuts[0], lib), Item = powerOuts[0].Component
+                            Sheet = sheet, Position = PinPoint(powerOuts[0], lib), Item = powerOuts[0].Component
                         });
                 }
 
@@ -160,7 +160,7 @@ namespace SchemeEditor.Model
                     {
                         Level = ErcLevel.Warning, Rule = "вход без источника",
                         Message = "Цепь " + net.Name + " питает только входы, источника на ней нет.",
-                        Sheet = conn, Position = where
+                        Sheet = sheet, Position = where
                     });
 
                 // Состав шины: провод объявлен частью шины, но в объявлении этого блока его нет.
@@ -176,7 +176,7 @@ namespace SchemeEditor.Model
                         {
                             Level = ErcLevel.Warning, Rule = "состав шины",
                             Message = "Цепь " + net.Name + " подключена к шине " + net.BusName + ", но не входит в её состав.",
-                            Sheet = conn, Position = where
+                            Sheet = sheet, Position = where
                         });
                 }
             }
@@ -192,7 +192,7 @@ namespace SchemeEditor.Model
             var byDesignator = new Dictionary<string, DesignComponent>(StringComparer.CurrentCulture);
             foreach (DesignComponent dc in design.Components)
             {
-                Sheet conn = dc.Instance != null ? dc.Instance.Sheet : null;
+                Sheet sheet = dc.Instance != null ? dc.Instance.Sheet : null;
                 // Component issues point at the first placed unit, or at the origin if no unit is
                 // placed.
                 Point where = dc.Units.Count > 0 ? dc.Units[0].Position : new Point();
@@ -203,7 +203,7 @@ namespace SchemeEditor.Model
                     {
                         Level = ErcLevel.Error, Rule = "без обозначения",
                         Message = "Компонент " + dc.SymbolId + " без обозначения (буквы с номером).",
-                        Sheet = conn, Position = where, Item = dc.Units.Count > 0 ? dc.Units[0] : null
+                        Sheet = sheet, Position = where, Item = dc.Units.Count > 0 ? dc.Units[0] : null
                     });
                     // A component without a designator is reported only once; the duplicate, unit
                     // and value checks are skipped for it.
@@ -216,7 +216,7 @@ namespace SchemeEditor.Model
                     {
                         Level = ErcLevel.Error, Rule = "повтор обозначения",
                         Message = "Обозначение " + dc.Designator + " занято дважды: " + twin.SymbolId + " и " + dc.SymbolId + ".",
-                        Sheet = conn, Position = where, Item = dc.Units.Count > 0 ? dc.Units[0] : null
+                        Sheet = sheet, Position = where, Item = dc.Units.Count > 0 ? dc.Units[0] : null
                     });
                 else
                     byDesignator[dc.Designator] = dc;
@@ -234,7 +234,7 @@ namespace SchemeEditor.Model
                             {
                                 Level = ErcLevel.Error, Rule = "повтор секции",
                                 Message = "Часть " + dc.Designator + ComponentItem.UnitLetter(u.Unit) + " поставлена дважды.",
-                                Sheet = conn, Position = u.Position, Item = u
+                                Sheet = sheet, Position = u.Position, Item = u
                             });
                     }
                     var leftover = new List<string>();
@@ -248,7 +248,7 @@ namespace SchemeEditor.Model
                         {
                             Level = ErcLevel.Info, Rule = "свободные секции",
                             Message = "У " + dc.Designator + " не поставлены секции: " + String.Join(", ", leftover.ToArray()) + " (корпус " + dc.SymbolId + ").",
-                            Sheet = conn, Position = where
+                            Sheet = sheet, Position = where
                         });
                 }
 
@@ -258,7 +258,7 @@ namespace SchemeEditor.Model
                     {
                         Level = ErcLevel.Info, Rule = "без номинала",
                         Message = "У компонента " + dc.Designator + " не задан номинал или тип.",
-                        Sheet = conn, Position = where, Item = dc.Units.Count > 0 ? dc.Units[0] : null
+                        Sheet = sheet, Position = where, Item = dc.Units.Count > 0 ? dc.Units[0] : null
                     });
             }
         }
