@@ -308,11 +308,11 @@ namespace SchemeEditor.Model
                 // the first matching wire in query order is used.
                 foreach (int wi in hash.QueryWires(entry.End, Eps))
                 {
-                    if (wires[wi].WireKind == WireKind.Bus) { busNet = result.Nets[Find2(byRoot, parent, wi, result)]; break; }
+                    if (wires[wi].WireKind == WireKind.Bus) { busNet = result.Nets[NetIndexOfNode(byRoot, parent, wi, result)]; break; }
                 }
                 foreach (int wi in hash.QueryWires(entry.Position, Eps))
                 {
-                    if (wires[wi].WireKind == WireKind.Wire) { wireNet = result.Nets[Find2(byRoot, parent, wi, result)]; break; }
+                    if (wires[wi].WireKind == WireKind.Wire) { wireNet = result.Nets[NetIndexOfNode(byRoot, parent, wi, result)]; break; }
                 }
                 // The wire net takes the bus name only when the bus net already has one; an
                 // unnamed bus leaves the wire net unchanged.
@@ -358,7 +358,7 @@ namespace SchemeEditor.Model
             return net;
         }
 
-        private static int Find2(Dictionary<int, LocalNet> map, int[] parent, int node, SheetConnectivity result)
+        private static int NetIndexOfNode(Dictionary<int, LocalNet> map, int[] parent, int node, SheetConnectivity result)
         {
             return NetFor(map, Find(parent, node), result).Index;
         }
@@ -379,14 +379,14 @@ namespace SchemeEditor.Model
             // Lookup precedence for a point: a wire under it, then a pin at the same rounded
             // point, then a sheet pin within Eps. Only the first hit is used.
             List<int> wireNear = hash.QueryWires(p, Eps);
-            if (wireNear.Count > 0) return result.Nets[Find2(map, parent, wireNear[0], result)];
+            if (wireNear.Count > 0) return result.Nets[NetIndexOfNode(map, parent, wireNear[0], result)];
             List<int> same;
             if (pinAt.TryGetValue(PointKey(p), out same) && same.Count > 0)
-                return result.Nets[Find2(map, parent, nWire + same[0], result)];
+                return result.Nets[NetIndexOfNode(map, parent, nWire + same[0], result)];
             for (int i = 0; i < sheetPins.Count; i++)
             {
                 if (Placement.Near(sheetPins[i].Position, p, Eps))
-                    return result.Nets[Find2(map, parent, nWire + nPin + i, result)];
+                    return result.Nets[NetIndexOfNode(map, parent, nWire + nPin + i, result)];
             }
             return null;
         }
