@@ -469,11 +469,11 @@ namespace SchemeEditor.Svg
             string cmd = t[0];
             if (cmd == "S")
             {
-                double x1 = L(t, 1) * PxPerMil, y1 = -L(t, 2) * PxPerMil;
-                double x2 = L(t, 3) * PxPerMil, y2 = -L(t, 4) * PxPerMil;
+                double x1 = TokenNum(t, 1) * PxPerMil, y1 = -TokenNum(t, 2) * PxPerMil;
+                double x2 = TokenNum(t, 3) * PxPerMil, y2 = -TokenNum(t, 4) * PxPerMil;
                 // The unit comes from the sixth token; 0 means shared by all units and becomes
                 // data-unit="0".
-                int unit = (int)L(t, 5);
+                int unit = (int)TokenNum(t, 5);
                 var rect = new Rect(new Point(x1, y1), new Point(x2, y2));
                 d.Body.AppendFormat(CultureInfo.InvariantCulture,
                     "  <rect x=\"{0}\" y=\"{1}\" width=\"{2}\" height=\"{3}\" fill=\"none\"{4}/>\n",
@@ -487,13 +487,13 @@ namespace SchemeEditor.Svg
                 // "P 2 0 1 10 -50 0 50 0 N" reads (-50,0) and (50,0) mil, i.e. (-10,0) and (10,0)
                 // px. If the line holds fewer pairs than count, the loop stops after the last
                 // complete pair.
-                int count = (int)L(t, 1), unit = (int)L(t, 2);
+                int count = (int)TokenNum(t, 1), unit = (int)TokenNum(t, 2);
                 var sb = new StringBuilder();
                 for (int i = 0; i < count; i++)
                 {
                     int idx = 5 + i * 2;
                     if (idx + 1 >= t.Length) break;
-                    double x = L(t, idx) * PxPerMil, y = -L(t, idx + 1) * PxPerMil;
+                    double x = TokenNum(t, idx) * PxPerMil, y = -TokenNum(t, idx + 1) * PxPerMil;
                     if (sb.Length > 0) sb.Append(' ');
                     sb.Append(SymbolDraft.N(x)).Append(',').Append(SymbolDraft.N(y));
                     d.Grow(x, y);
@@ -504,8 +504,8 @@ namespace SchemeEditor.Svg
             }
             else if (cmd == "C")
             {
-                double x = L(t, 1) * PxPerMil, y = -L(t, 2) * PxPerMil, r = L(t, 3) * PxPerMil;
-                int unit = (int)L(t, 4);
+                double x = TokenNum(t, 1) * PxPerMil, y = -TokenNum(t, 2) * PxPerMil, r = TokenNum(t, 3) * PxPerMil;
+                int unit = (int)TokenNum(t, 4);
                 d.Body.AppendFormat(CultureInfo.InvariantCulture,
                     "  <circle cx=\"{0}\" cy=\"{1}\" r=\"{2}\" fill=\"none\"{3}/>\n",
                     SymbolDraft.N(x), SymbolDraft.N(y), SymbolDraft.N(r), UnitAttr(unit));
@@ -513,15 +513,15 @@ namespace SchemeEditor.Svg
             }
             else if (cmd == "A")
             {
-                double cx = L(t, 1) * PxPerMil, cy = -L(t, 2) * PxPerMil, r = L(t, 3) * PxPerMil;
-                int unit = (int)L(t, 6);
+                double cx = TokenNum(t, 1) * PxPerMil, cy = -TokenNum(t, 2) * PxPerMil, r = TokenNum(t, 3) * PxPerMil;
+                int unit = (int)TokenNum(t, 6);
                 // The endpoints are taken directly from tokens 10 to 13 rather than computed from
                 // the angles.
-                double a1 = L(t, 10) * PxPerMil, a1y = -L(t, 11) * PxPerMil;   // старт
-                double a2 = L(t, 12) * PxPerMil, a2y = -L(t, 13) * PxPerMil;   // конец
+                double a1 = TokenNum(t, 10) * PxPerMil, a1y = -TokenNum(t, 11) * PxPerMil;   // старт
+                double a2 = TokenNum(t, 12) * PxPerMil, a2y = -TokenNum(t, 13) * PxPerMil;   // конец
                 // Angles are stored in tenths of a degree. Start 1800 and end 900 give a span of
                 // -90, which wraps to 270, so the large-arc flag becomes 1.
-                double start = L(t, 4) / 10.0, end = L(t, 5) / 10.0;
+                double start = TokenNum(t, 4) / 10.0, end = TokenNum(t, 5) / 10.0;
                 double span = end - start;
                 while (span < 0) span += 360.0;
                 int large = span > 180.0 ? 1 : 0;
@@ -535,8 +535,8 @@ namespace SchemeEditor.Svg
             }
             else if (cmd == "T")
             {
-                double x = L(t, 2) * PxPerMil, y = -L(t, 3) * PxPerMil;
-                int unit = (int)L(t, 6);
+                double x = TokenNum(t, 2) * PxPerMil, y = -TokenNum(t, 3) * PxPerMil;
+                int unit = (int)TokenNum(t, 6);
                 // The text is the ninth token with quotes removed and each "~" turned into a
                 // space, so "Vcc~A" gives "Vcc A"; empty text emits nothing.
                 string text = t.Length > 8 ? t[8].Trim('"').Replace("~", " ") : "";
@@ -557,12 +557,12 @@ namespace SchemeEditor.Svg
                 pin.Name = t.Length > 1 ? t[1] : "";
                 pin.Number = t.Length > 2 ? t[2] : "";
                 if (pin.Name == "~") pin.Name = pin.Number;
-                double x = L(t, 3) * PxPerMil, y = -L(t, 4) * PxPerMil;
-                double len = L(t, 5) * PxPerMil;
+                double x = TokenNum(t, 3) * PxPerMil, y = -TokenNum(t, 4) * PxPerMil;
+                double len = TokenNum(t, 5) * PxPerMil;
                 string dir = t.Length > 6 ? t[6] : "L";
                 // Without a unit token the pin belongs to unit 1. A unit of 0 is raised to 1 for
                 // the pin itself, while its line still carries data-unit="0".
-                int unit = t.Length > 9 ? (int)L(t, 9) : 1;
+                int unit = t.Length > 9 ? (int)TokenNum(t, 9) : 1;
                 pin.Type = LegacyPinType(t.Length > 11 ? t[11] : "P");
                 pin.Unit = Math.Max(1, unit);
                 pin.X = x; pin.Y = y;
@@ -620,7 +620,7 @@ namespace SchemeEditor.Svg
         /// Parses token i as an invariant-culture number, returning 0 when the index is past the
         /// end or the token is not numeric. Callers cast unit fields to int, which truncates.
         /// </summary>
-        static double L(string[] t, int i)
+        static double TokenNum(string[] t, int i)
         {
             if (i >= t.Length) return 0;
             double v;
