@@ -758,8 +758,8 @@ namespace SchemeEditor.Svg
             foreach (var w in sym.Elements("wire"))
             {
                 // Only the endpoints are read, so each wire becomes a straight line.
-                double x1 = EA(w, "x1") * PxPerMm, y1 = -EA(w, "y1") * PxPerMm;
-                double x2 = EA(w, "x2") * PxPerMm, y2 = -EA(w, "y2") * PxPerMm;
+                double x1 = AttrNum(w, "x1") * PxPerMm, y1 = -AttrNum(w, "y1") * PxPerMm;
+                double x2 = AttrNum(w, "x2") * PxPerMm, y2 = -AttrNum(w, "y2") * PxPerMm;
                 d.Body.AppendFormat(CultureInfo.InvariantCulture,
                     "  <line x1=\"{0}\" y1=\"{1}\" x2=\"{2}\" y2=\"{3}\"{4}/>\n",
                     SymbolDraft.N(x1), SymbolDraft.N(y1), SymbolDraft.N(x2), SymbolDraft.N(y2), unitAttr);
@@ -767,8 +767,8 @@ namespace SchemeEditor.Svg
             }
             foreach (var r in sym.Elements("rectangle"))
             {
-                double x1 = EA(r, "x1") * PxPerMm, y1 = -EA(r, "y1") * PxPerMm;
-                double x2 = EA(r, "x2") * PxPerMm, y2 = -EA(r, "y2") * PxPerMm;
+                double x1 = AttrNum(r, "x1") * PxPerMm, y1 = -AttrNum(r, "y1") * PxPerMm;
+                double x2 = AttrNum(r, "x2") * PxPerMm, y2 = -AttrNum(r, "y2") * PxPerMm;
                 // Rect normalises the corner order as in the KiCad readers; these rectangles are
                 // emitted filled.
                 var rect = new Rect(new Point(x1, y1), new Point(x2, y2));
@@ -780,9 +780,9 @@ namespace SchemeEditor.Svg
             }
             foreach (var c in sym.Elements("circle"))
             {
-                double x = EA(c, "x") * PxPerMm, y = -EA(c, "y") * PxPerMm;
+                double x = AttrNum(c, "x") * PxPerMm, y = -AttrNum(c, "y") * PxPerMm;
                 // Circles are always emitted unfilled.
-                double r = EA(c, "radius") * PxPerMm;
+                double r = AttrNum(c, "radius") * PxPerMm;
                 d.Body.AppendFormat(CultureInfo.InvariantCulture,
                     "  <circle cx=\"{0}\" cy=\"{1}\" r=\"{2}\" fill=\"none\"{3}/>\n",
                     SymbolDraft.N(x), SymbolDraft.N(y), SymbolDraft.N(r), unitAttr);
@@ -794,7 +794,7 @@ namespace SchemeEditor.Svg
                 // The vertices become one filled polygon; only x and y are read from each vertex.
                 foreach (var v in poly.Elements("vertex"))
                 {
-                    double x = EA(v, "x") * PxPerMm, y = -EA(v, "y") * PxPerMm;
+                    double x = AttrNum(v, "x") * PxPerMm, y = -AttrNum(v, "y") * PxPerMm;
                     if (sb.Length > 0) sb.Append(' ');
                     sb.Append(SymbolDraft.N(x)).Append(',').Append(SymbolDraft.N(y));
                     d.Grow(x, y);
@@ -807,9 +807,9 @@ namespace SchemeEditor.Svg
             {
                 string text = t.Value ?? "";
                 if (text.StartsWith(">", StringComparison.Ordinal)) continue;        // имя/значение компонента
-                double x = EA(t, "x") * PxPerMm, y = -EA(t, "y") * PxPerMm;
+                double x = AttrNum(t, "x") * PxPerMm, y = -AttrNum(t, "y") * PxPerMm;
                 // Слишком мелкий шрифт заменяется стандартным размером.
-                double size = EA(t, "size") * PxPerMm;
+                double size = AttrNum(t, "size") * PxPerMm;
                 // Sizes below 4 px are replaced. For example, 1.778 mm gives 14 px and is kept,
                 // while 0.254 mm gives 2 px and becomes 11.
                 if (size < 4) size = 11;
@@ -826,7 +826,7 @@ namespace SchemeEditor.Svg
                 dp.Number = dp.Name;
                 dp.Type = EaglePinType((string)pin.Attribute("direction"));
                 dp.Unit = Math.Max(1, unit);
-                double x = EA(pin, "x") * PxPerMm, y = -EA(pin, "y") * PxPerMm;
+                double x = AttrNum(pin, "x") * PxPerMm, y = -AttrNum(pin, "y") * PxPerMm;
                 // A missing length is treated as middle. point, short and middle map to 0, 20 and
                 // 40 px, and any other value to 60 px.
                 string length = ((string)pin.Attribute("length") ?? "middle").ToLowerInvariant();
@@ -888,7 +888,7 @@ namespace SchemeEditor.Svg
         /// Missing or unreadable attributes read as 0, so an element without coordinates is placed
         /// at the origin.
         /// </summary>
-        static double EA(XElement e, string name)
+        static double AttrNum(XElement e, string name)
         {
             var a = e.Attribute(name);
             double v;
