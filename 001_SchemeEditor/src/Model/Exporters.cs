@@ -19,8 +19,7 @@ namespace SchemeEditor.Model
     public static class Exporters
     {
         /// <summary>
-        /// Written into the KiCad tool field and the EDIF program field; the SPICE header spells
-        /// the same text out on its own.
+        /// Written into the KiCad tool field, the EDIF program field and the SPICE header.
         /// </summary>
         public const string Tool = "SchemeEditor 2.0";
 
@@ -174,7 +173,7 @@ namespace SchemeEditor.Model
             // Lines starting with '*' are comments in SPICE, so the title and timestamp do not
             // affect simulation.
             sb.AppendLine("* " + d.Document.Title);
-            sb.AppendLine("* Выгружено SchemeEditor 2.0 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
+            sb.AppendLine("* Выгружено " + Tool + " " + DateTime.Now.ToString("yyyy-MM-dd HH:mm"));
             sb.AppendLine();
 
             // номер вывода → имя цепи (нормализовано для SPICE); для шаблонов — и имя вывода
