@@ -5,7 +5,7 @@
  * 40 ms DispatcherTimer then drives Tick, which pulls the frame, status, USB output, log notes,
  * audio samples and pin readings from the bound emulator and pushes them into the controls. Input
  * flows the other way: screen touches, wired buttons, power, Wi-Fi and USB lines go into the
- * emulator. Human-model controls write through H(), which falls back to a private model while no
+ * emulator. Human-model controls write through Human(), which falls back to a private model while no
  * emulator is bound, and the speed buttons talk to the active bench controller.
  */
 using System;
@@ -49,7 +49,7 @@ namespace SchemeEditor.CoreS3Emu
         /// </summary>
         private readonly string _key;
         /// <summary>
-        /// Emulator the window shows; Detach does not clear it (only _detached is set), so H() and
+        /// Emulator the window shows; Detach does not clear it (only _detached is set), so Human() and
         /// the control buttons still target the last device until a new one is bound.
         /// </summary>
         private EmulatedCoreS3 _emu;
@@ -641,10 +641,10 @@ namespace SchemeEditor.CoreS3Emu
                 Content = "Всё время одинаково — как задано ползунками ниже",
                 Foreground = Ink, Margin = new Thickness(0, 0, 0, 8)
             };
-            // Every human control writes through H(), so changes made while no emulator is bound
+            // Every human control writes through Human(), so changes made while no emulator is bound
             // land in _orphan.
-            cycles.Checked += (a, b) => H().Scenario = HumanScenario.SleepCycles;
-            manual.Checked += (a, b) => H().Scenario = HumanScenario.Manual;
+            cycles.Checked += (a, b) => Human().Scenario = HumanScenario.SleepCycles;
+            manual.Checked += (a, b) => Human().Scenario = HumanScenario.Manual;
             stack.Children.Add(cycles);
             stack.Children.Add(manual);
 
@@ -655,8 +655,8 @@ namespace SchemeEditor.CoreS3Emu
             };
             // The box is inverted relative to OnBody: checked means the device lies beside the
             // sleeper, so OnBody becomes false.
-            beside.Checked += (a, b) => H().OnBody = false;
-            beside.Unchecked += (a, b) => H().OnBody = true;
+            beside.Checked += (a, b) => Human().OnBody = false;
+            beside.Unchecked += (a, b) => Human().OnBody = true;
             stack.Children.Add(beside);
 
             _humanNow.Margin = new Thickness(0, 0, 0, 8);
@@ -668,7 +668,7 @@ namespace SchemeEditor.CoreS3Emu
                 Padding = new Thickness(14, 6, 14, 6), FontSize = 14,
                 HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 12)
             };
-            lucid.Click += (a, b) => H().LucidSignal();
+            lucid.Click += (a, b) => Human().LucidSignal();
             stack.Children.Add(lucid);
 
             var answers = new CheckBox
@@ -676,8 +676,8 @@ namespace SchemeEditor.CoreS3Emu
                 Content = "сам отвечает на подсказки прибора: 1-я и 2-я фаза сновидений — спит дальше, 3-я — просыпается, с 4-й — осознанный сигнал",
                 IsChecked = true, Foreground = Ink, Margin = new Thickness(0, 0, 0, 12)
             };
-            answers.Checked += (a, b) => H().AnswersCues = true;
-            answers.Unchecked += (a, b) => H().AnswersCues = false;
+            answers.Checked += (a, b) => Human().AnswersCues = true;
+            answers.Unchecked += (a, b) => Human().AnswersCues = false;
             stack.Children.Add(answers);
 
             stack.Children.Add(new TextBlock
@@ -686,16 +686,16 @@ namespace SchemeEditor.CoreS3Emu
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 12), Foreground = Dim
             });
 
-            // Each slider starts from the model's value read through H() when the tab is built and
+            // Each slider starts from the model's value read through Human() when the tab is built and
             // writes back on every change; for example, breath rate ranges from 4 to 30 a minute.
-            stack.Children.Add(Slider("Дышит, вдохов в минуту", 4, 30, () => H().BreathRate, v => H().BreathRate = v, "0"));
-            stack.Children.Add(Slider("Глубина дыхания", 0, 1, () => H().BreathDepth, v => H().BreathDepth = v, "0.00"));
-            stack.Children.Add(Slider("Ворочается (0 — лежит тихо)", 0, 1, () => H().Motion, v => H().Motion = v, "0.00"));
-            stack.Children.Add(Slider("Шум в комнате, дБ", 15, 70, () => H().RoomDb, v => H().RoomDb = v, "0"));
+            stack.Children.Add(Slider("Дышит, вдохов в минуту", 4, 30, () => Human().BreathRate, v => Human().BreathRate = v, "0"));
+            stack.Children.Add(Slider("Глубина дыхания", 0, 1, () => Human().BreathDepth, v => Human().BreathDepth = v, "0.00"));
+            stack.Children.Add(Slider("Ворочается (0 — лежит тихо)", 0, 1, () => Human().Motion, v => Human().Motion = v, "0.00"));
+            stack.Children.Add(Slider("Шум в комнате, дБ", 15, 70, () => Human().RoomDb, v => Human().RoomDb = v, "0"));
 
             var snore = new CheckBox { Content = "храпит", Foreground = Ink, Margin = new Thickness(0, 10, 0, 0) };
-            snore.Checked += (a, b) => H().Snore = true;
-            snore.Unchecked += (a, b) => H().Snore = false;
+            snore.Checked += (a, b) => Human().Snore = true;
+            snore.Unchecked += (a, b) => Human().Snore = false;
             stack.Children.Add(snore);
 
             var sdCard = new CheckBox
@@ -703,8 +703,8 @@ namespace SchemeEditor.CoreS3Emu
                 Content = "в приборе есть карта памяти (прибор проверяет её при включении)",
                 IsChecked = true, Foreground = Ink, Margin = new Thickness(0, 10, 0, 0)
             };
-            sdCard.Checked += (a, b) => H().SdCard = true;
-            sdCard.Unchecked += (a, b) => H().SdCard = false;
+            sdCard.Checked += (a, b) => Human().SdCard = true;
+            sdCard.Unchecked += (a, b) => Human().SdCard = false;
             stack.Children.Add(sdCard);
 
             return new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
@@ -756,7 +756,7 @@ namespace SchemeEditor.CoreS3Emu
         /// bound yet. Since Detach keeps _emu, edits after a stop still go to the stopped
         /// emulator's model.
         /// </summary>
-        private HumanModel H()
+        private HumanModel Human()
         {
             return _emu == null ? _orphan : _emu.Human;
         }
@@ -909,7 +909,7 @@ namespace SchemeEditor.CoreS3Emu
             }
             else
             {
-                // Detaching keeps _emu, so the title and H() still refer to the last device.
+                // Detaching keeps _emu, so the title and Human() still refer to the last device.
                 _detached = true;
             }
             // Trailing slashes are trimmed so GetFileName returns the last folder name; for
