@@ -257,7 +257,7 @@ namespace SchemeEditor.CoreS3Emu
         private readonly EmuAudio _audio = new EmuAudio();
 
         // Пока окно без стенда, настройки человека пишутся в отдельный объект.
-        private readonly HumanModel _orphan = new HumanModel();
+        private readonly HumanModel _standaloneHuman = new HumanModel();
 
         // тест ночи
         private readonly NightTest _test = new NightTest();
@@ -642,7 +642,7 @@ namespace SchemeEditor.CoreS3Emu
                 Foreground = Ink, Margin = new Thickness(0, 0, 0, 8)
             };
             // Every human control writes through Human(), so changes made while no emulator is bound
-            // land in _orphan.
+            // land in _standaloneHuman.
             cycles.Checked += (a, b) => Human().Scenario = HumanScenario.SleepCycles;
             manual.Checked += (a, b) => Human().Scenario = HumanScenario.Manual;
             stack.Children.Add(cycles);
@@ -752,13 +752,13 @@ namespace SchemeEditor.CoreS3Emu
         }
 
         /// <summary>
-        /// Human model that the controls edit: the bound emulator's, or _orphan while none has been
+        /// Human model that the controls edit: the bound emulator's, or _standaloneHuman while none has been
         /// bound yet. Since Detach keeps _emu, edits after a stop still go to the stopped
         /// emulator's model.
         /// </summary>
         private HumanModel Human()
         {
-            return _emu == null ? _orphan : _emu.Human;
+            return _emu == null ? _standaloneHuman : _emu.Human;
         }
 
         /// <summary>
