@@ -285,7 +285,7 @@ namespace SchemeEditor.CoreS3Emu {
                 UseShellExecute = false, CreateNoWindow = true,
             };
             // The dump folder is where RunCase looks for the log and USB files.
-            info.EnvironmentVariables["SCHEMEEDITOR_EMU_DUMP"] = dir;
+            info.EnvironmentVariables[HeadlessDump.EnvVar] = dir;
             info.EnvironmentVariables["SCHEMEEDITOR_EMU_SCRIPT"] = c.Script;
             try {
                 using (Process bench = Process.Start(info)) {
