@@ -469,11 +469,11 @@ namespace SchemeEditor.Svg
             string cmd = t[0];
             if (cmd == "S")
             {
-                double x1 = L(t, 1) * PxPerMil, y1 = -L(t, 2) * PxPerMil;
-                double x2 = L(t, 3) * PxPerMil, y2 = -L(t, 4) * PxPerMil;
+                double x1 = TokenNum(t, 1) * PxPerMil, y1 = -TokenNum(t, 2) * PxPerMil;
+                double x2 = TokenNum(t, 3) * PxPerMil, y2 = -TokenNum(t, 4) * PxPerMil;
                 // The unit comes from the sixth token; 0 means shared by all units and becomes
                 // data-unit="0".
-                int unit = (int)L(t, 5);
+                int unit = (int)TokenNum(t, 5);
                 var rect = new Rect(new Point(x1, y1), new Point(x2, y2));
                 d.Body.AppendFormat(CultureInfo.InvariantCulture,
                     "  <rect x=\"{0}\" y=\"{1}\" width=\"{2}\" height=\"{3}\" fill=\"none\"{4}/>\n",
@@ -487,13 +487,13 @@ namespace SchemeEditor.Svg
                 // "P 2 0 1 10 -50 0 50 0 N" reads (-50,0) and (50,0) mil, i.e. (-10,0) and (10,0)
                 // px. If the line holds fewer pairs than count, the loop stops after the last
                 // complete pair.
-                int count = (int)L(t, 1), unit = (int)L(t, 2);
+                int count = (int)TokenNum(t, 1), unit = (int)TokenNum(t, 2);
                 var sb = new StringBuilder();
                 for (int i = 0; i < count; i++)
                 {
                     int idx = 5 + i * 2;
                     if (idx + 1 >= t.Length) break;
-                    double x = L(t, idx) * PxPerMil, y = -L(t, idx + 1) * PxPerMil;
+                    double x = TokenNum(t, idx) * PxPerMil, y = -TokenNum(t, idx + 1) * PxPerMil;
                     if (sb.Length > 0) sb.Append(' ');
                     sb.Append(SymbolDraft.N(x)).Append(',').Append(SymbolDraft.N(y));
                     d.Grow(x, y);
@@ -504,8 +504,8 @@ namespace SchemeEditor.Svg
             }
             else if (cmd == "C")
             {
-                double x = L(t, 1) * PxPerMil, y = -L(t, 2) * PxPerMil, r = L(t, 3) * PxPerMil;
-                int unit = (int)L(t, 4);
+                double x = TokenNum(t, 1) * PxPerMil, y = -TokenNum(t, 2) * PxPerMil, r = TokenNum(t, 3) * PxPerMil;
+                int unit = (int)TokenNum(t, 4);
                 d.Body.AppendFormat(CultureInfo.InvariantCulture,
                     "  <circle cx=\"{0}\" cy=\"{1}\" r=\"{2}\" fill=\"none\"{3}/>\n",
                     SymbolDraft.N(x), SymbolDraft.N(y), SymbolDraft.N(r), UnitAttr(unit));
@@ -513,15 +513,15 @@ namespace SchemeEditor.Svg
             }
             else if (cmd == "A")
             {
-                double cx = L(t, 1) * PxPerMil, cy = -L(t, 2) * PxPerMil, r = L(t, 3) * PxPerMil;
-                int unit = (int)L(t, 6);
+                double cx = TokenNum(t, 1) * PxPerMil, cy = -TokenNum(t, 2) * PxPerMil, r = TokenNum(t, 3) * PxPerMil;
+                int unit = (int)TokenNum(t, 6);
                 // The endpoints are taken directly from tokens 10 to 13 rather than computed from
                 // the angles.
-                double a1 = L(t, 10) * PxPerMil, a1y = -L(t, 11) * PxPerMil;   // старт
-                double a2 = L(t, 12) * PxPerMil, a2y = -L(t, 13) * PxPerMil;   // конец
+                double a1 = TokenNum(t, 10) * PxPerMil, a1y = -TokenNum(t, 11) * PxPerMil;   // старт
+                double a2 = TokenNum(t, 12) * PxPerMil, a2y = -TokenNum(t, 13) * PxPerMil;   // конец
                 // Angles are stored in tenths of a degree. Start 1800 and end 900 give a span of
                 // -90, which wraps to 270, so the large-arc flag becomes 1.
-                double start = L(t, 4) / 10.0, end = L(t, 5) / 10.0;
+                double start = TokenNum(t, 4) / 10.0, end = TokenNum(t, 5) / 10.0;
                 double span = end - start;
                 while (span < 0) span += 360.0;
                 int large = span > 180.0 ? 1 : 0;
@@ -535,8 +535,8 @@ namespace SchemeEditor.Svg
             }
             else if (cmd == "T")
             {
-                double x = L(t, 2) * PxPerMil, y = -L(t, 3) * PxPerMil;
-                int unit = (int)L(t, 6);
+                double x = TokenNum(t, 2) * PxPerMil, y = -TokenNum(t, 3) * PxPerMil;
+                int unit = (int)TokenNum(t, 6);
                 // The text is the ninth token with quotes removed and each "~" turned into a
                 // space, so "Vcc~A" gives "Vcc A"; empty text emits nothing.
                 string text = t.Length > 8 ? t[8].Trim('"').Replace("~", " ") : "";
@@ -557,12 +557,12 @@ namespace SchemeEditor.Svg
                 pin.Name = t.Length > 1 ? t[1] : "";
                 pin.Number = t.Length > 2 ? t[2] : "";
                 if (pin.Name == "~") pin.Name = pin.Number;
-                double x = L(t, 3) * PxPerMil, y = -L(t, 4) * PxPerMil;
-                double len = L(t, 5) * PxPerMil;
+                double x = TokenNum(t, 3) * PxPerMil, y = -TokenNum(t, 4) * PxPerMil;
+                double len = TokenNum(t, 5) * PxPerMil;
                 string dir = t.Length > 6 ? t[6] : "L";
                 // Without a unit token the pin belongs to unit 1. A unit of 0 is raised to 1 for
                 // the pin itself, while its line still carries data-unit="0".
-                int unit = t.Length > 9 ? (int)L(t, 9) : 1;
+                int unit = t.Length > 9 ? (int)TokenNum(t, 9) : 1;
                 pin.Type = LegacyPinType(t.Length > 11 ? t[11] : "P");
                 pin.Unit = Math.Max(1, unit);
                 pin.X = x; pin.Y = y;
@@ -620,7 +620,7 @@ namespace SchemeEditor.Svg
         /// Parses token i as an invariant-culture number, returning 0 when the index is past the
         /// end or the token is not numeric. Callers cast unit fields to int, which truncates.
         /// </summary>
-        static double L(string[] t, int i)
+        static double TokenNum(string[] t, int i)
         {
             if (i >= t.Length) return 0;
             double v;
@@ -758,8 +758,8 @@ namespace SchemeEditor.Svg
             foreach (var w in sym.Elements("wire"))
             {
                 // Only the endpoints are read, so each wire becomes a straight line.
-                double x1 = EA(w, "x1") * PxPerMm, y1 = -EA(w, "y1") * PxPerMm;
-                double x2 = EA(w, "x2") * PxPerMm, y2 = -EA(w, "y2") * PxPerMm;
+                double x1 = AttrNum(w, "x1") * PxPerMm, y1 = -AttrNum(w, "y1") * PxPerMm;
+                double x2 = AttrNum(w, "x2") * PxPerMm, y2 = -AttrNum(w, "y2") * PxPerMm;
                 d.Body.AppendFormat(CultureInfo.InvariantCulture,
                     "  <line x1=\"{0}\" y1=\"{1}\" x2=\"{2}\" y2=\"{3}\"{4}/>\n",
                     SymbolDraft.N(x1), SymbolDraft.N(y1), SymbolDraft.N(x2), SymbolDraft.N(y2), unitAttr);
@@ -767,8 +767,8 @@ namespace SchemeEditor.Svg
             }
             foreach (var r in sym.Elements("rectangle"))
             {
-                double x1 = EA(r, "x1") * PxPerMm, y1 = -EA(r, "y1") * PxPerMm;
-                double x2 = EA(r, "x2") * PxPerMm, y2 = -EA(r, "y2") * PxPerMm;
+                double x1 = AttrNum(r, "x1") * PxPerMm, y1 = -AttrNum(r, "y1") * PxPerMm;
+                double x2 = AttrNum(r, "x2") * PxPerMm, y2 = -AttrNum(r, "y2") * PxPerMm;
                 // Rect normalises the corner order as in the KiCad readers; these rectangles are
                 // emitted filled.
                 var rect = new Rect(new Point(x1, y1), new Point(x2, y2));
@@ -780,9 +780,9 @@ namespace SchemeEditor.Svg
             }
             foreach (var c in sym.Elements("circle"))
             {
-                double x = EA(c, "x") * PxPerMm, y = -EA(c, "y") * PxPerMm;
+                double x = AttrNum(c, "x") * PxPerMm, y = -AttrNum(c, "y") * PxPerMm;
                 // Circles are always emitted unfilled.
-                double r = EA(c, "radius") * PxPerMm;
+                double r = AttrNum(c, "radius") * PxPerMm;
                 d.Body.AppendFormat(CultureInfo.InvariantCulture,
                     "  <circle cx=\"{0}\" cy=\"{1}\" r=\"{2}\" fill=\"none\"{3}/>\n",
                     SymbolDraft.N(x), SymbolDraft.N(y), SymbolDraft.N(r), unitAttr);
@@ -794,7 +794,7 @@ namespace SchemeEditor.Svg
                 // The vertices become one filled polygon; only x and y are read from each vertex.
                 foreach (var v in poly.Elements("vertex"))
                 {
-                    double x = EA(v, "x") * PxPerMm, y = -EA(v, "y") * PxPerMm;
+                    double x = AttrNum(v, "x") * PxPerMm, y = -AttrNum(v, "y") * PxPerMm;
                     if (sb.Length > 0) sb.Append(' ');
                     sb.Append(SymbolDraft.N(x)).Append(',').Append(SymbolDraft.N(y));
                     d.Grow(x, y);
@@ -807,9 +807,9 @@ namespace SchemeEditor.Svg
             {
                 string text = t.Value ?? "";
                 if (text.StartsWith(">", StringComparison.Ordinal)) continue;        // имя/значение компонента
-                double x = EA(t, "x") * PxPerMm, y = -EA(t, "y") * PxPerMm;
+                double x = AttrNum(t, "x") * PxPerMm, y = -AttrNum(t, "y") * PxPerMm;
                 // Слишком мелкий шрифт заменяется стандартным размером.
-                double size = EA(t, "size") * PxPerMm;
+                double size = AttrNum(t, "size") * PxPerMm;
                 // Sizes below 4 px are replaced. For example, 1.778 mm gives 14 px and is kept,
                 // while 0.254 mm gives 2 px and becomes 11.
                 if (size < 4) size = 11;
@@ -826,7 +826,7 @@ namespace SchemeEditor.Svg
                 dp.Number = dp.Name;
                 dp.Type = EaglePinType((string)pin.Attribute("direction"));
                 dp.Unit = Math.Max(1, unit);
-                double x = EA(pin, "x") * PxPerMm, y = -EA(pin, "y") * PxPerMm;
+                double x = AttrNum(pin, "x") * PxPerMm, y = -AttrNum(pin, "y") * PxPerMm;
                 // A missing length is treated as middle. point, short and middle map to 0, 20 and
                 // 40 px, and any other value to 60 px.
                 string length = ((string)pin.Attribute("length") ?? "middle").ToLowerInvariant();
@@ -888,7 +888,7 @@ namespace SchemeEditor.Svg
         /// Missing or unreadable attributes read as 0, so an element without coordinates is placed
         /// at the origin.
         /// </summary>
-        static double EA(XElement e, string name)
+        static double AttrNum(XElement e, string name)
         {
             var a = e.Attribute(name);
             double v;
