@@ -270,13 +270,13 @@ namespace SchemeEditor.Esp32Emu
                 lines.Add("USB OTG: " + (usbState < us.Length ? us[usbState] : "ошибка") +
                     (ui.Length > 0 ? " — " + (nl > 0 ? ui.Substring(0, nl) : ui) : ""));
             }
-            int cs, cr, ct, cse, tx, rx;
-            if (_emu.CanStatus(out cs, out cr, out ct, out cse, out tx, out rx))
+            int state, tec, rec, bitrate, tx, rx;
+            if (_emu.CanStatus(out state, out tec, out rec, out bitrate, out tx, out rx))
             {
                 string[] st = { "остановлен", "error active", "error passive", "bus-off" };
                 // The speed is divided with integer division, so 500000 shows as 500 kbit/s.
-                lines.Add("CAN: " + st[Math.Min(Math.Max(cs, 0), 3)] + ", " + (cse / 1000) + " кбит/с, TX G" + tx + " RX G" + rx +
-                    ", ошибки " + cr + "/" + ct);
+                lines.Add("CAN: " + st[Math.Min(Math.Max(state, 0), 3)] + ", " + (bitrate / 1000) + " кбит/с, TX G" + tx + " RX G" + rx +
+                    ", ошибки " + tec + "/" + rec);
             }
             var eu = _ext.Summary(_ctx);
             if (eu.Length > 0) lines.Add(eu);
