@@ -564,18 +564,18 @@ namespace SchemeEditor.Esp32Emu
                 if (_ext.Pull(_emu)) _changed = true;
                 foreach (var p in PinList)
                 {
-                    int level, genido, signal;
+                    int level, pull, signal;
                     // Priority: PWM first, then the listed always-high signals, then other
                     // peripheral signals, then plain output; an undriven pin is an input whose
-                    // pull follows the sign of genido.
-                    bool driven = _emu.GetPin(p.Gpio, out level, out genido, out signal);
+                    // pull mode follows the sign of pull.
+                    bool driven = _emu.GetPin(p.Gpio, out level, out pull, out signal);
                     EmuPinMode mode;
                     double duty = 0, hz = 0;
                     if (driven)
                     {
-                        double df, dd;
-                        if (_emu.GetPwm(p.Gpio, out df, out dd))
-                        { mode = EmuPinMode.Pwm; duty = dd; hz = df; }
+                        double freq, pwmDuty;
+                        if (_emu.GetPwm(p.Gpio, out freq, out pwmDuty))
+                        { mode = EmuPinMode.Pwm; duty = pwmDuty; hz = freq; }
                         else if (signal == 12 || signal == 15 || signal == 18)
                         // эти сигналы периферии держат вывод в единице
                         { mode = EmuPinMode.UartTx; duty = 1; }
@@ -588,7 +588,7 @@ namespace SchemeEditor.Esp32Emu
                         { mode = EmuPinMode.Output; duty = level; }
                     }
                     else
-                        mode = genido > 0 ? EmuPinMode.PullUp : genido < 0 ? EmuPinMode.PullDown : EmuPinMode.Input;
+                        mode = pull > 0 ? EmuPinMode.PullUp : pull < 0 ? EmuPinMode.PullDown : EmuPinMode.Input;
                     // Unsolved is set only when mode or duty really changed by more than 1e-6, so
                     // steady outputs do not force a new solve.
                     p.Unsolved = false; p.Signal = signal; p.PwmHz = hz;
