@@ -763,12 +763,12 @@ namespace SchemeEditor.Esp32Emu
 
         static bool BuildCoreS3(PartBuild b)
         {
-            string em = b.Field("Эмулятор").Trim().ToLowerInvariant();
-            string ff = b.Field("Прошивка").Trim();
-            string asked = ff.Length > 0 ? EmuFirmware.Resolve(ff, b, FirmwareFolder, TryExts) : null;
+            string emulator = b.Field("Эмулятор").Trim().ToLowerInvariant();
+            string firmwareField = b.Field("Прошивка").Trim();
+            string asked = firmwareField.Length > 0 ? EmuFirmware.Resolve(firmwareField, b, FirmwareFolder, TryExts) : null;
             // Emulator mode is chosen by substrings in the emulator field, or by a firmware field
             // that resolves to an image file.
-            bool espMode = em.Contains("esp32") || em.Contains("s3") || em.Contains("точн") ||
+            bool espMode = emulator.Contains("esp32") || emulator.Contains("s3") || emulator.Contains("точн") ||
                            (asked != null && FirmwareBuilder.IsImage(asked));
             // Without emulator mode the earlier override builds the part; if there is none, false
             // is returned.
