@@ -39,8 +39,8 @@ namespace SchemeEditor.Esp32Emu
                 Directory.CreateDirectory(folder);
                 string stem = Path.Combine(folder, e.Designator);
                 // All three text files are written as UTF-8 without a byte order mark.
-                var text = new UTF8Encoding(false);
-                File.WriteAllText(stem + ".uart0.txt", e.Uart0Log.ToString(), text);
+                var utf8NoBom = new UTF8Encoding(false);
+                File.WriteAllText(stem + ".uart0.txt", e.Uart0Log.ToString(), utf8NoBom);
                 var log = new StringBuilder();
                 log.AppendLine("состояние: " + e.State + "; время прошивки "
                     + e.FirmwareSeconds.ToString("0.000") + " с; перезапусков " + e.Resets.ToString());
@@ -49,7 +49,7 @@ namespace SchemeEditor.Esp32Emu
                 string external = e.ExternalSummary;
                 if (external.Length > 0) log.AppendLine("модули на шине I2C при остановке:"
                     + Environment.NewLine + external);
-                File.WriteAllText(stem + ".log.txt", log.ToString(), text);
+                File.WriteAllText(stem + ".log.txt", log.ToString(), utf8NoBom);
                 var pins = new StringBuilder();
                 foreach (Esp32Pin pin in e.PinList)
                 {
@@ -58,7 +58,7 @@ namespace SchemeEditor.Esp32Emu
                     pins.AppendLine(pin.Label + "\t" + pin.ModeText + "\t"
                         + e.VoltageAt(pin).ToString("0.000") + " В");
                 }
-                File.WriteAllText(stem + ".pins.txt", pins.ToString(), text);
+                File.WriteAllText(stem + ".pins.txt", pins.ToString(), utf8NoBom);
                 e.SaveScreenPng(stem + ".png");
             }
             catch { }
