@@ -54,8 +54,8 @@ namespace MyPlugins
         {
             // The current into pin a is (v[0] − v[1]) / R; for example, 5 V across 1000 Ω gives
             // 0.005 A. Pin b gets the negative, so the two currents always sum to zero.
-            var r = (v[0] - v[1]) / _r;
-            i[0] = r; i[1] = -r;
+            var current = (v[0] - v[1]) / _r;
+            i[0] = current; i[1] = -current;
         }
         public override double ReadCurrent(SimContext c) { return (c.V(Pins[0]) - c.V(Pins[1])) / _r; }
         public override double ReadVoltage(SimContext c) { return c.V(Pins[0]) - c.V(Pins[1]); }

@@ -62,9 +62,9 @@ namespace SdkExamples
         {
             // This uses the same sign convention as a plain resistor: current enters pin a and
             // leaves pin b, with the resistance taken at the current temperature.
-            var r = (v[0] - v[1]) / Resistance(c);
-            i[0] = r;
-            i[1] = -r;
+            var current = (v[0] - v[1]) / Resistance(c);
+            i[0] = current;
+            i[1] = -current;
         }
         public override double ReadCurrent(SimContext c) { return (c.V(Pins[0]) - c.V(Pins[1])) / Resistance(c); }
         public override double ReadVoltage(SimContext c) { return c.V(Pins[0]) - c.V(Pins[1]); }
