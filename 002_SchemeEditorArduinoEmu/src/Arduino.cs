@@ -125,11 +125,11 @@ namespace SchemeEditor.ArduinoEmu
                     // the board's table has no such pin, and that symbol pin is skipped.
                     int pin = probe.PinFind(sp.Number ?? "");
                     if (pin < 0) continue;
-                    int d, m, st;
-                    probe.GetPin(pin, out d, out m, out st);
-                    // Of the three values GetPin returns, only st is used: a value of 7 marks the
+                    int level, pull, func;
+                    probe.GetPin(pin, out level, out pull, out func);
+                    // Of the three values GetPin returns, only func is used: a value of 7 marks the
                     // pin as analog for ArduinoPin.
-                    bool analog = st == 7;
+                    bool analog = func == 7;
                     int node = b.Pin(sp.Number);
                     // Every pin shares the board's rail and GND nodes and is also kept in the
                     // board's PinList.
