@@ -587,12 +587,12 @@ namespace SchemeEditor.ArduinoEmu
                 foreach (ArduinoPin p in PinList)
                 {
                     if (p.AnalogOnly) continue;
-                    int level, input;
+                    int level, pull;
                     int function;
                     // Mode mapping: PWM when GetPwm reports it, function 2 as Open with duty 1,
                     // otherwise Output at the pin level; an undriven pin is a pulled-up input when
-                    // input is above 0.
-                    bool drives = _emu.GetPin(p.Index, out level, out input, out function);
+                    // pull is above 0.
+                    bool drives = _emu.GetPin(p.Index, out level, out pull, out function);
 
                     EmuPinMode mode;
                     double duty = 0;
@@ -605,7 +605,7 @@ namespace SchemeEditor.ArduinoEmu
                         else { mode = EmuPinMode.Output; duty = level; }
                     }
                     else
-                        mode = input > 0 ? EmuPinMode.PullUp : EmuPinMode.Input;
+                        mode = pull > 0 ? EmuPinMode.PullUp : EmuPinMode.Input;
                     p.Unsolved = false;
                     p.Func = function;
                     p.PwmHz = hz;
