@@ -44,13 +44,13 @@ namespace SchemeEditor.ArduinoEmu
         /// others.
         /// </summary>
         private static readonly BoardSym[] Boards = new[] {
-            new BoardSym { Id = "mod-arduino-uno", Board = 0, Rail = "5V" },
-            new BoardSym { Id = "mod-arduino-nano", Board = 1, Rail = "5V" },
-            new BoardSym { Id = "mod-arduino-promini", Board = 2, Rail = "VCC" },
-            new BoardSym { Id = "mod-arduino-promini-3v3", Board = 3, Rail = "VCC", LowVolt = true },
-            new BoardSym { Id = "mod-arduino-mega", Board = 4, Rail = "5V" },
-            new BoardSym { Id = "mod-arduino-leonardo", Board = 5, Rail = "5V" },
-            new BoardSym { Id = "mod-arduino-micro", Board = 6, Rail = "5V" },
+            new BoardSym { Id = "mod-arduino-uno", Board = ArduinoNative.Uno, Rail = "5V" },
+            new BoardSym { Id = "mod-arduino-nano", Board = ArduinoNative.Nano, Rail = "5V" },
+            new BoardSym { Id = "mod-arduino-promini", Board = ArduinoNative.ProMini5V, Rail = "VCC" },
+            new BoardSym { Id = "mod-arduino-promini-3v3", Board = ArduinoNative.ProMini3V3, Rail = "VCC", LowVolt = true },
+            new BoardSym { Id = "mod-arduino-mega", Board = ArduinoNative.Mega, Rail = "5V" },
+            new BoardSym { Id = "mod-arduino-leonardo", Board = ArduinoNative.Leonardo, Rail = "5V" },
+            new BoardSym { Id = "mod-arduino-micro", Board = ArduinoNative.Micro, Rail = "5V" },
         };
 
         /// <summary>
@@ -219,7 +219,7 @@ namespace SchemeEditor.ArduinoEmu
             }
             PowerLoad load = b.Add(new PowerLoad(rail, gnd));
             // Board index 4 draws 80 mA; the rest draw 50 mA.
-            load.Current = (sym.Board == 4 ? 0.080 : 0.050);
+            load.Current = (sym.Board == ArduinoNative.Mega ? 0.080 : 0.050);
             load.Vmin = 2.7;
             b.Part.Limits.MinSupply = 4.5;
             b.Part.Limits.MaxSupply = 5.5;
@@ -250,7 +250,7 @@ namespace SchemeEditor.ArduinoEmu
                 reg.Vset = 3.3;
                 reg.Dropout = 0.3;
                 reg.Iq = 0.0001;
-                reg.MaxCurrent = sym.Board == 1 ? 0.050 : 0.150;
+                reg.MaxCurrent = sym.Board == ArduinoNative.Nano ? 0.050 : 0.150;
                 reg.Helper = true;
             }
             return rail;
@@ -453,7 +453,7 @@ namespace SchemeEditor.ArduinoEmu
             stack.Children.Add(filePanel);
             _what.Foreground = Emu.EmuWindow.Dim;
             stack.Children.Add(_what);
-            if (board == 1)
+            if (board == ArduinoNative.Nano)
             {
                 // Toggling the option rebuilds the plan for the current file, so the description
                 // and the flash button follow it.
