@@ -165,14 +165,14 @@ namespace SchemeEditor.ArduinoEmu
             // uses 115200.
             switch (board)
             {
-                case 0: p.Mcu = "atmega328p"; p.Programmer = "arduino"; p.Baud = 115200; break;
-                case 1: p.Mcu = "atmega328p"; p.Programmer = "arduino"; p.Baud = oldBootloader ? 57600 : 115200; break;
-                case 2: case 3: p.Mcu = "atmega328p"; p.Programmer = "arduino"; p.Baud = 57600; break;
-                case 4: p.Mcu = "atmega2560";  p.Programmer = "wiring";  p.Baud = 115200; break;
-                case 5:
+                case ArduinoNative.Uno: p.Mcu = "atmega328p"; p.Programmer = "arduino"; p.Baud = 115200; break;
+                case ArduinoNative.Nano: p.Mcu = "atmega328p"; p.Programmer = "arduino"; p.Baud = oldBootloader ? 57600 : 115200; break;
+                case ArduinoNative.ProMini5V: case ArduinoNative.ProMini3V3: p.Mcu = "atmega328p"; p.Programmer = "arduino"; p.Baud = 57600; break;
+                case ArduinoNative.Mega: p.Mcu = "atmega2560";  p.Programmer = "wiring";  p.Baud = 115200; break;
+                case ArduinoNative.Leonardo:
                 // Both 32u4 boards must be reset into the bootloader before avrdude runs, so
                 // Touch1200 is set here and handled in Flash.
-                case 6: p.Mcu = "atmega32u4";  p.Programmer = "avr109";  p.Baud = 57600; p.Touch1200 = true; break;
+                case ArduinoNative.Micro: p.Mcu = "atmega32u4";  p.Programmer = "avr109";  p.Baud = 57600; p.Touch1200 = true; break;
                 default: error = "неизвестная плата"; return null;
             }
             return p;
