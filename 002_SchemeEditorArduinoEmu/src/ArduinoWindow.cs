@@ -197,7 +197,7 @@ namespace SchemeEditor.ArduinoEmu
             media.Children.Add(MakeButton("Прошить устройство…", () =>
             {
                 // With no emulator bound, the dialog gets board 0 and no image path.
-                int board = _emu != null ? _emu.Board : 0;
+                int board = _emu != null ? _emu.Board : ArduinoNative.Uno;
                 new ArduinoFlashDialog(this, board, _emu != null ? _emu.ImagePath : null).ShowDialog();
             }));
             stack.Children.Add(media);
