@@ -129,7 +129,7 @@ namespace SchemeEditor.ArduinoEmu
                     probe.GetPin(pin, out level, out pull, out func);
                     // Of the three values GetPin returns, only func is used: a value of 7 marks the
                     // pin as analog for ArduinoPin.
-                    bool analog = func == 7;
+                    bool analog = func == ArduinoNative.FuncAnalog;
                     int node = b.Pin(sp.Number);
                     // Every pin shares the board's rail and GND nodes and is also kept in the
                     // board's PinList.

@@ -40,8 +40,8 @@ namespace SchemeEditor.ArduinoEmu
                     // Func values 3 and 5 equal ArduinoNative.FuncUartRx and FuncI2c. Other
                     // functions get the plain input texts, and modes other than the two inputs use
                     // the base text.
-                    case EmuPinMode.Input: return Func == 3 ? "UART: приём" : (Func == 5 ? "I2C" : "вход");
-                    case EmuPinMode.PullUp: return Func == 5 ? "I2C, подтяжка" : "вход, подтяжка вверх";
+                    case EmuPinMode.Input: return Func == ArduinoNative.FuncUartRx ? "UART: приём" : (Func == ArduinoNative.FuncI2c ? "I2C" : "вход");
+                    case EmuPinMode.PullUp: return Func == ArduinoNative.FuncI2c ? "I2C, подтяжка" : "вход, подтяжка вверх";
                     default: return base.ModeText;
                 }
             }

@@ -601,7 +601,7 @@ namespace SchemeEditor.ArduinoEmu
                     {
                         double h;
                         if (_emu.GetPwm(p.Index, out h, out duty)) { mode = EmuPinMode.Pwm; hz = h; }
-                        else if (function == 2) { mode = EmuPinMode.UartTx; duty = 1; }
+                        else if (function == ArduinoNative.FuncUartTx) { mode = EmuPinMode.UartTx; duty = 1; }
                         else { mode = EmuPinMode.Output; duty = level; }
                     }
                     else
