@@ -575,7 +575,7 @@ namespace SchemeEditor.ArduinoEmu
 
                 // Emulator state 2 is treated as stopped, showing LastError; otherwise the running
                 // text returns after a hold or reset.
-                if (_emu.State == 2) { State = "остановлена: " + _emu.LastError; Running = false; }
+                if (_emu.State == ArduinoNative.StateHalted) { State = "остановлена: " + _emu.LastError; Running = false; }
                 else if (State != "работает") State = "работает";
                 // A change in the emulator's reset count records a restart by the firmware itself.
                 uint resets = _emu.ResetCount;
