@@ -552,7 +552,7 @@ namespace SchemeEditor.Esp32Emu
                 FirmwareSeconds = _emu.TimeUs / 1e6;
                 // Emulator state 2 is shown as stopped with its last error; any other state
                 // restores the running text, which also clears an earlier no-power message.
-                if (_emu.State == 2) { State = "остановлена: " + _emu.LastError; Running = false; }
+                if (_emu.State == Esp32Native.StateHalted) { State = "остановлена: " + _emu.LastError; Running = false; }
                 else if (State != "работает") State = "работает";
                 uint rc = _emu.ResetCount;
                 if (rc != Resets)
