@@ -44,7 +44,7 @@ namespace SchemeEditor.Esp32Emu
         /// Board 1 turns on the screen, the build target for that board and the extra emulator
         /// argument; every other value is handled as the development board.
         /// </summary>
-        public bool IsCoreS3 { get { return Board == 1; } }
+        public bool IsCoreS3 { get { return Board == Esp32Native.BoardCoreS3; } }
         public string ImagePath { get { return _image; } }
 
         /// <summary>
@@ -757,7 +757,7 @@ namespace SchemeEditor.Esp32Emu
             var buck = b.Add(new LinearRegulator(b.Pin("5V"), rail, gnd));
             // The helper regulator feeds the 3V3 rail from the 5V pin.
             buck.Vset = 3.3; buck.Dropout = 1.0; buck.Iq = 0.0001; buck.MaxCurrent = 0.8; buck.Helper = true;
-            Attach(b, fw, rail, gnd, 0, "ESP32-S3-DevKitC-1 с прошивкой");
+            Attach(b, fw, rail, gnd, Esp32Native.BoardDevKitC, "ESP32-S3-DevKitC-1 с прошивкой");
             return true;
         }
 
@@ -779,7 +779,7 @@ namespace SchemeEditor.Esp32Emu
             // When both 5V and USB are wired, the shared power model is used; otherwise the local
             // one below.
             int rail = b.Connected("5V") && b.Connected("USB") ? SimRegistry.M5CoreS3Power(b) : CoreS3Power(b);
-            Attach(b, fw, rail, b.Pin("GND"), 1, "M5Stack CoreS3 (эмулятор ESP32-S3)");
+            Attach(b, fw, rail, b.Pin("GND"), Esp32Native.BoardCoreS3, "M5Stack CoreS3 (эмулятор ESP32-S3)");
             return true;
         }
 
@@ -842,7 +842,7 @@ namespace SchemeEditor.Esp32Emu
             // The path is trimmed of trailing slashes, so a sketch folder shows its own name.
             SimRegistry.Box(b, kind, "эмулятор: прошивка «" + Path.GetFileName(path.TrimEnd('\\', '/')) +
                 "» исполняется процессором Xtensa LX7 в ногу со стендом; выводы — в режимах прошивки; окно — консоль, выводы" +
-                (board == 1 ? ", экран" : ""));
+                (board == Esp32Native.BoardCoreS3 ? ", экран" : ""));
         }
 
         /// <summary>Расширения файлов прошивок</summary>
