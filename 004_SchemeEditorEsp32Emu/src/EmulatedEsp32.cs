@@ -149,7 +149,7 @@ namespace SchemeEditor.Esp32Emu
             State = "подготовка прошивки…";
             // The build target depends on the board, so the same source is prepared differently
             // for Board 1.
-            var fqbn = IsCoreS3 ? "esp32:esp32:m5stack_cores3" : "esp32:esp32:esp32s3";
+            var fqbn = IsCoreS3 ? FirmwareBuilder.FqbnCoreS3 : FirmwareBuilder.FqbnDevKit;
             // Preparation runs off the simulation thread; its progress callback writes State, and
             // a null result is turned into an exception so Start can read the message from the
             // faulted task.
