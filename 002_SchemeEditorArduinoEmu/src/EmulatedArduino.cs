@@ -575,7 +575,7 @@ namespace SchemeEditor.ArduinoEmu
 
                 // Emulator state 2 is treated as stopped, showing LastError; otherwise the running
                 // text returns after a hold or reset.
-                if (_emu.State == 2) { State = "остановлена: " + _emu.LastError; Running = false; }
+                if (_emu.State == ArduinoNative.StateHalted) { State = "остановлена: " + _emu.LastError; Running = false; }
                 else if (State != "работает") State = "работает";
                 // A change in the emulator's reset count records a restart by the firmware itself.
                 uint resets = _emu.ResetCount;
@@ -587,12 +587,12 @@ namespace SchemeEditor.ArduinoEmu
                 foreach (ArduinoPin p in PinList)
                 {
                     if (p.AnalogOnly) continue;
-                    int level, input;
+                    int level, pull;
                     int function;
                     // Mode mapping: PWM when GetPwm reports it, function 2 as Open with duty 1,
                     // otherwise Output at the pin level; an undriven pin is a pulled-up input when
-                    // input is above 0.
-                    bool drives = _emu.GetPin(p.Index, out level, out input, out function);
+                    // pull is above 0.
+                    bool drives = _emu.GetPin(p.Index, out level, out pull, out function);
 
                     EmuPinMode mode;
                     double duty = 0;
@@ -601,11 +601,11 @@ namespace SchemeEditor.ArduinoEmu
                     {
                         double h;
                         if (_emu.GetPwm(p.Index, out h, out duty)) { mode = EmuPinMode.Pwm; hz = h; }
-                        else if (function == 2) { mode = EmuPinMode.UartTx; duty = 1; }
+                        else if (function == ArduinoNative.FuncUartTx) { mode = EmuPinMode.UartTx; duty = 1; }
                         else { mode = EmuPinMode.Output; duty = level; }
                     }
                     else
-                        mode = input > 0 ? EmuPinMode.PullUp : EmuPinMode.Input;
+                        mode = pull > 0 ? EmuPinMode.PullUp : EmuPinMode.Input;
                     p.Unsolved = false;
                     p.Func = function;
                     p.PwmHz = hz;

@@ -44,7 +44,7 @@ namespace SchemeEditor.Esp32Emu
         /// Board 1 turns on the screen, the build target for that board and the extra emulator
         /// argument; every other value is handled as the development board.
         /// </summary>
-        public bool IsCoreS3 { get { return Board == 1; } }
+        public bool IsCoreS3 { get { return Board == Esp32Native.BoardCoreS3; } }
         public string ImagePath { get { return _image; } }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace SchemeEditor.Esp32Emu
             State = "подготовка прошивки…";
             // The build target depends on the board, so the same source is prepared differently
             // for Board 1.
-            var fqbn = IsCoreS3 ? "esp32:esp32:m5stack_cores3" : "esp32:esp32:esp32s3";
+            var fqbn = IsCoreS3 ? FirmwareBuilder.FqbnCoreS3 : FirmwareBuilder.FqbnDevKit;
             // Preparation runs off the simulation thread; its progress callback writes State, and
             // a null result is turned into an exception so Start can read the message from the
             // faulted task.
@@ -270,13 +270,13 @@ namespace SchemeEditor.Esp32Emu
                 lines.Add("USB OTG: " + (usbState < us.Length ? us[usbState] : "ошибка") +
                     (ui.Length > 0 ? " — " + (nl > 0 ? ui.Substring(0, nl) : ui) : ""));
             }
-            int cs, cr, ct, cse, tx, rx;
-            if (_emu.CanStatus(out cs, out cr, out ct, out cse, out tx, out rx))
+            int state, tec, rec, bitrate, tx, rx;
+            if (_emu.CanStatus(out state, out tec, out rec, out bitrate, out tx, out rx))
             {
                 string[] st = { "остановлен", "error active", "error passive", "bus-off" };
                 // The speed is divided with integer division, so 500000 shows as 500 kbit/s.
-                lines.Add("CAN: " + st[Math.Min(Math.Max(cs, 0), 3)] + ", " + (cse / 1000) + " кбит/с, TX G" + tx + " RX G" + rx +
-                    ", ошибки " + cr + "/" + ct);
+                lines.Add("CAN: " + st[Math.Min(Math.Max(state, 0), 3)] + ", " + (bitrate / 1000) + " кбит/с, TX G" + tx + " RX G" + rx +
+                    ", ошибки " + tec + "/" + rec);
             }
             var eu = _ext.Summary(_ctx);
             if (eu.Length > 0) lines.Add(eu);
@@ -552,7 +552,7 @@ namespace SchemeEditor.Esp32Emu
                 FirmwareSeconds = _emu.TimeUs / 1e6;
                 // Emulator state 2 is shown as stopped with its last error; any other state
                 // restores the running text, which also clears an earlier no-power message.
-                if (_emu.State == 2) { State = "остановлена: " + _emu.LastError; Running = false; }
+                if (_emu.State == Esp32Native.StateHalted) { State = "остановлена: " + _emu.LastError; Running = false; }
                 else if (State != "работает") State = "работает";
                 uint rc = _emu.ResetCount;
                 if (rc != Resets)
@@ -564,18 +564,18 @@ namespace SchemeEditor.Esp32Emu
                 if (_ext.Pull(_emu)) _changed = true;
                 foreach (var p in PinList)
                 {
-                    int level, genido, signal;
+                    int level, pull, signal;
                     // Priority: PWM first, then the listed always-high signals, then other
                     // peripheral signals, then plain output; an undriven pin is an input whose
-                    // pull follows the sign of genido.
-                    bool driven = _emu.GetPin(p.Gpio, out level, out genido, out signal);
+                    // pull mode follows the sign of pull.
+                    bool driven = _emu.GetPin(p.Gpio, out level, out pull, out signal);
                     EmuPinMode mode;
                     double duty = 0, hz = 0;
                     if (driven)
                     {
-                        double df, dd;
-                        if (_emu.GetPwm(p.Gpio, out df, out dd))
-                        { mode = EmuPinMode.Pwm; duty = dd; hz = df; }
+                        double freq, pwmDuty;
+                        if (_emu.GetPwm(p.Gpio, out freq, out pwmDuty))
+                        { mode = EmuPinMode.Pwm; duty = pwmDuty; hz = freq; }
                         else if (signal == 12 || signal == 15 || signal == 18)
                         // эти сигналы периферии держат вывод в единице
                         { mode = EmuPinMode.UartTx; duty = 1; }
@@ -588,7 +588,7 @@ namespace SchemeEditor.Esp32Emu
                         { mode = EmuPinMode.Output; duty = level; }
                     }
                     else
-                        mode = genido > 0 ? EmuPinMode.PullUp : genido < 0 ? EmuPinMode.PullDown : EmuPinMode.Input;
+                        mode = pull > 0 ? EmuPinMode.PullUp : pull < 0 ? EmuPinMode.PullDown : EmuPinMode.Input;
                     // Unsolved is set only when mode or duty really changed by more than 1e-6, so
                     // steady outputs do not force a new solve.
                     p.Unsolved = false; p.Signal = signal; p.PwmHz = hz;
@@ -757,18 +757,18 @@ namespace SchemeEditor.Esp32Emu
             var buck = b.Add(new LinearRegulator(b.Pin("5V"), rail, gnd));
             // The helper regulator feeds the 3V3 rail from the 5V pin.
             buck.Vset = 3.3; buck.Dropout = 1.0; buck.Iq = 0.0001; buck.MaxCurrent = 0.8; buck.Helper = true;
-            Attach(b, fw, rail, gnd, 0, "ESP32-S3-DevKitC-1 с прошивкой");
+            Attach(b, fw, rail, gnd, Esp32Native.BoardDevKitC, "ESP32-S3-DevKitC-1 с прошивкой");
             return true;
         }
 
         static bool BuildCoreS3(PartBuild b)
         {
-            string em = b.Field("Эмулятор").Trim().ToLowerInvariant();
-            string ff = b.Field("Прошивка").Trim();
-            string asked = ff.Length > 0 ? EmuFirmware.Resolve(ff, b, FirmwareFolder, TryExts) : null;
+            string emulator = b.Field("Эмулятор").Trim().ToLowerInvariant();
+            string firmwareField = b.Field("Прошивка").Trim();
+            string asked = firmwareField.Length > 0 ? EmuFirmware.Resolve(firmwareField, b, FirmwareFolder, TryExts) : null;
             // Emulator mode is chosen by substrings in the emulator field, or by a firmware field
             // that resolves to an image file.
-            bool espMode = em.Contains("esp32") || em.Contains("s3") || em.Contains("точн") ||
+            bool espMode = emulator.Contains("esp32") || emulator.Contains("s3") || emulator.Contains("точн") ||
                            (asked != null && FirmwareBuilder.IsImage(asked));
             // Without emulator mode the earlier override builds the part; if there is none, false
             // is returned.
@@ -779,7 +779,7 @@ namespace SchemeEditor.Esp32Emu
             // When both 5V and USB are wired, the shared power model is used; otherwise the local
             // one below.
             int rail = b.Connected("5V") && b.Connected("USB") ? SimRegistry.M5CoreS3Power(b) : CoreS3Power(b);
-            Attach(b, fw, rail, b.Pin("GND"), 1, "M5Stack CoreS3 (эмулятор ESP32-S3)");
+            Attach(b, fw, rail, b.Pin("GND"), Esp32Native.BoardCoreS3, "M5Stack CoreS3 (эмулятор ESP32-S3)");
             return true;
         }
 
@@ -842,7 +842,7 @@ namespace SchemeEditor.Esp32Emu
             // The path is trimmed of trailing slashes, so a sketch folder shows its own name.
             SimRegistry.Box(b, kind, "эмулятор: прошивка «" + Path.GetFileName(path.TrimEnd('\\', '/')) +
                 "» исполняется процессором Xtensa LX7 в ногу со стендом; выводы — в режимах прошивки; окно — консоль, выводы" +
-                (board == 1 ? ", экран" : ""));
+                (board == Esp32Native.BoardCoreS3 ? ", экран" : ""));
         }
 
         /// <summary>Расширения файлов прошивок</summary>
