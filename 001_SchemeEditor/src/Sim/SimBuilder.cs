@@ -404,10 +404,10 @@ namespace SchemeEditor.Sim
             int[] deg = new int[n];
             // deg counts the schematic pins on each node through its net. Ground and nodes without
             // a net stay at 0.
-            foreach (DesignNet on in m.NodeOfNet.Keys)
+            foreach (DesignNet net in m.NodeOfNet.Keys)
             {
-                int oi = m.NodeOfNet[on];
-                if (oi > 0) deg[oi] += on.Pins.Count;
+                int node = m.NodeOfNet[net];
+                if (node > 0) deg[node] += net.Pins.Count;
             }
             // Every island not joined to ground gets an anchor. A source's minus is never
             // replaced. Otherwise the node with the most pins wins, and ties keep the lower node.
@@ -582,7 +582,7 @@ namespace SchemeEditor.Sim
             // The « mark appears only in a forced ground's note; a source's minus as ground means a
             // source, which returned above, so here it marks a ground chosen by labels. While it
             // is present, negative labels do not become sources.
-            bool zsPresent = m.GroundNote.Contains("«");
+            bool groundFromLabels = m.GroundNote.Contains("«");
             foreach (KeyValuePair<DesignNet, int> kv in m.NodeOfNet)
             {
                 // цепи на общем проводе пропускаем
@@ -603,7 +603,7 @@ namespace SchemeEditor.Sim
                     {
                         double r = SupplyVoltage(lb);
                         // The first valid ± label wins.
-                        if (!double.IsNaN(r) && !(r < 0 && zsPresent)) { v = r; break; }
+                        if (!double.IsNaN(r) && !(r < 0 && groundFromLabels)) { v = r; break; }
                     }
                 }
                 string key = kv.Key.Name;
