@@ -284,13 +284,13 @@ namespace SchemeEditor.Sim
 				}
 			}
 			string stop=null;
-			var maxMs=0;
-			// The limit is in minutes and is compared with milliseconds as maxMs*60000. A missing,
+			var maxMinutes=0;
+			// The limit is in minutes and is compared with milliseconds as maxMinutes*60000. A missing,
 			// non-numeric, zero or negative value falls back to 10.
-			var vmEnv=Environment.GetEnvironmentVariable("SCHEMEEDITOR_BENCH_MINUTES");
-			if(!(int.TryParse(vmEnv, out maxMs) && maxMs>0))
+			var minutesText=Environment.GetEnvironmentVariable("SCHEMEEDITOR_BENCH_MINUTES");
+			if(!(int.TryParse(minutesText, out maxMinutes) && maxMinutes>0))
 			{
-				maxMs=10; // десять минут по умолчанию
+				maxMinutes=10; // десять минут по умолчанию
 			}
 			while(s.Engine.Time<seconds)
 			{
@@ -312,9 +312,9 @@ namespace SchemeEditor.Sim
 					{
 						kv.Value.Add(s.Engine.Time, s.NodeVoltage(kv.Key), dtStep);
 					}
-					if(t.ElapsedMilliseconds>maxMs*60000L)
+					if(t.ElapsedMilliseconds>maxMinutes*60000L)
 					{
-						stop="прервано: дольше "+maxMs+" минут";
+						stop="прервано: дольше "+maxMinutes+" минут";
 						break;
 					}
 				}
