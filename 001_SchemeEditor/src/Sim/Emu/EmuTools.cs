@@ -204,10 +204,10 @@ namespace SchemeEditor.Sim.Emu
         public static string CompileSketch(string sketch, string fqbn, string buildDir, int timeoutMs, Action<string> progress = null)
         {
             // сначала ядро платы, потом недостающие библиотеки — по ошибкам сборки
-            string didProbe;
+            string error;
             // A core failure returns at once, as a log starting with "error: " so that ErrorLines
             // shows it.
-            if (!EnsurePlatform(fqbn, progress, out didProbe)) return "error: " + didProbe;
+            if (!EnsurePlatform(fqbn, progress, out error)) return "error: " + error;
             string log = "";
             // Two missing headers, for example: attempt 1 fails and installs A, attempt 2 fails
             // and installs B, attempt 3 builds and the loop ends. A failed install, or a log
