@@ -194,10 +194,10 @@ namespace SchemeEditor.Sim.Emu
 
         public static string Run(string exe, string args, string workDir, int timeoutMs)
         {
-            int code; string err;
+            string err;
             // Returns stdout followed by stderr. The exit code is dropped, so callers judge
             // success from the content.
-            return Run(exe, args, workDir, timeoutMs, out code, out err) + err;
+            return Run(exe, args, workDir, timeoutMs, out _, out err) + err;
         }
 
         /// <summary>Компилирует скетч arduino-cli под <paramref name="fqbn"/>; недостающую библиотеку ставит и повторяет сборку (до 5 попыток).</summary>
@@ -238,14 +238,14 @@ namespace SchemeEditor.Sim.Emu
             if (!HasArduinoCli) { error = "нет arduino-cli"; return false; }
             string pkg = PlatformOf(fqbn);
             // ядро уже стоит — работа окончена
-            string list = Run(ArduinoCli, ConfigArg + "core list", null, 120000, out int lc, out string le);
+            string list = Run(ArduinoCli, ConfigArg + "core list", null, 120000, out _, out _);
             // core list prints each installed platform ID at the start of a line, followed by
             // whitespace; the match is multiline and case-insensitive.
             if (Regex.IsMatch(list, "^" + Regex.Escape(pkg) + @"\s", RegexOptions.Multiline | RegexOptions.IgnoreCase)) return true;
             if (progress != null) progress("первая сборка под " + pkg + ": скачиваю ядро платы (один раз, нужен интернет)…");
             // The index update's result is not checked. The install is judged by its exit code,
             // with up to an hour allowed.
-            Run(ArduinoCli, ConfigArg + "core update-index", null, 600000, out int c1, out string e1);
+            Run(ArduinoCli, ConfigArg + "core update-index", null, 600000, out _, out _);
             string log = Run(ArduinoCli, ConfigArg + "core install " + Arg(pkg), null, 60 * 60 * 1000, out int c2, out string e2);
             if (c2 == 0) return true;
             error = "не удалось скачать ядро " + pkg + " — проверьте интернет и место на диске:\n" + ErrorLines(log + e2, 6);
@@ -261,7 +261,7 @@ namespace SchemeEditor.Sim.Emu
             if (!m.Success) return false;
             string lib = m.Groups[1].Value;
             if (progress != null) progress("скетчу нужна библиотека " + lib + " — ставлю…");
-            Run(ArduinoCli, ConfigArg + "lib install \"" + lib + "\"", null, 900000, out int c, out string e);
+            Run(ArduinoCli, ConfigArg + "lib install \"" + lib + "\"", null, 900000, out int c, out _);
             return c == 0;
         }
 
