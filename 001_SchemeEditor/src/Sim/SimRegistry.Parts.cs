@@ -195,26 +195,26 @@ namespace SchemeEditor.Sim
             { U[0] = 230; U[1] = volts.Count == 1 && volts[0] > 0 ? volts[0] : 12; }
 
             var K = b.Add(new CoupledWindings());
-            double basePin;
+            double primaryL;
             // Primary inductance assumes a magnetising current of 3% of rated current: 20 W at 230
             // V → i0 ≈ 2.6 mA, L = 230/(2π·50·i0) ≈ 281 H. A missing power becomes 20 W in this
             // branch, and that value also reaches the label and MaxPower.
-            if (b.Says("магн")) basePin = 300e-6;
+            if (b.Says("магн")) primaryL = 300e-6;
             else if (U[0] >= 100)
             {
                 if (S <= 0) S = 20;
                 double i0 = 0.03 * S / U[0];
-                basePin = U[0] / (2 * Math.PI * 50 * i0);
+                primaryL = U[0] / (2 * Math.PI * 50 * i0);
             }
-            else basePin = 1.0;
+            else primaryL = 1.0;
 
             // сопротивление первичной обмотки
-            double basePR = U[0] >= 100 ? 0.02 * U[0] * U[0] / Math.Max(1.0, S) : 0.5;
+            double primaryR = U[0] >= 100 ? 0.02 * U[0] * U[0] / Math.Max(1.0, S) : 0.5;
             // Primary resistance is 0.02·U²/S for mains primaries (230 V, 20 W → 52.9 Ω), 0.5 Ω
             // for low-voltage ones, and 2 Ω for the keyword case.
-            if (b.Says("магн")) basePR = 2.0;
+            if (b.Says("магн")) primaryR = 2.0;
 
-            K.AddWinding(b.Pin(pins[0]), b.Pin(pins[1]), basePin, basePR);
+            K.AddWinding(b.Pin(pins[0]), b.Pin(pins[1]), primaryL, primaryR);
             for (int k = 1; k < n; k++)
             {
                 double ratio;
@@ -223,8 +223,8 @@ namespace SchemeEditor.Sim
                 // 0.76 H and 0.14 Ω, with R floored at 10 mΩ.
                 if (n == 3 && volts.Count >= 3 && volts[k] > 0) ratio = volts[k] / U[0];
                 else ratio = U[1] / U[0];
-                double L = basePin * ratio * ratio;
-                K.AddWinding(b.Pin(pins[2 * k]), b.Pin(pins[2 * k + 1]), L, Math.Max(0.01, basePR * ratio * ratio));
+                double L = primaryL * ratio * ratio;
+                K.AddWinding(b.Pin(pins[2 * k]), b.Pin(pins[2 * k + 1]), L, Math.Max(0.01, primaryR * ratio * ratio));
             }
             K.K = b.Says("магн") ? 0.9 : 0.995;
             b.Part.Kind = "трансформатор " + U[0].ToString("0.#") + "/" + U[1].ToString("0.#") + " В"
