@@ -226,25 +226,25 @@ namespace SchemeEditor.Sim
         /// <summary>Индуктивность по номиналу (Гн): с единицей, по числу витков или по виду катушки.</summary>
         internal static double CoilValue(PartBuild b, double fallback)
         {
-            string comp = b.Lower;
+            string low = b.Lower;
             double raw = SimValue.ParseUnit(b.Value, "H", 0);
             if (raw > 0) return raw;
             // Turns rule: with the ind-core symbol, "20 вит" gives 1e-7·20² = 40 µH. Ferrite
             // symbol or text uses 5e-8, plain coils 1.5e-8. With no number, control falls through
             // to the later rules.
-            if (comp.Contains("вит")) // число витков: L = μ·n²
+            if (low.Contains("вит")) // число витков: L = μ·n²
             {
                 double n = b.Num(0);
-                double mu = b.C.SymbolId == "ind-ferrite" || comp.Contains("ферр") ? 5e-8 : (b.C.SymbolId == "ind-core" ? 1e-7 : 1.5e-8);
+                double mu = b.C.SymbolId == "ind-ferrite" || low.Contains("ферр") ? 5e-8 : (b.C.SymbolId == "ind-core" ? 1e-7 : 1.5e-8);
                 if (n > 0) return mu * n * n;
             }
-            if (comp.Contains("магн") || comp.Contains("антенн"))
+            if (low.Contains("магн") || low.Contains("антенн"))
                 return 300e-6; // 300 мкГн: на 5 МГц ≈ 9 кОм
             // A trailing R, as in "1R", means 1 µH; this check runs only after unit and turns
             // parsing have failed.
             if (b.Value.Trim().EndsWith("R", StringComparison.OrdinalIgnoreCase))
                 return 1e-6; // «1R» — 1 мкГн
-            if (comp.Contains("феррит")) return 10e-6;
+            if (low.Contains("феррит")) return 10e-6;
 
             double num = b.Num(0); // число без единицы меньше 10 — в генри
             // A bare number between 0 and 10 is taken as henries; larger bare numbers fall to the
