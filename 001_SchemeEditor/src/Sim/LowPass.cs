@@ -23,10 +23,10 @@ public sealed class LowPass : SimElement
     public override void Setup(SimCircuit c)
     {
         _x = c.AddNode(Name + "#x");
-        // r holds the capacitance that gives Fc together with the 1 kΩ driver; 1000 Hz gives
+        // The capacitance that gives Fc together with the 1 kΩ driver; 1000 Hz gives
         // 1/(2π·1000·1000), about 159 nF.
-        var r = 1.0 / (2 * System.Math.PI * Fc * 1000);
-        var cap = new Capacitor(_x, 0, r);
+        var capacitance = 1.0 / (2 * System.Math.PI * Fc * 1000);
+        var cap = new Capacitor(_x, 0, capacitance);
         _drv = new FunctionBlock { Inputs = new[] { In }, Outputs = new[] { _x }, Ref = Ref,
             Rout = 1e3,
             F = (cx, a, vs, o) => o[0] = a[0] };
