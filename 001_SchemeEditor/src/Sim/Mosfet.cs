@@ -159,9 +159,9 @@ namespace SchemeEditor.Sim
         {
             double s = Model.PChannel ? -1 : 1;
             // The source voltage is the reference for both controlling voltages.
-            double vd0 = c.V(S);
-            double vgs = s * (c.V(G) - vd0);
-            double vds = s * (c.V(D) - vd0);
+            double vs = c.V(S);
+            double vgs = s * (c.V(G) - vs);
+            double vds = s * (c.V(D) - vs);
 
             bool lim = false;
             // Vgs may move at most 2 V per iteration. Vds may move at most 5 V, and is held to
@@ -180,9 +180,9 @@ namespace SchemeEditor.Sim
             _nodes[0] = D; _nodes[1] = G; _nodes[2] = S;
             // Rebuilds node voltages from the possibly limited Vgs and Vds around the actual
             // source voltage.
-            _v0[2] = vd0;
-            _v0[1] = vd0 + s * vgs;
-            _v0[0] = vd0 + s * vds;
+            _v0[2] = vs;
+            _v0[1] = vs + s * vgs;
+            _v0[0] = vs + s * vds;
 
             // For negative Vds the device is evaluated with drain and source exchanged. The
             // gate-to-new-source voltage becomes vgs − vds, the channel sees −vds, and the
@@ -196,8 +196,8 @@ namespace SchemeEditor.Sim
             else
             {
                 // обратное включение: сток и исток меняются ролями
-                double g = vgs - vds;
-                Channel(g, -vds, out double id0, out double gg, out double ggds);
+                double vgd = vgs - vds;
+                Channel(vgd, -vds, out double id0, out double gg, out double ggds);
                 _i[0] = -s * id0; _i[1] = 0; _i[2] = s * id0;
                 // The chain rule back to D, G, S with vgs' = s(Vg − Vd) and vds' = −s(Vd − Vs)
                 // gives dId/dVd = gg + ggds, dId/dVg = −gg and dId/dVs = −ggds.
@@ -222,8 +222,8 @@ namespace SchemeEditor.Sim
         {
             // ток стока Id: в N-канале ток входит в сток; в P-канале обычно выходит
             double s = Model.PChannel ? -1 : 1;
-            double vd0 = c.V(S);
-            double vgs = s * (c.V(G) - vd0), vds = s * (c.V(D) - vd0);
+            double vs = c.V(S);
+            double vgs = s * (c.V(G) - vs), vds = s * (c.V(D) - vs);
             double id;
             if (vds >= 0)
             {
