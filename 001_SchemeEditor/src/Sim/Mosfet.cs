@@ -28,7 +28,7 @@ namespace SchemeEditor.Sim
         public double Kp = 1.0;
         /// <summary>Модуляция длины канала, 1/В.</summary>
         public double Lambda = 0.01;
-        /// <summary>Диод истока/стока-подложки (корп. диод) — для MOSFET п.65.</summary>
+        /// <summary>Диод истока/стока-подложки (корп. диод) — для MOSFET.</summary>
         public bool BodyDiode = true;
         /// <summary>
         /// Of these limits, only MaxId is used here, as the body diode's MaxCurrent.
@@ -48,7 +48,7 @@ namespace SchemeEditor.Sim
     }
 
     /// <summary>
-    /// Полевой транзистор (п.65/66). Внутренняя модель: канал — источник тока
+    /// Полевой транзистор. Внутренняя модель: канал — источник тока
     /// Id(Vgs, Vds) (квадратичный, с гладким переходом около порога),
     /// параллельный диод исток–сток (корпусной диод), ёмкость Cgs затвор–исток.
     /// Управление напряжением затвор–исток.
