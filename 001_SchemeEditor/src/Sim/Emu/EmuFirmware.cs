@@ -264,9 +264,9 @@ namespace SchemeEditor.Sim.Emu
             // The expected output is build\<sketch folder name><outputSuffix>: folder "blink" with
             // ".ino.hex" gives build\blink.ino.hex. The existence of this file alone counts as a
             // finished build.
-            string hex = Path.Combine(dir, "build", sketchName + outputSuffix);
+            string output = Path.Combine(dir, "build", sketchName + outputSuffix);
             // Fast path without the mutex: a finished image is reused as it is.
-            if (File.Exists(hex)) return hex;
+            if (File.Exists(output)) return output;
 
             // A named mutex is system-wide, so benches in other processes wait here too. WaitOne
             // has no timeout, so one long build holds every waiter that uses the same name.
@@ -275,7 +275,7 @@ namespace SchemeEditor.Sim.Emu
                 try { gate.WaitOne(); } catch (AbandonedMutexException) { }  // прежний владелец бросил mutex — он всё равно наш
                 try
                 {
-                    if (File.Exists(hex)) return hex;                        // собрал другой, пока мы стояли в очереди
+                    if (File.Exists(output)) return output;                  // собрал другой, пока мы стояли в очереди
                     Directory.CreateDirectory(dir);
                     if (progress != null) progress("сборка скетча arduino-cli (" + fqbn + ")…");
                     // CompileSketch returns the whole log, errors included. Success is judged only
@@ -285,8 +285,8 @@ namespace SchemeEditor.Sim.Emu
                     File.WriteAllText(Path.Combine(dir, "build.log"), log, new UTF8Encoding(false));
                     // Only the first 10 error lines go into the message. The failed folder stays,
                     // but it has no image, so the next call compiles again.
-                    if (!File.Exists(hex)) { error = "скетч не собрался:\n" + EmuTools.ErrorLines(log, 10); return null; }
-                    return hex;
+                    if (!File.Exists(output)) { error = "скетч не собрался:\n" + EmuTools.ErrorLines(log, 10); return null; }
+                    return output;
                 }
                 finally { gate.ReleaseMutex(); }
             }
