@@ -486,7 +486,7 @@ namespace SchemeEditor.Sim.Emu
             SimContext c = s.Ctx;
             // rail is not floored here as it is in Sense; the over-voltage test below guards it
             // instead.
-            double rail = c.V(Rail) - c.V(Gnd), p_ = c.V(Node) - c.V(Gnd);
+            double rail = c.V(Rail) - c.V(Gnd), vPin = c.V(Node) - c.V(Gnd);
             // Current is checked only on driving pins with a converged solution; the voltage
             // checks below still run for Unsolved pins.
             if (Drives && !Unsolved)
@@ -506,10 +506,10 @@ namespace SchemeEditor.Sim.Emu
             // Over-voltage is tested only when the rail is above 1 V; on 3.3 V with Margin 0.3 the
             // error starts above 3.6 V. The negative test below applies whatever the rail, for
             // anything under −Margin.
-            if (rail > 1 && p_ > rail + Profile.Margin)
-                list.Add(new BenchIssue { Level = IssueLevel.Error, Part = p, Text = p.Designator + ": вывод " + Label + ": на вывод приходит " + SimValue.Volts(p_) + " при питании " + SimValue.Volts(rail) + Profile.OverVoltText, Key = KeyPrefix + "v:" + p.Designator + Label });
-            else if (p_ < -Profile.Margin)
-                list.Add(new BenchIssue { Level = IssueLevel.Error, Part = p, Text = p.Designator + ": вывод " + Label + ": на вывод приходит отрицательное " + SimValue.Volts(p_) + ".", Key = KeyPrefix + "neg:" + p.Designator + Label });
+            if (rail > 1 && vPin > rail + Profile.Margin)
+                list.Add(new BenchIssue { Level = IssueLevel.Error, Part = p, Text = p.Designator + ": вывод " + Label + ": на вывод приходит " + SimValue.Volts(vPin) + " при питании " + SimValue.Volts(rail) + Profile.OverVoltText, Key = KeyPrefix + "v:" + p.Designator + Label });
+            else if (vPin < -Profile.Margin)
+                list.Add(new BenchIssue { Level = IssueLevel.Error, Part = p, Text = p.Designator + ": вывод " + Label + ": на вывод приходит отрицательное " + SimValue.Volts(vPin) + ".", Key = KeyPrefix + "neg:" + p.Designator + Label });
         }
     }
 }
