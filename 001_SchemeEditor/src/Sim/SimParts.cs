@@ -191,15 +191,15 @@ namespace SchemeEditor.Sim
             // The D must not be the first character, and three characters must follow it. The
             // first two digits are the mantissa and the third is a power of ten, using integer
             // division. So "150" gives 15 × 10^0 = 15 V, and "121" gives 12 × 10^1 = 120 V.
-            int p6 = v.IndexOf('D');
-            if (p6 > 0 && p6 + 4 <= v.Length && int.TryParse(v.Substring(p6 + 1, 3), out int code))
+            int dAt = v.IndexOf('D');
+            if (dAt > 0 && dAt + 4 <= v.Length && int.TryParse(v.Substring(dAt + 1, 3), out int code))
                 vz = (code / 10) * Math.Pow(10, code % 10);
             if (vz <= 0)
             {
-                int smb = v.IndexOf("J", System.StringComparison.Ordinal);
+                int jAt = v.IndexOf("J", System.StringComparison.Ordinal);
                 // Only tried when the D rule gave nothing. The number after the first J is
                 // multiplied by 1.11, so a parsed 5 gives 5.55 V.
-                if (smb >= 0 && SimValue.TryParse(v.Substring(smb + 1), out double vc) && vc > 1) vz = vc * 1.11;
+                if (jAt >= 0 && SimValue.TryParse(v.Substring(jAt + 1), out double vc) && vc > 1) vz = vc * 1.11;
             }
             if (vz <= 0) vz = SimValue.ParseUnit(value, "V", 0);
             // Each rule runs only if the earlier ones left vz at zero or below. The caller's
@@ -339,39 +339,39 @@ namespace SchemeEditor.Sim
             // Every field is reset first, so values from an earlier call on the same regulator
             // object never carry over. Later rules only overwrite what they change.
             r.Vset = 5; r.Dropout = 2; r.Iq = 5e-3; r.MaxVin = 35; r.MaxCurrent = 1; r.MaxPower = 1.5; r.Sign = +1;
-            int i7 = v.IndexOf("78", StringComparison.Ordinal);
-            int i9 = v.IndexOf("79", StringComparison.Ordinal);
+            int at78 = v.IndexOf("78", StringComparison.Ordinal);
+            int at79 = v.IndexOf("79", StringComparison.Ordinal);
             // Checked before the 78/79 rules. This means a marking that contains 78 or 79 as well
             // as one of these names still gets the low-dropout values.
             if (v.Contains("1117") || v.Contains("LM1117")) { r.Dropout = 1.1; r.MaxVin = 15; r.MaxCurrent = 0.8; r.Iq = 5e-3; r.Vset = 3.3; }
             else if (v.Contains("MCP1700") || v.Contains("HT73") || v.Contains("XC6206") || v.Contains("LP2950")) { r.Dropout = 0.2; r.MaxVin = v.Contains("HT73") ? 24 : 6; r.MaxCurrent = 0.25; r.Iq = 5e-6; r.Vset = 3.3; r.MaxPower = 0.5; }
-            else if (i9 >= 0 && (i7 < 0 || i9 < i7))
+            else if (at79 >= 0 && (at78 < 0 || at79 < at78))
             {
                 // 79xx: отрицательный выход.
                 r.Sign = -1;
                 // Chosen only when 79 comes before any 78 in the text. The two digits right after
                 // it set the voltage, so "7912" gives 12 with a negative sign.
-                if (TwoDigits(v, i9 + 2, out double vv)) r.Vset = vv;
+                if (TwoDigits(v, at79 + 2, out double vv)) r.Vset = vv;
             }
-            else if (i7 >= 0)
+            else if (at78 >= 0)
             {
                 bool l = v.Contains("78L");
                 // For the L and M variants, the digits start one character later. "78L05" reads
                 // "05" for 5 V and also gets the smaller current and power limits, while "7809"
                 // reads "09" for 9 V.
-                if (TwoDigits(v, i7 + (l || v.Contains("78M") ? 3 : 2), out double vv)) r.Vset = vv;
+                if (TwoDigits(v, at78 + (l || v.Contains("78M") ? 3 : 2), out double vv)) r.Vset = vv;
                 if (l) { r.MaxCurrent = 0.1; r.MaxPower = 0.6; r.Iq = 3e-3; }
             }
             double given = SimValue.ParseUnit(value, "V", 0);
             // A voltage written with its unit overrides any voltage read from the part number.
             if (given > 0) r.Vset = given; // напряжение записано прямо на элементе (ИП1-12 В)
             // напряжение записано после последнего минуса (ИП2-12)
-            string dash = value ?? "";
-            int m = dash.LastIndexOf('-');
+            string raw = value ?? "";
+            int dashAt = raw.LastIndexOf('-');
             // Runs last, so a number after the final dash overrides all earlier rules, but only if
             // it lies between 0.8 and 40. The raw value is used because Norm removes dashes. A
             // null value becomes empty, so the index is -1 and Substring is never reached.
-            if (m > 0 && SimValue.TryParse(value.Substring(m + 1), out double pv) && pv > 0.8 && pv < 40) r.Vset = pv; // -12 В после имени
+            if (dashAt > 0 && SimValue.TryParse(value.Substring(dashAt + 1), out double pv) && pv > 0.8 && pv < 40) r.Vset = pv; // -12 В после имени
         }
 
         /// <summary>Две цифры в строке под позицией at, двузначное число, от 2 до 24.</summary>
