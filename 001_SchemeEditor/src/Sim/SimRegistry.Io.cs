@@ -35,9 +35,9 @@ namespace SchemeEditor.Sim
             Load(b, v5, gnd, amps, 4.5, 5.5, "5V");
             // VIN reaches the 5V rail through a regulator with 1.2 V dropout, and USB through a
             // Schottky diode. Pin 3V3 is a regulator fed from the 5V pin, limited to max3v3.
-            Reg(b, "VIN", v5, gnd, 5.0, 1.2, 1.0);
+            AddRegulator(b, "VIN", v5, gnd, 5.0, 1.2, 1.0);
             PathDiode(b, "USB", v5);
-            Reg(b, "5V", b.Pin("3V3"), gnd, 3.3, 0.3, max3v3);
+            AddRegulator(b, "5V", b.Pin("3V3"), gnd, 3.3, 0.3, max3v3);
             Io(b, v5, gnd);
             Box(b, kind, "ток " + SimValue.Amps(amps) + " от шины 5V; VIN через стабилизатор 5 В; USB через диод; выводы — вход/выход");
             b.Part.Limits.MaxSupply = 12;
@@ -49,7 +49,7 @@ namespace SchemeEditor.Sim
             // The 5 V and 3.3 V variants differ in draw (20 or 10 mA) and range (4.5–5.5 or
             // 2.9–3.6 V); RAW feeds VCC through a regulator with 0.3 V dropout.
             Load(b, vcc, gnd, v > 4 ? 20e-3 : 10e-3, v > 4 ? 4.5 : 2.9, v > 4 ? 5.5 : 3.6, "VCC");
-            Reg(b, "RAW", vcc, gnd, v, 0.3, 0.15);
+            AddRegulator(b, "RAW", vcc, gnd, v, 0.3, 0.15);
             Io(b, vcc, gnd);
             Box(b, "Arduino Pro Mini " + (v > 4 ? "5V" : "3,3V"), "RAW через стабилизатор " + SimValue.Volts(v) + " на VCC; выводы — вход/выход");
             b.Part.Limits.MaxSupply = 12;
@@ -254,7 +254,7 @@ namespace SchemeEditor.Sim
         }
 
         // линейный стабилизатор с вывода fromPin на узел to
-        private static void Reg(PartBuild b, string fromPin, int to, int gnd, double v, double dropout, double maxI)
+        private static void AddRegulator(PartBuild b, string fromPin, int to, int gnd, double v, double dropout, double maxI)
         {
             var reg = new LinearRegulator(b.Pin(fromPin), to, gnd);
             reg.Vset = v;

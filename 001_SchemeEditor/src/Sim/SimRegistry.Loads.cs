@@ -417,9 +417,9 @@ namespace SchemeEditor.Sim
                 Load(b, v5, gnd, 50e-3, 4.5, 5.5, "5V");
                 // Same power tree as the 5 V boards: VIN regulator, USB diode, and a 3V3 regulator
                 // limited to 50 mA.
-                Reg(b, "VIN", v5, gnd, 5, 1.2, 1);
+                AddRegulator(b, "VIN", v5, gnd, 5, 1.2, 1);
                 PathDiode(b, "USB", v5);
-                Reg(b, "5V", b.Pin("3V3"), gnd, 3.3, 0.3, 50e-3);
+                AddRegulator(b, "5V", b.Pin("3V3"), gnd, 3.3, 0.3, 50e-3);
                 Io(b, v5, gnd);
                 Box(b, "Arduino Uno", "ток 50 мА от шины 5V; VIN через стабилизатор 5 В; USB через диод; выводы — вход/выход");
                 b.Part.Limits.MaxSupply = 12;
@@ -431,8 +431,8 @@ namespace SchemeEditor.Sim
                 Load(b, v3, gnd, 80e-3, 3, 3.6, "3V3");
                 // Two regulators feed the 3.3 V rail, one from 5V and one from BAT, while the
                 // charger fills BAT from 5V.
-                Reg(b, "5V", v3, gnd, 3.3, 0.25, 600e-3);
-                Reg(b, "BAT", v3, gnd, 3.3, 0.25, 600e-3);
+                AddRegulator(b, "5V", v3, gnd, 3.3, 0.25, 600e-3);
+                AddRegulator(b, "BAT", v3, gnd, 3.3, 0.25, 600e-3);
                 var ch = b.Add(new LiCharger(b.Pin("5V"), b.Pin("BAT"), b.NewNode("stat"), gnd));
                 ch.Iset = 0.5;
                 Io(b, v3, gnd);
@@ -443,7 +443,7 @@ namespace SchemeEditor.Sim
             {
                 int gnd = b.Pin("GND"), v3 = b.Pin("3V3");
                 Load(b, v3, gnd, 100e-3, 3, 3.6, "3V3");
-                Reg(b, "5V", v3, gnd, 3.3, 1.0, 800e-3);
+                AddRegulator(b, "5V", v3, gnd, 3.3, 1.0, 800e-3);
                 Io(b, v3, gnd);
                 Box(b, "ESP32-S3-DevKitC-1", "ток 100 мА от 3V3; стабилизатор 3,3 В от 5V; выводы — вход/выход");
             }, "mod-esp32s3-devkitc");
@@ -646,8 +646,8 @@ namespace SchemeEditor.Sim
             }
             // 3.3 V comes from USB when it is connected (0.3 V dropout) and always from BAT (0.05
             // V dropout).
-            if (b.Connected("USB")) Reg(b, "USB", v3, gnd, 3.3, 0.3, 1);
-            Reg(b, "BAT", v3, gnd, 3.3, 0.05, 1);
+            if (b.Connected("USB")) AddRegulator(b, "USB", v3, gnd, 3.3, 0.3, 1);
+            AddRegulator(b, "BAT", v3, gnd, 3.3, 0.05, 1);
             // Adds one boost converter per available source, BAT always and USB only when
             // connected. Both drive the 5V pin with ClampToInput off and 3 V undervoltage lockout.
             foreach (string src in new[] { "BAT", "USB" })
