@@ -77,18 +77,18 @@ namespace SchemeEditor.Sim
 		{
 			OpAmpModel m=Model;
 			double uid=v[0]-v[1];
-			double vp=v[3], vn=v[4], xx=v[5];
+			double vp=v[3], vn=v[4], vx=v[5];
 			double rc=2*Math.PI*m.Gbw/m.A0;
 			// Into 1 Ω, the drive A0·uid is limited to ±vmax, so dx/dt ≤ vmax·rc = SlewRate.
 			double vmax=m.SlewRate/rc;
-			double xx2=Smooth.Limit(m.A0*uid, vmax, 1e-3);
+			double drive=Smooth.Limit(m.A0*uid, vmax, 1e-3);
 			double top=vp-m.HeadHigh, bottom=vn+m.HeadLow;
 			// When x passes 0.2 V beyond the output range, a 100 kS term pulls it back through
 			// i[5].
-			double ro=100e3*(Smooth.Pos(xx-(top+0.2), 0.01)-Smooth.Pos(bottom-0.2-xx, 0.01));
+			double ro=100e3*(Smooth.Pos(vx-(top+0.2), 0.01)-Smooth.Pos(bottom-0.2-vx, 0.01));
 			// Output follows x within [vn+HeadLow, vp−HeadHigh]. For example, supplies 15 V and 0
 			// V give 0.05 to 13.5 V.
-			double vo=Smooth.Clamp(xx, bottom, top, 0.02);
+			double vo=Smooth.Clamp(vx, bottom, top, 0.02);
 			double iout=(vo-v[2])/m.Rout;
 			iout=Smooth.Limit(iout, m.MaxOutCurrent, 0.05);
 			// Quiescent current switches in around 1.5 V of supply.
@@ -102,7 +102,7 @@ namespace SchemeEditor.Sim
 			i[3]=iq+idis;
 			// Vp supplies Iq plus the sourced output current, and Vn takes −Iq plus the sunk part.
 			i[4]=-iq+(iout-idis);
-			i[5]=-(xx2-ro);
+			i[5]=-(drive-ro);
 		}
 
 		protected override void StampExtra(SimContext c)
