@@ -320,21 +320,21 @@ namespace SchemeEditor.Sim
 			// example uin 4 and Vset 5 give about 3.88 V.
 			double vd=AcFrequency>0?(Vset*Math.Sqrt(2)*Math.Sin(2*Math.PI*AcFrequency*c.Time)):(_x>0?Smooth.Clamp(v[6], 0, ClampToInput?uin*0.97:60.0, 0.02):(ClampToInput?Smooth.Min(Vset, uin*0.97, 0.02):Vset));
 			vd*=hv;
-			double instant=(vd-uout)/Rout;
+			double iout=(vd-uout)/Rout;
 			if(AcFrequency<=0)
 			{
 				// In DC mode the output only sources; in AC mode it drives both ways.
-				instant=Smooth.Pos(instant, 1e-6)*hv;
+				iout=Smooth.Pos(iout, 1e-6)*hv;
 			}
-			instant=Smooth.Limit(instant, MaxCurrent*3.0, 0.05);
-			double pout=uout*instant;
+			iout=Smooth.Limit(iout, MaxCurrent*3.0, 0.05);
+			double pout=uout*iout;
 			// Input current is output power over Efficiency and uin, with uin floored near 0.5 V,
 			// plus Iq. For example 5 V·1 A, 0.88 and uin 12 give about 0.47 A.
 			double iin=pout/Efficiency/Smooth.Max(uin, 0.5, 0.05)+Iq*hv;
 			i[0]=iin;
 			i[1]=-iin;
-			i[2]=-instant;
-			i[3]=instant;
+			i[2]=-iout;
+			i[3]=iout;
 			i[4]=0;
 			i[5]=0;
 			i[6]=0;
@@ -342,13 +342,13 @@ namespace SchemeEditor.Sim
 			{
 				// интегратор обратной связи: узел копит рассогласование между Vref и напряжением на Fb,
 				// выход за пределы уставки подтягивается обратно
-				double rc=10000.0;
+				double gain=10000.0;
 				// x is driven by 10000·(Vref − Vfb), limited to ±10000, so it settles when Fb
 				// equals Vref.
-				double xx=Smooth.Limit(rc*(Vref-(v[5]-v[1])), rc, 1e-3);
-				double m=ClampToInput?uin:60.0;
-				double ro=100e3*(Smooth.Pos(v[6]-(m+0.2), 0.01)-Smooth.Pos(-0.2-v[6], 0.01));
-				i[6]=-(xx-ro);
+				double drive=Smooth.Limit(gain*(Vref-(v[5]-v[1])), gain, 1e-3);
+				double xMax=ClampToInput?uin:60.0;
+				double ro=100e3*(Smooth.Pos(v[6]-(xMax+0.2), 0.01)-Smooth.Pos(-0.2-v[6], 0.01));
+				i[6]=-(drive-ro);
 			}
 		}
 
