@@ -71,7 +71,7 @@ namespace SchemeEditor.Sim
                               out double dicBe, out double dicBc, out double dibBe, out double dibBc)
         {
             var m = Model;
-            const double vt = 0.025693;
+            const double vt = SimConst.Vt;
             double e1 = Smooth.Exp(vbe / vt);
             double e2 = Smooth.Exp(vbc / vt);
             double de1 = m.Is * Smooth.ExpDeriv(vbe / vt) / vt;
@@ -118,7 +118,7 @@ namespace SchemeEditor.Sim
             if (Model.Bvebo <= 0) return 0;
             double s = Model.Pnp ? -1 : 1;
             double vbe = s * (c.V(B) - c.V(E));
-            const double n = 1.5 * 0.025693;
+            const double n = 1.5 * SimConst.Vt;
             return Model.Ibvebo * Smooth.Exp(-(vbe + Model.Bvebo) / n);
         }
 
@@ -130,7 +130,7 @@ namespace SchemeEditor.Sim
             double vbc = s * (vb - c.V(C));
 
             bool lim = false;
-            const double vt = 0.025693;
+            const double vt = SimConst.Vt;
             double vcrit = Junction.Vcrit(vt, Model.Is);
             // Limiting is skipped only on the first iteration of a non-transient solve.
             if (c.Iteration > 0 || c.Mode == SimMode.Transient)

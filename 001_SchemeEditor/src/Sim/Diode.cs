@@ -43,7 +43,7 @@ namespace SchemeEditor.Sim
             // Removes the Rs drop, then inverts the exponential, e.g. vf 0.7 V at 10 mA, n 1, rs
             // 0.1 Ω gives v0 = 0.699 V and Is ≈ 1.5e-14.
             double v0 = vf - atCurrent * rs;
-            return atCurrent / Math.Exp(v0 / (n * 0.025693));
+            return atCurrent / Math.Exp(v0 / (n * SimConst.Vt));
         }
     }
 
@@ -124,7 +124,7 @@ namespace SchemeEditor.Sim
         /// <summary>Ток и проводимость перехода при напряжении v.</summary>
         public static void Eval(DiodeModel m, double v, out double i, out double g)
         {
-            double nvt = m.N * 0.025693;
+            double nvt = m.N * SimConst.Vt;
             double e = Smooth.Exp(v / nvt);
             // Current and conductance come from the same smoothed exponential, so g matches the
             // slope Newton needs.
@@ -140,7 +140,7 @@ namespace SchemeEditor.Sim
             }
             if (m.BV > 0)
             {
-                double nvt2 = m.NBV * 0.025693;
+                double nvt2 = m.NBV * SimConst.Vt;
                 // The breakdown term grows as v falls below −BV and contributes about IBV at
                 // exactly −BV.
                 double term = -(v + m.BV) / nvt2;
@@ -161,7 +161,7 @@ namespace SchemeEditor.Sim
         {
             DiodeModel m = Model;
             double v = c.V(Aj) - c.V(K);
-            double nvt = m.N * 0.025693;
+            double nvt = m.N * SimConst.Vt;
             bool lim = false;
             // The first iteration of a non-transient solve takes the raw node voltage, with no
             // limiting.
@@ -173,7 +173,7 @@ namespace SchemeEditor.Sim
                 if (m.Bidirectional) v = -Junction.Limit(-v, -_vdOld, nvt, Junction.Vcrit(nvt, m.Is), ref lim);
                 if (m.BV > 0)
                 {
-                    double nvt2 = m.NBV * 0.025693;
+                    double nvt2 = m.NBV * SimConst.Vt;
                     double arg = -(v + m.BV), argOld = -(_vdOld + m.BV);
                     // Breakdown limiting works in the shifted variable −(v+BV), so a jump deeper
                     // into breakdown is compressed like a forward step.

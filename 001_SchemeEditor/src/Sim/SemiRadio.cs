@@ -150,7 +150,7 @@ namespace SchemeEditor.Sim
                 return;
             }
             // проводящий диод анод-катод
-            double n = _onModel.N * 0.025693;
+            double n = _onModel.N * SimConst.Vt;
             bool lim = false;
             v = Junction.Limit(v, _vOld, n, Junction.Vcrit(n, _onModel.Is), ref lim);
             if (Triac)

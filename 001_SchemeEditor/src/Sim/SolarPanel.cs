@@ -19,7 +19,7 @@ public sealed class SolarPanel : BehavioralElement
 
     protected override void Eval(SimContext c, double[] v, double[] i)
     {
-        double u = 0.025693 * Ns * N;                     // Ns*k*T/q
+        double u = SimConst.Vt * Ns * N;                  // Ns*k*T/q
         // i0 makes the diode current equal Isc at Voc, so full light gives about Voc open-circuit;
         // u is about 1.20 V, so 22 V gives i0 of about 6e-8 A.
         double i0 = Isc / (Math.Exp(Voc / u) - 1);
