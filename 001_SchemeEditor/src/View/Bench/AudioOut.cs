@@ -11,6 +11,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Threading;
+using SchemeEditor.Sim;
 
 namespace SchemeEditor.View.Bench
 {
@@ -26,7 +27,7 @@ namespace SchemeEditor.View.Bench
         /// Each buffer is 1024 samples, about 23 ms, so six buffers hold about 139 ms. Prime is
         /// 4410 samples (0.1 s), and MaxQueue is one second of samples.
         /// </summary>
-        private const int Rate = 44100, BufSamples = 1024, Buffers = 6, MaxQueue = Rate, Prime = 4410;
+        private const int Rate = SoundTap.Rate, BufSamples = 1024, Buffers = 6, MaxQueue = Rate, Prime = 4410;
         private const float Ceiling = 0.5f;  // почему так — в описании класса
         /// <summary>
         /// The fade length is 441 samples, which is 10 ms at 44100 Hz.

@@ -78,7 +78,7 @@ namespace SchemeEditor.View.Bench
             if (!sound.HasSound) return "ЗВУК: на схеме нет динамиков, наушников и звукоизлучателей.";
             // Each step is capped at two 44100 Hz sample periods, so the engine never jumps past a
             // sample that SoundTap needs.
-            s.Engine.DtMax = 2.0 / 44100;
+            s.Engine.DtMax = 2.0 / SoundTap.Rate;
             s.Begin(false); sound.Reset(0);
             var samples = new List<float>();
             while (s.Engine.Time < seconds)
@@ -102,7 +102,7 @@ namespace SchemeEditor.View.Bench
             {
                 peakAll = Math.Max(peakAll, Math.Abs(samples[i]));
                 // 882 samples is the first 20 ms at 44100 Hz.
-                if (i < 44100 / 50) peakFirst = Math.Max(peakFirst, Math.Abs(samples[i]));
+                if (i < SoundTap.Rate / 50) peakFirst = Math.Max(peakFirst, Math.Abs(samples[i]));
             }
             double rms = Math.Sqrt(sum / captured);
             // For example, an RMS of 0.1 gives −20.0 dB. Total silence reports −999.
@@ -110,7 +110,7 @@ namespace SchemeEditor.View.Bench
             return "ЗВУК: " + SimValue.Seconds(seconds) + " в " + path
                  + "; уровень " + dBov.ToString("0.0") + " дБ полной шкалы, пик на выходе " + peakAll.ToString("0.000")
                  + " (до защиты " + sound.Peak.ToString("0.00") + "), за первые 20 мс " + peakFirst.ToString("0.000")
-                 + ", переходов через ноль " + (zeroCrossings * 44100.0 / captured).ToString("0") + " в секунду.";
+                 + ", переходов через ноль " + (zeroCrossings * (double)SoundTap.Rate / captured).ToString("0") + " в секунду.";
         }
     }
 }

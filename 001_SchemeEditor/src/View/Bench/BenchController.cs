@@ -367,7 +367,7 @@ namespace SchemeEditor.View.Bench
                 // While audible, wall-clock pacing is replaced: the target is engine time plus
                 // max(0, SoundLead − Queued/44100). Once that term reaches zero, no step is taken
                 // this pass.
-                if (audible) target = Session.Engine.Time + Math.Max(0, SoundLead - _audio.Queued / 44100.0);
+                if (audible) target = Session.Engine.Time + Math.Max(0, SoundLead - _audio.Queued / (double)SoundTap.Rate);
                 // порция расчёта — не дольше 30 мс, затем публикация и разбор команд
                 double until = now + 0.03;
                 bool progressed = false;
