@@ -181,10 +181,10 @@ namespace SchemeEditor.Sim
                             double e = ts * 20 % 1;
                             // e is the position within the current 50 ms strike, from 0 to 1;
                             // exp(-6e) decays each strike to about 0.25 % of its start. The
-                            // overtone at 2.76 times the base is weighted by LimitLevel.
+                            // overtone at 2.76 times the base is weighted by 0.4.
                             v.Phase += 1150.0 / Rate;
                             y = Smooth.Step(x, 0.2, 0.03) * 0.7 * Math.Exp(-e * 6) *
-                                (Math.Sin(2 * Math.PI * v.Phase) + LimitLevel * Math.Sin(2 * Math.PI * v.Phase * 2.76));
+                                (Math.Sin(2 * Math.PI * v.Phase) + 0.4 * Math.Sin(2 * Math.PI * v.Phase * 2.76));
                             break;
                         default:
                             double f = 950 + 350 * Math.Sin(2 * Math.PI * ts / 1.6);   // плавающий тон 600–1300 Гц с периодом 1,6 с
