@@ -560,7 +560,7 @@ namespace SchemeEditor.View.Bench
                 case Indicator.Motor:
                     // Example: with NominalPower 10 W the motor is active above 1.5 W or 20 mA
                     // average current. Without a rating it needs more than 10 mA.
-                    v.Active = p.NominalPower > 0 ? Math.Abs(v.P) > p.NominalPower * SoundLead || v.AvgI > 0.02 : v.AvgI > 0.01;
+                    v.Active = p.NominalPower > 0 ? Math.Abs(v.P) > p.NominalPower * 0.15 || v.AvgI > 0.02 : v.AvgI > 0.01;
                     break;
                 case Indicator.Relay:
                     // If several Relay elements exist, the last one decides Active.
