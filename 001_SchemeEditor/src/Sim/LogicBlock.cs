@@ -167,7 +167,6 @@ public sealed class LogicBlock : BehavioralElement
     private void ReadInputs(SimContext c, bool[] dst)
     {
         int nIn = Inputs.Length;
-        _ = Outputs.Length;
         var p = new double[Pins.Length];
         for (int k = 0; k < Pins.Length; k++) p[k] = c.V(Pins[k]);
         double gnd, vdd = InSupply(c, p, out gnd);
