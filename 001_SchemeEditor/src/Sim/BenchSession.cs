@@ -270,10 +270,9 @@ namespace SchemeEditor.Sim
 					}
 				}
 				// накопление за окно индикации
-				double w=dt;
-				st.WinI+=absI*w;
-				st.WinI2+=i*i*w;
-				st.WinT+=w;
+				st.WinI+=absI*dt;
+				st.WinI2+=i*i*dt;
+				st.WinT+=dt;
 				// In DC the window holds a single sample of weight 1, so the display gives |i| and
 				// an AC RMS of zero.
 				if(dc)
