@@ -30,16 +30,13 @@ namespace SchemeEditor.Model
             var list = new List<ErcIssue>();
             if (design == null) return list;
 
-            /* Приборы-источники и пары их выводов «+» и «−». */
-            var sources = Sources;
-
             foreach (var comp in design.Components)
             {
                 string[] pins;
                 // The lookup ignores case. A null SymbolId becomes an empty string, which is not a
                 // key, so the component is skipped. pins[0] is taken as «+» and pins[1] as «−»;
                 // for src-solar the pair is listed as 2, 1.
-                if (!sources.TryGetValue(comp.SymbolId ?? "", out pins)) continue;
+                if (!Sources.TryGetValue(comp.SymbolId ?? "", out pins)) continue;
 
                 /* Оба вывода источника на одной цепи. Это и есть
                    короткое замыкание: напряжение задано, ток не ограничен ничем. */
