@@ -77,18 +77,18 @@ namespace SchemeEditor.Sim
 		{
 			OpAmpModel m=Model;
 			double uid=v[0]-v[1];
-			double vp=v[3], vn=v[4], xx=v[5];
+			double vp=v[3], vn=v[4], vx=v[5];
 			double rc=2*Math.PI*m.Gbw/m.A0;
 			// Into 1 Ω, the drive A0·uid is limited to ±vmax, so dx/dt ≤ vmax·rc = SlewRate.
 			double vmax=m.SlewRate/rc;
-			double xx2=Smooth.Limit(m.A0*uid, vmax, 1e-3);
+			double drive=Smooth.Limit(m.A0*uid, vmax, 1e-3);
 			double top=vp-m.HeadHigh, bottom=vn+m.HeadLow;
 			// When x passes 0.2 V beyond the output range, a 100 kS term pulls it back through
 			// i[5].
-			double ro=100e3*(Smooth.Pos(xx-(top+0.2), 0.01)-Smooth.Pos(bottom-0.2-xx, 0.01));
+			double ro=100e3*(Smooth.Pos(vx-(top+0.2), 0.01)-Smooth.Pos(bottom-0.2-vx, 0.01));
 			// Output follows x within [vn+HeadLow, vp−HeadHigh]. For example, supplies 15 V and 0
 			// V give 0.05 to 13.5 V.
-			double vo=Smooth.Clamp(xx, bottom, top, 0.02);
+			double vo=Smooth.Clamp(vx, bottom, top, 0.02);
 			double iout=(vo-v[2])/m.Rout;
 			iout=Smooth.Limit(iout, m.MaxOutCurrent, 0.05);
 			// Quiescent current switches in around 1.5 V of supply.
@@ -102,7 +102,7 @@ namespace SchemeEditor.Sim
 			i[3]=iq+idis;
 			// Vp supplies Iq plus the sourced output current, and Vn takes −Iq plus the sunk part.
 			i[4]=-iq+(iout-idis);
-			i[5]=-(xx2-ro);
+			i[5]=-(drive-ro);
 		}
 
 		protected override void StampExtra(SimContext c)
@@ -320,21 +320,21 @@ namespace SchemeEditor.Sim
 			// example uin 4 and Vset 5 give about 3.88 V.
 			double vd=AcFrequency>0?(Vset*Math.Sqrt(2)*Math.Sin(2*Math.PI*AcFrequency*c.Time)):(_x>0?Smooth.Clamp(v[6], 0, ClampToInput?uin*0.97:60.0, 0.02):(ClampToInput?Smooth.Min(Vset, uin*0.97, 0.02):Vset));
 			vd*=hv;
-			double instant=(vd-uout)/Rout;
+			double iout=(vd-uout)/Rout;
 			if(AcFrequency<=0)
 			{
 				// In DC mode the output only sources; in AC mode it drives both ways.
-				instant=Smooth.Pos(instant, 1e-6)*hv;
+				iout=Smooth.Pos(iout, 1e-6)*hv;
 			}
-			instant=Smooth.Limit(instant, MaxCurrent*3.0, 0.05);
-			double pout=uout*instant;
+			iout=Smooth.Limit(iout, MaxCurrent*3.0, 0.05);
+			double pout=uout*iout;
 			// Input current is output power over Efficiency and uin, with uin floored near 0.5 V,
 			// plus Iq. For example 5 V·1 A, 0.88 and uin 12 give about 0.47 A.
 			double iin=pout/Efficiency/Smooth.Max(uin, 0.5, 0.05)+Iq*hv;
 			i[0]=iin;
 			i[1]=-iin;
-			i[2]=-instant;
-			i[3]=instant;
+			i[2]=-iout;
+			i[3]=iout;
 			i[4]=0;
 			i[5]=0;
 			i[6]=0;
@@ -342,13 +342,13 @@ namespace SchemeEditor.Sim
 			{
 				// интегратор обратной связи: узел копит рассогласование между Vref и напряжением на Fb,
 				// выход за пределы уставки подтягивается обратно
-				double rc=10000.0;
+				double gain=10000.0;
 				// x is driven by 10000·(Vref − Vfb), limited to ±10000, so it settles when Fb
 				// equals Vref.
-				double xx=Smooth.Limit(rc*(Vref-(v[5]-v[1])), rc, 1e-3);
-				double m=ClampToInput?uin:60.0;
-				double ro=100e3*(Smooth.Pos(v[6]-(m+0.2), 0.01)-Smooth.Pos(-0.2-v[6], 0.01));
-				i[6]=-(xx-ro);
+				double drive=Smooth.Limit(gain*(Vref-(v[5]-v[1])), gain, 1e-3);
+				double xMax=ClampToInput?uin:60.0;
+				double ro=100e3*(Smooth.Pos(v[6]-(xMax+0.2), 0.01)-Smooth.Pos(-0.2-v[6], 0.01));
+				i[6]=-(drive-ro);
 			}
 		}
 
