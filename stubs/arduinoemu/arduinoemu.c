@@ -1,6 +1,6 @@
 /*
  * Stand-in for arduinoemu.dll, the maker's native Arduino emulator, which can't be had. It exports
- * every arduinoemu_* function that 002_SchemeEditorArduinoEmu/src/ArduinoNative.cs imports, with the
+ * every arduinoemu_* function that SchemeEditor.ArduinoEmu/src/ArduinoNative.cs imports, with the
  * same C ABI (cdecl, int = int32, UTF-8 strings), and keeps the state the plugin reads back: the
  * board tables (names, FQBN, pins, serial ports), the flash image loaded from .hex/.elf/.bin, the
  * clock, pin inputs and voltages, serial receive buffers, the EEPROM with its file, the supply and

@@ -1,6 +1,6 @@
 /*
  * Stand-in for esp32s3emu.dll, the maker's native ESP32-S3 emulator, which can't be had. It exports
- * every esp32emu_* function that 004_SchemeEditorEsp32Emu/src/Esp32Native.cs imports, with the same
+ * every esp32emu_* function that SchemeEditor.Esp32Emu/src/Esp32Native.cs imports, with the same
  * C ABI (cdecl, int = int32, UTF-8 strings), and keeps the state the plugin reads back: the board,
  * the SPI flash with the loaded image (app or merged .bin, checked for the ESP32-S3 header; .elf
  * checked for Xtensa) and its file, the clock, 49 GPIO inputs and ADC voltages, the UART pin map
