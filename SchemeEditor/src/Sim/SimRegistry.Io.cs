@@ -30,8 +30,7 @@ namespace SchemeEditor.Sim
         private static void ArduinoBoard(PartBuild b, string kind, double amps, double max3v3)
         {
             int gnd = b.Pin("GND"), v5 = b.Pin("5V");
-            // Rail load with a 4.5–5.5 V range; the MaxSupply of 12 set at the end replaces the
-            // 5.5 from Load.
+            // Rail load with a 4.5–5.5 V range.
             Load(b, v5, gnd, amps, 4.5, 5.5, "5V");
             // VIN reaches the 5V rail through a regulator with 1.2 V dropout, and USB through a
             // Schottky diode. Pin 3V3 is a regulator fed from the 5V pin, limited to max3v3.
@@ -40,7 +39,6 @@ namespace SchemeEditor.Sim
             AddRegulator(b, "5V", b.Pin("3V3"), gnd, 3.3, 0.3, max3v3);
             Io(b, v5, gnd);
             Box(b, kind, "ток " + SimValue.Amps(amps) + " от шины 5V; VIN через стабилизатор 5 В; USB через диод; выводы — вход/выход");
-            b.Part.Limits.MaxSupply = 12;
         }
 
         private static void ProMini(PartBuild b, double v)
@@ -52,7 +50,6 @@ namespace SchemeEditor.Sim
             AddRegulator(b, "RAW", vcc, gnd, v, 0.3, 0.15);
             Io(b, vcc, gnd);
             Box(b, "Arduino Pro Mini " + (v > 4 ? "5V" : "3,3V"), "RAW через стабилизатор " + SimValue.Volts(v) + " на VCC; выводы — вход/выход");
-            b.Part.Limits.MaxSupply = 12;
         }
 
         // ---------- блоки M5 ----------

@@ -422,7 +422,6 @@ namespace SchemeEditor.Sim
                 AddRegulator(b, "5V", b.Pin("3V3"), gnd, 3.3, 0.3, 50e-3);
                 Io(b, v5, gnd);
                 Box(b, "Arduino Uno", "ток 50 мА от шины 5V; VIN через стабилизатор 5 В; USB через диод; выводы — вход/выход");
-                b.Part.Limits.MaxSupply = 12;
             }, "mod-arduino-uno");
 
             Reg(b =>
