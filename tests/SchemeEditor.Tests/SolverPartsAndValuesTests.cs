@@ -1,8 +1,8 @@
 /*
  * Solver, power load, part marking and value tests: a linear circuit whose first Newton pass is
  * clamped, a non-polar PowerLoad fed with either sign, a gated PowerLoad with its control on
- * ground, part markings that contain a shorter marking of another family and spelled-out units
- * in values.
+ * ground, part markings that contain a shorter marking of another family, negative regulator
+ * markings of the L and M series, and spelled-out units in values.
  */
 using SchemeEditor.Sim;
 using Xunit;
@@ -75,6 +75,17 @@ namespace SchemeEditor.Tests
             Assert.Equal("1N4148", SimParts.Diode("1SS133", "").Name);
             Assert.Equal("1N4148", SimParts.Diode("1SS355", "").Name);
             Assert.Equal(19, SimParts.Fet("IRF5305", true, false, false).MaxId);
+        }
+
+        [Fact]
+        public void NegativeRegulatorMarkingsReadTheirVoltageAfterTheSeriesLetter()
+        {
+            foreach (string marking in new[] { "79L12", "79M12" })
+            {
+                var reg = new LinearRegulator(1, 2, 0);
+                SimParts.Regulator(marking, reg);
+                Assert.Equal(-12, reg.Sign * reg.Vset);
+            }
         }
 
         [Fact]

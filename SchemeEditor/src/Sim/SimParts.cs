@@ -349,9 +349,10 @@ namespace SchemeEditor.Sim
             {
                 // 79xx: отрицательный выход.
                 r.Sign = -1;
-                // Chosen only when 79 comes before any 78 in the text. The two digits right after
-                // it set the voltage, so "7912" gives 12 with a negative sign.
-                if (TwoDigits(v, at79 + 2, out double vv)) r.Vset = vv;
+                // Chosen only when 79 comes before any 78 in the text. The two digits after it,
+                // one character later for the L and M variants, set the voltage, so "7912" and
+                // "79L12" give 12 with a negative sign.
+                if (TwoDigits(v, at79 + (v.Contains("79L") || v.Contains("79M") ? 3 : 2), out double vv)) r.Vset = vv;
             }
             else if (at78 >= 0)
             {
