@@ -101,7 +101,7 @@ namespace SchemeEditor.ArduinoEmu
         private Decoder[] _decoders = new Decoder[0];
         /// <summary>
         /// Circuit times of the next status refresh (every 0.5 s) and EEPROM autosave (every 2 s);
-        /// both start at 0, so the first powered step does both.
+        /// both go back to 0 at each transient start, so the first powered step does both.
         /// </summary>
         private double _nextInfo;
         private double _nextEeprom;
@@ -263,6 +263,7 @@ namespace SchemeEditor.ArduinoEmu
         {
             _ctx = c;
             _pendingStart = true;
+            _nextInfo = _nextEeprom = 0;
             // When dumping, waits for the build so the run's start is not spent preparing; any
             // failure is ignored here and shown later by Start.
             if (!string.IsNullOrEmpty(Headless.Folder) && _build != null)

@@ -308,6 +308,7 @@ namespace SchemeEditor.Esp32Emu
             // Kept for VoltageAt, CurrentAt and ExternalSummary, which are called outside Accept.
             _ctx = c;
             _pendingStart = true;                       // компиляция, если ещё не готова
+            _nextStrap = _nextNet = 0;
             // Build errors are swallowed here; Start later reports them through the faulted task.
             if (!string.IsNullOrEmpty(Headless.Folder) && _build != null)
                 // в безоконном режиме ждём компиляцию явно
@@ -536,8 +537,8 @@ namespace SchemeEditor.Esp32Emu
                 // пульсовой ремешок на стенде — раз в 0,1 с
                 if (c.Time >= _nextStrap)
                 {
-                    // Every 0.1 s of circuit time; _nextStrap starts at 0, so the first powered
-                    // step updates it.
+                    // Every 0.1 s of circuit time; _nextStrap goes back to 0 at each transient
+                    // start, so the first powered step updates it.
                     _nextStrap = c.Time + 0.1;
                     bool strapPresent;
                     if (StrapOnBench(out strapPresent)) _emu.Strap(strapPresent, c.Env.HeartRate);
